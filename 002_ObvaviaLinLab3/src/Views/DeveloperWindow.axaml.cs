@@ -1,0 +1,48 @@
+using System.Collections.Generic;
+using System.IO;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Obvavia.LinLab3.ViewModels;
+
+namespace Obvavia.LinLab3.Views;
+
+public partial class DeveloperWindow : Window
+{
+    public DeveloperWindow()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Handler is async void because it is wired to a XAML Click event; the dialog must await
+    /// before the log can start, and any exception thrown here is not returned to a caller.
+    /// </summary>
+    private async void TemperatureLog_Click(object? sender, RoutedEventArgs e)
+    {
+        // Without a DevViewModel as DataContext the click does nothing.
+        if (DataContext is DevViewModel model)
+        {
+            var saveFileDialog = new SaveFileDialog
+            {
+                Title = "Save Document As...",
+                InitialFileName = Path.GetFullPath("temperaure-log.csv"),
+                Filters = new List<FileDialogFilter>
+                {
+                    new FileDialogFilter
+                    {
+                        Name = "Comma-separated values",
+                        Extensions = new List<string> { "csv" }
+                    }
+                },
+                DefaultExtension = "csv"
+            };
+
+            var destFile = await saveFileDialog.ShowAsync(this);
+            // Null means the technician cancelled the dialog, so no log is started.
+            if (destFile != null)
+            {
+                model.StartTemperatureLog(destFile);
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+using Avalonia.Controls;
+
+namespace Obvavia.LinLab3.Views;
+public partial class DroView : UserControl
+{
+}

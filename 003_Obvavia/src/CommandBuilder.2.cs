@@ -1,0 +1,100 @@
+using System.Globalization;
+
+namespace Obvavia;
+
+/// <summary>
+/// Builds a command as tab-separated fields; numbers are formatted with en-US so decimals always
+/// use a point.
+/// </summary>
+public class CommandBuilder
+{
+	private readonly List<string> _Data;
+
+	public CommandBuilder()
+	{
+		_Data = [];
+	}
+
+	public CommandBuilder(string command)
+		: this()
+	{
+		_Data.Add(command);
+	}
+
+	public string[] Data
+	{
+		get
+		{
+			return [.. _Data];
+		}
+	}
+
+	public string CommandToSend
+	{
+		get
+		{
+			return string.Join('\t', Data);
+		}
+	}
+
+	public void Add(string value)
+	{
+		_Data.Add(value);
+	}
+
+	public void Add(sbyte value)
+	{
+		_Data.Add(value.ToString(new CultureInfo("en-US")));
+	}
+
+	public void Add(byte value)
+	{
+		_Data.Add(value.ToString(new CultureInfo("en-US")));
+	}
+
+	public void Add(short value)
+	{
+		_Data.Add(value.ToString(new CultureInfo("en-US")));
+	}
+
+	public void Add(ushort value)
+	{
+		_Data.Add(value.ToString(new CultureInfo("en-US")));
+	}
+
+	public void Add(int value)
+	{
+		_Data.Add(value.ToString(new CultureInfo("en-US")));
+	}
+
+	public void Add(uint value)
+	{
+		_Data.Add(value.ToString(new CultureInfo("en-US")));
+	}
+
+	public void Add(long value)
+	{
+		_Data.Add(value.ToString(new CultureInfo("en-US")));
+	}
+
+	public void Add(ulong value)
+	{
+		_Data.Add(value.ToString(new CultureInfo("en-US")));
+	}
+
+	public void Add(float value)
+	{
+		_Data.Add(value.ToString(new CultureInfo("en-US")));
+	}
+
+	public void Add(double value)
+	{
+		_Data.Add(value.ToString(new CultureInfo("en-US")));
+	}
+
+	public void Add(bool value)
+	{
+		// Booleans go out as 1 or 0, never as True or False.
+		_Data.Add(value ? "1" : "0");
+	}
+}
