@@ -8,7 +8,7 @@ namespace PrivoNex.USB {
     /// Outgoing message buffer plus a one-shot wait handle that is released when the reply arrives
     /// or the send times out.
     /// </summary>
-    public class WriteInfo {
+    public class WriteInfo : System.Collections.IEnumerable {
         readonly List<byte> _Data;
         SemaphoreSlim _Semaphore;
         ReadInfo _ReadInfo;
@@ -32,6 +32,8 @@ namespace PrivoNex.USB {
         public List<byte> Data {
             get { return _Data; }
         }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => _Data.GetEnumerator();
 
         public ReadInfo ReadInfo {
             get { return _ReadInfo; }

@@ -17,6 +17,8 @@ public class CommandBuilder
 		_Data.Add(command);
 	}
 
+	public static implicit operator CommandBuilder(string command) => new(command);
+
 	public string[] Data
 	{
 		get { return _Data.ToArray(); }

@@ -25,7 +25,7 @@ public static class ExtensionMethods
 	{
 		return value switch
 		{
-			DeviceType.PatchStar or DeviceType.LBM or DeviceType.IVM or DeviceType.PatchStarExt or DeviceType.IVM_Mini or DeviceType.IVM_3000 or DeviceType.IVM_3000_XYZ or DeviceType.MicroStar => true,
+			DeviceType.PatchStar or DeviceType.Linear or DeviceType.IVM or DeviceType.PatchStarExt or DeviceType.IVM_Mini or DeviceType.IVM_3000 or DeviceType.IVM_3000_XYZ or DeviceType.MicroStar => true,
 			_ => false,
 		};
 	}
@@ -41,7 +41,7 @@ public static class ExtensionMethods
 
 	public static bool IsSliceScopeOrCondenser(this DeviceType value)
 	{
-		if (value == DeviceType.SliceScope || value == DeviceType.SliceScopeCondenser || value == DeviceType.SliceScope2)
+		if (value == DeviceType.SliceScope || value == DeviceType.Condenser || value == DeviceType.SliceScope2)
 		{
 			return true;
 		}
@@ -81,7 +81,7 @@ public static class ExtensionMethods
 			switch (value.GetValueOrDefault())
 			{
 				case DeviceType.PatchStar:
-				case DeviceType.LBM:
+				case DeviceType.Linear:
 				case DeviceType.IVM:
 				case DeviceType.PatchStarExt:
 				case DeviceType.IVM_Mini:
@@ -114,7 +114,7 @@ public static class ExtensionMethods
 			switch (value.GetValueOrDefault())
 			{
 				case DeviceType.SliceScope:
-				case DeviceType.SliceScopeCondenser:
+				case DeviceType.Condenser:
 				case DeviceType.SliceScope2:
 					return true;
 			}

@@ -127,7 +127,7 @@ namespace Obvavia {
         }
 
         public byte[] GetHexArray(int argument) {
-            return ExtensionMethods.HexToByteArray(_Split[argument]);
+            return Motion2.ExtensionMethods.HexToByteArray(_Split[argument]);
         }
     }
 }

@@ -243,8 +243,8 @@ namespace Obvavia {
         }
 
         /// <summary>
-        /// Opens every serial port except those the Windows registry ties to the matching USB
-        /// vendor and product ids; callers own and must dispose the returned connections.
+        /// Opens every serial port except those of the PatchPad Evo's USB device (3592:03F2);
+        /// callers own and must dispose the returned connections.
         /// </summary>
         public static List<SerialBasicConnection> GetAvailablePorts() {
             List<SerialBasicConnection> connections = new();
@@ -252,13 +252,37 @@ namespace Obvavia {
             //get the port names from serial port helper
             List<string> portNames = SerialPort.GetPortNames().ToList();
 
-            // get list of USB devices patterns from registry
+            // leave out the ports of the PatchPad Evo USB device, which GetAvailablePatchPadEvoPorts lists
+            portNames.RemoveAll(GetUsbPortNames("3592", "03F2").Contains);
+
+            //iterate over the remaining ports
+            foreach (string name in portNames) {
+                try {
+                    // A port that is busy or missing throws here and is logged and left out of the
+                    // list.
+                    SerialBasicConnection serial = new(name);
+                    connections.Add(serial);
+                }
+                catch (Exception ex) {
+                    Log.Information("{port} not avalible ({type})", name, ex.GetType().ToString());
+                }
+            }
+            return connections;
+        }
+
+        /// <summary>
+        /// Port names of the serial ports that belong to the USB device with this vendor and product
+        /// id: from the Windows registry, or from sysfs elsewhere (a tty's device folder or one of
+        /// its parents holds idVendor and idProduct).
+        /// </summary>
+        private static List<string> GetUsbPortNames(string vid, string pid) {
+            List<string> portNames = new();
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) {
                 // Matches registry keys of the form VID_3592&PID_03F2, with any single character
                 // between the two parts.
                 var vidRegex =
                     new Regex(string.Format("^VID_{0}.PID_{1}",
-                    "3592", "03F2"),
+                    vid, pid),
                     RegexOptions.IgnoreCase);
                 RegistryKey USBKey =
                     Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum");
@@ -277,9 +301,8 @@ namespace Obvavia {
                                                 if (paramSubKey != null) {
                                                     string portName = (string)paramSubKey.GetValue("PortName");
 
-                                                    //does the portname for this registry entry show in the ports, if so remove it from the list
-                                                    if (portName != null && portNames.Contains(portName)) {
-                                                        portNames.Remove(portName);
+                                                    if (portName != null) {
+                                                        portNames.Add(portName);
                                                     }
                                                 }
                                             }
@@ -292,19 +315,39 @@ namespace Obvavia {
                 }
             }
 
-            //iterate over the remaining ports
-            foreach (string name in portNames) {
-                try {
-                    // A port that is busy or missing throws here and is logged and left out of the
-                    // list.
-                    SerialBasicConnection serial = new(name);
-                    connections.Add(serial);
-                }
-                catch (Exception ex) {
-                    Log.Information("{port} not avalible ({type})", name, ex.GetType().ToString());
+            else if (Directory.Exists("/sys/class/tty")) {
+                foreach (string tty in Directory.GetDirectories("/sys/class/tty")) {
+                    var dir = new DirectoryInfo(Path.Combine(tty, "device"));
+                    for (int i = 0; i < 4 && dir != null && dir.Exists; i++, dir = dir.Parent) {
+                        string vidFile = Path.Combine(dir.FullName, "idVendor");
+                        if (File.Exists(vidFile)) {
+                            if (File.ReadAllText(vidFile).Trim().Equals(vid, StringComparison.OrdinalIgnoreCase)
+                                && File.ReadAllText(Path.Combine(dir.FullName, "idProduct")).Trim().Equals(pid, StringComparison.OrdinalIgnoreCase)) {
+                                portNames.Add("/dev/" + Path.GetFileName(tty));
+                            }
+                            break;
+                        }
+                    }
                 }
             }
-            return connections;
+            return portNames;
+        }
+
+        /// <summary>
+        /// The PatchPad Evo's ports, unopened: those of USB device 3592:03F2, or of its loader,
+        /// 3592:83F2; callers own and must dispose the returned connections.
+        /// </summary>
+        public static List<SerialBasicConnection> GetAvailablePatchPadEvoPorts(bool loader) {
+            return GetUsbPortNames("3592", loader ? "83F2" : "03F2")
+                .Select(name => new SerialBasicConnection(new SerialPort(name) {
+                    BaudRate = 38400,
+                    Parity = Parity.None,
+                    StopBits = StopBits.One,
+                    NewLine = "\r",
+                    ReadTimeout = 300,
+                    WriteTimeout = 200,
+                }))
+                .ToList();
         }
         #endregion Public Methods
     }

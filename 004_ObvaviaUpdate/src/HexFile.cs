@@ -163,6 +163,50 @@ namespace Obvavia.Update
             return retList;
         }
 
+        /// <summary>
+        /// The data regrouped into records of up to lineSize bytes along each run of touching
+        /// addresses (a record never crosses a 64 KiB boundary), as complete hex file lines with
+        /// their extended linear address records and an end record.
+        /// </summary>
+        public string[] GetCombinedLinesFile(int lineSize)
+        {
+            List<(uint Address, List<byte> Code)> records = new();
+
+            foreach (HexLine line in _Lines)
+            {
+                byte[] code = line.Code;
+                for (int i = 0; i < code.Length; i++)
+                {
+                    uint address = line.Address + (uint)i;
+                    if (records.Count == 0 || records[^1].Address + records[^1].Code.Count != address
+                        || records[^1].Code.Count == lineSize || (address & 0xFFFF) == 0)
+                    {
+                        records.Add((address, new List<byte>()));
+                    }
+                    records[^1].Code.Add(code[i]);
+                }
+            }
+
+            String? currentExtAddress = null;
+            List<String> retList = new();
+
+            foreach (var record in records)
+            {
+                HexLine line = new(record.Address, record.Code.ToArray());
+                String extAddress = line.GetLinearAddressRecord();
+                if (currentExtAddress != extAddress)
+                {
+                    currentExtAddress = extAddress;
+                    retList.Add(extAddress);
+                }
+                retList.Add(line.GetRaw());
+            }
+
+            retList.Add(":00000001FF");
+
+            return retList.ToArray();
+        }
+
         private List<HexLine> Load(String path)
         {
             List<HexLine> retList = new();

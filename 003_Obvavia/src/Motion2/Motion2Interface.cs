@@ -29,6 +29,11 @@ namespace Obvavia.Motion2
             get { return _Connection; }
         }
 
+        public void Dispose()
+        {
+            _Connection.Dispose();
+        }
+
         /// <summary>
         /// Returns null only when no reply arrives. The argument count is not checked here but left
         /// to the M2VolatileInfo constructor.

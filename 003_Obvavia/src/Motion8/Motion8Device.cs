@@ -1,4 +1,3 @@
-using Obvavia.Logging;
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -606,7 +605,7 @@ namespace Obvavia.Motion8
         }
         public void StepBack()
         {
-            _Motion8.Step(Device, StepDirection.Negative);
+            _Motion8.Step(Device, StepDirection.Backward);
         }
         public void Step(StepDirection direction, int stepSize)
         {

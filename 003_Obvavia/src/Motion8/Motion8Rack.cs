@@ -1,9 +1,9 @@
 using PrivoNex.USB;
 using Obvavia.Motion8.Commands;
-using Obvavia.Motion8.Commands.Commands;
+using static Obvavia.Motion8.Commands.Commands;
 using Obvavia.Motion8.Exceptions;
 using Obvavia.Motion8.Utils;
-using Obvavia.Motion8.Commands.Commands.Command;
+using static Obvavia.Motion8.Commands.Commands.Command;
 
 using Serilog;
 using System;
@@ -13,12 +13,13 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Convert = Obvavia.Motion8.Commands.Commands.Command.Settings.Convert;
 
 namespace Obvavia.Motion8
 {
     public class Motion8Rack : IDisposable, IEquatable<Motion8Rack>
     {
+        private static SettingsConvert Convert => Settings.Convert;
+
         /// <summary>
         /// Obvavia Motion 8 USB Vendor ID
         /// </summary>
@@ -618,6 +619,30 @@ namespace Obvavia.Motion8
         public byte GetLogoBrightness()
         {
             return Convert.LogoBrightness(Write(Settings.LogoBrightness()));
+        }
+
+        public void SetAngleCalibration(AngleCalibration[] calibration)
+        {
+            Log.Information("({localID}) AngleCalibration set", LocalRackID);
+            WriteSetCommand(Settings.AngleCalibration(calibration));
+            NotifySettingChanged("AngleCalibration");
+        }
+
+        public AngleCalibration[] GetAngleCalibration()
+        {
+            return Convert.AngleCalibration(Write(Settings.AngleCalibration()));
+        }
+
+        internal void CalibrateAngle(Device device)
+        {
+            Log.Information("(Device {localID}) CalibrateAngle zero", Devices[(byte)device].LocalID);
+            WriteSetCommand(Settings.CalibrateAngle(device));
+        }
+
+        internal void CalibrateAngle(Device device, int angle)
+        {
+            Log.Information("(Device {localID}) CalibrateAngle {angle}", Devices[(byte)device].LocalID, angle);
+            WriteSetCommand(Settings.CalibrateAngle(device, angle));
         }
 
 
@@ -1303,10 +1328,10 @@ namespace Obvavia.Motion8
             return Convert.Control(Write(Commands.Commands.Command.Settings.Control(device)));
         }
 
-        public void SetControlSettings(Device device, PplMap map, bool reverseX, bool reverseY, bool reverseZ, float slowScale, float fastScale, int velBtnSlow, int velBtnFast)
+        public void SetControlSettings(Device device, PplMap map, PplMap reeYeeMap, bool reverseX, bool reverseY, bool reverseZ, float slowScale, float fastScale, int velBtnSlow, int velBtnFast)
         {
-            Log.Information("(Device {localID}) ControlSettings set to {newValue}", Devices[(byte)device].LocalID, new { map, reverseX, reverseY, reverseZ, slowScale, fastScale, velBtnSlow, velBtnFast });
-            WriteSetCommand(Commands.Commands.Command.Settings.Control(device, map, reverseX, reverseY, reverseZ, slowScale, fastScale, velBtnSlow, velBtnFast));
+            Log.Information("(Device {localID}) ControlSettings set to {newValue}", Devices[(byte)device].LocalID, new { map, reeYeeMap, reverseX, reverseY, reverseZ, slowScale, fastScale, velBtnSlow, velBtnFast });
+            WriteSetCommand(Commands.Commands.Command.Settings.Control(device, map, reeYeeMap, reverseX, reverseY, reverseZ, slowScale, fastScale, velBtnSlow, velBtnFast));
         }
 
         public ObjectiveSettings GetObjectiveSettings(Device device)
@@ -1649,7 +1674,7 @@ namespace Obvavia.Motion8
         {
             foreach (ObjectiveInfo info in objectiveInfo)
             {
-                Devices[(int)info.Device].SetObjectiveInfo(in info);
+                Devices[(int)info.Device].SetObjectiveInfo(info);
             }
         }
 

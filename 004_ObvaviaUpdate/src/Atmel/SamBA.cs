@@ -1,4 +1,3 @@
-using PrivoNex.Updater.Result;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;

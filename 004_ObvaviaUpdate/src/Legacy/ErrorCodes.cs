@@ -72,6 +72,10 @@ namespace Obvavia.Update.Legacy
         /// Application programming error
         /// </summary>
         ProgramFail,
+        /// <summary>
+        /// Unknown
+        /// </summary>
+        Unknown,
     }
 
     /// <summary>

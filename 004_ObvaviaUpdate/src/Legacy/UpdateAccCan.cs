@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Serilog;
-using PrivoNex.Communication;
 
 namespace Obvavia.Update.Legacy
 {

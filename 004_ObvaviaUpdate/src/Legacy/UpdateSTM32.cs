@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Serilog;
-using PrivoNex.Communication;
 
 namespace Obvavia.Update.Legacy
 {
@@ -104,6 +103,11 @@ namespace Obvavia.Update.Legacy
             port.BaudRate = prev;
             return success;
         }
+
+        /// <summary>
+        /// Flashes the file with the standard program settings.
+        /// </summary>
+        public bool StartUpdate(IBasicConnection port, HexFile file) => StartUpdate(port, file, ProgramSettings.Standard());
 
         /// <summary>
         /// Polls every 500 ms at StandardBaud until the device rejects settings.InvalidCommand with

@@ -218,7 +218,9 @@ namespace Obvavia.Motion8.Commands
             AutoConfig,
             LogoBrightness,
             CondenserHomeIn,
-            CondenserHomeOut
+            CondenserHomeOut,
+            AngleCalibration,
+            CalibrateAngle
         }
 
         /// <summary>

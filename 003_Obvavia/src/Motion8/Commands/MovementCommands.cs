@@ -286,7 +286,7 @@ public class MoveCommand
 	WriteInfo CommandStart(Commands.MoveCmd command)
 	{
 		var info = new WriteInfo();
-		info.Add((byte)CommandGroup.Move);
+		info.Add((byte)Commands.Cmd.Move);
 		info.Add((byte)command);
 		return info;
 	}

@@ -882,6 +882,7 @@ namespace Obvavia.Motion8.Commands
         /// </summary>
         /// <param name="device">device to write control settings to.</param>
         /// <param name="map">control profile</param>
+        /// <param name="reeYeeMap">second control profile</param>
         /// <param name="reverseX">true = reverse x-axis</param>
         /// <param name="reverseY">true = reverse y-axis</param>
         /// <param name="reverseZ">true = reverse z=axis</param>
@@ -890,15 +891,16 @@ namespace Obvavia.Motion8.Commands
         /// <param name="velBtnSlow">low velocity button setting</param>
         /// <param name="velBtnFast">high velocity button setting</param>
         /// <returns>PrivoNex.USB.WriteInfo</returns>
-        public WriteInfo Control(Device device, PplMap map, bool reverseX, bool reverseY, bool reverseZ, float slowScale, float fastScale, int velBtnSlow, int velBtnFast)
+        public WriteInfo Control(Device device, PplMap map, PplMap reeYeeMap, bool reverseX, bool reverseY, bool reverseZ, float slowScale, float fastScale, int velBtnSlow, int velBtnFast)
         {
-            // The field order here is the wire layout: map, the three reverse flags, the two scale
+            // The field order here is the wire layout: the two maps, the three reverse flags, the two scale
             // factors, then the two button settings. Changing the order or a parameter type shifts
             // every later field.
             var info = CommandStart(Commands.SettingsCmd.Control);
             info.Add((byte)device);
             // The enum is narrowed to one byte, so PplMap values must fit in 0–255.
             info.Add((byte)map);
+            info.Add((byte)reeYeeMap);
             info.Add(reverseX);
             info.Add(reverseY);
             info.Add(reverseZ);
@@ -1497,6 +1499,63 @@ namespace Obvavia.Motion8.Commands
             var info = CommandStart(Commands.SettingsCmd.LogoBrightness);
             // The brightness is sent as a single raw byte, 0–255, with no scaling.
             info.Add(brightness);
+            return info;
+        }
+
+
+        /// <summary>
+        /// command to read the angle calibration of the 8 channels.
+        /// </summary>
+        /// <returns>PrivoNex.USB.WriteInfo</returns>
+        public WriteInfo AngleCalibration()
+        {
+            // There is no device byte, because this setting is controller-wide.
+            return CommandStart(Commands.SettingsCmd.AngleCalibration);
+        }
+
+
+        /// <summary>
+        /// command to write the angle calibration of the 8 channels.
+        /// </summary>
+        /// <param name="calibration">zero, minus 90 and plus 90 readings per channel</param>
+        /// <returns>PrivoNex.USB.WriteInfo</returns>
+        public WriteInfo AngleCalibration(AngleCalibration[] calibration)
+        {
+            var info = CommandStart(Commands.SettingsCmd.AngleCalibration);
+            foreach (var item in calibration)
+            {
+                info.Add(item.Zero);
+                info.Add(item.M90);
+                info.Add(item.P90);
+            }
+            return info;
+        }
+
+
+        /// <summary>
+        /// command to calibrate the angle sensor of a device at zero degrees.
+        /// </summary>
+        /// <param name="device">device to calibrate.</param>
+        /// <returns>PrivoNex.USB.WriteInfo</returns>
+        public WriteInfo CalibrateAngle(Device device)
+        {
+            var info = CommandStart(Commands.SettingsCmd.CalibrateAngle);
+            info.Add((byte)device);
+            return info;
+        }
+
+
+        /// <summary>
+        /// command to calibrate the angle sensor of a device at the given angle.
+        /// </summary>
+        /// <param name="device">device to calibrate.</param>
+        /// <param name="angle">angle the device stands at, in degrees.</param>
+        /// <returns>PrivoNex.USB.WriteInfo</returns>
+        public WriteInfo CalibrateAngle(Device device, int angle)
+        {
+            var info = CommandStart(Commands.SettingsCmd.CalibrateAngle);
+            info.Add((byte)device);
+            info.Add(angle);
             return info;
         }
 

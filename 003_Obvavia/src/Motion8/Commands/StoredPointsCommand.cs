@@ -161,7 +161,7 @@ public class StoredPointsCommand
     private WriteInfo CommandStart(Commands.StoredPointsCmd command)
     {
         WriteInfo info = new WriteInfo();
-        info.Add((byte)Commands.CommandType.StoredPoints);
+        info.Add((byte)Commands.Cmd.StoredPoints);
         info.Add((byte)command);
         return info;
     }

@@ -42,4 +42,12 @@ public enum BobStartupState
 
 	Running,    // fully started and operational now
 	Error,      // if anything wrong comes back
+
+	// first boot after an update, and why the settings are being rebuilt
+	FirstBoot,
+	ReasonFull,
+	ReasonInvalid,
+	ReasonMix,
+	ReasonMM,
+	ReasonMode,
 }
