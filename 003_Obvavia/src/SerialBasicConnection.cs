@@ -273,7 +273,7 @@ namespace Obvavia {
         /// <summary>
         /// Port names of the serial ports that belong to the USB device with this vendor and product
         /// id: from the Windows registry, or from sysfs elsewhere (a tty's device folder or one of
-        /// its parents holds idVendor and idProduct).
+        /// the folders above it holds idVendor and idProduct).
         /// </summary>
         private static List<string> GetUsbPortNames(string vid, string pid) {
             List<string> portNames = new();
@@ -317,7 +317,9 @@ namespace Obvavia {
 
             else if (Directory.Exists("/sys/class/tty")) {
                 foreach (string tty in Directory.GetDirectories("/sys/class/tty")) {
-                    var dir = new DirectoryInfo(Path.Combine(tty, "device"));
+                    var device = new DirectoryInfo(Path.Combine(tty, "device"));
+                    // device is a link into the USB device tree, whose parents hold the ids
+                    var dir = device.Exists ? device.ResolveLinkTarget(true) as DirectoryInfo ?? device : null;
                     for (int i = 0; i < 4 && dir != null && dir.Exists; i++, dir = dir.Parent) {
                         string vidFile = Path.Combine(dir.FullName, "idVendor");
                         if (File.Exists(vidFile)) {

@@ -1,6 +1,7 @@
 // Stand-in for the LibUsbDotNet 3 library (not served by any registry here): only the types and
 // members that 001's EsDevice and 002's Program.cs call. Devices come from UsbBus, where the
-// simulated hardware of this folder registers itself; no real USB device is ever opened.
+// simulated hardware of this folder (SimulatedRack*.cs, a stand-in Motion 8 rack) registers itself
+// when the first UsbContext is created; no real USB device is ever opened.
 using System.Runtime.InteropServices;
 using LibUsbDotNet.Info;
 using LibUsbDotNet.Main;
@@ -157,6 +158,8 @@ namespace LibUsbDotNet.LibUsb
 
     public class UsbContext : IDisposable
     {
+        /// <summary>The first context attaches the simulated hardware (Simulation.SimulatedHardware).</summary>
+        public UsbContext() => Simulation.SimulatedHardware.EnsureStarted();
 
         public List<IUsbDevice> List() => UsbBus.Snapshot().Select(d => (IUsbDevice)new UsbDevice(d)).ToList();
 

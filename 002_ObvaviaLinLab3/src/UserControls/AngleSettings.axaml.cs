@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Obvavia.Motion8;
-using Obvavia.Motion8.Axes;
 
 namespace Obvavia.LinLab3.UserControls
 {

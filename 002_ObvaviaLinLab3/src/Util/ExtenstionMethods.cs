@@ -116,7 +116,7 @@ public static class ExtenstionMethods
                 return 4;
             case DeviceType.MotorizedZ400:
                 return 13;
-            case DeviceType.Patchstar:
+            case DeviceType.PatchStar:
                 return 10;
             case DeviceType.Smc100:
                 return 7;

@@ -235,7 +235,8 @@ namespace Obvavia.LinLab3.Util
                     point.Position1.MicronsToM8Raw(),
                     point.Position2.MicronsToM8Raw(),
                     point.Position3.MicronsToM8Raw(),
-                    point.CategoryID);
+                    point.CategoryID,
+                    0);
             }
         }
 

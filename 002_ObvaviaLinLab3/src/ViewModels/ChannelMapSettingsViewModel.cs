@@ -23,13 +23,13 @@ public class ChannelMapSettingsViewModel : ViewModelBase
     private int _AxisSelectedIndex = 0;
     private readonly StringValuePair<Axis>[] _AxisList = new StringValuePair<Axis>[]
     {
-        new("X", Axis.ProfileX),
-        new("Y", Axis.ProfileY),
-        new("Z", Axis.ProfileZ),
-        new("A", Axis.Prof_A),
-        new("C", Axis.Prof_C),
-        new("O", Axis.Prof_O),
-        new("F", Axis.Prof_F),
+        new("X", Axis.X),
+        new("Y", Axis.Y),
+        new("Z", Axis.Z),
+        new("A", Axis.A),
+        new("C", Axis.C),
+        new("O", Axis.O),
+        new("F", Axis.F),
         new("None", Axis.None)
     };
     #endregion Axis

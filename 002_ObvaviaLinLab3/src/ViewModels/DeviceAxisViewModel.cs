@@ -23,8 +23,8 @@ public class DeviceAxisViewModel : ViewModelBase
         _ReduceCurrentTime = 0;
         _ReduceCurrentSlope = 0;
         _UStep = 0;
-        _AngleResolution = AngleResolution.def;
-        _AxisType = AxisType.TripleAxis;
+        _AngleResolution = AngleResolution.Whole;
+        _AxisType = AxisType.Normal;
         _VirtualComponent1 = Axis.None;
         _VirtualComponent2 = Axis.None;
         _VirtualAngleSource = Axis.None;

@@ -4,9 +4,6 @@ using Material.Dialog.Icons;
 using Microsoft.Win32;
 using ReactiveUI;
 using Obvavia.LinLab3.Converters;
-using Obvavia.LinLab3.Models;
-using Obvavia.LinLab3.Models.AppSettings;
-using Obvavia.LinLab3.Models.UserPreferences;
 using Obvavia.LinLab3.Util;
 using Obvavia.Motion8;
 using Obvavia.Motion8.Utils;
@@ -86,7 +83,7 @@ namespace Obvavia.LinLab3.ViewModels
 
             _DeviceTypeList = new StringValuePair<DeviceType>[]
             {
-                GetFromType(DeviceType.NotConfigured),
+                GetFromType(DeviceType.Device_None),
                 GetFromType(DeviceType.Micromanipulator),
                 GetFromType(DeviceType.MicromanipulatorWith4AxisControl),
                 GetFromType(DeviceType.MOC),
@@ -140,7 +137,7 @@ namespace Obvavia.LinLab3.ViewModels
                 new StringValuePair<PplMap>("ZYX", PplMap.ZYX),
             };
 
-            _AxesUsed = AxisFlags.NONE;
+            _AxesUsed = AxisFlags.None;
 
             _DeviceProfiles = new List<DeviceProfileSettingsViewModel>();
             _DeviceAxes = new List<DeviceAxisViewModel>();
@@ -654,7 +651,7 @@ namespace Obvavia.LinLab3.ViewModels
                     }
 
                     //If the new type doesn't have these following settings don't check/apply them
-                    if (this.DeviceType == DeviceType.NotConfigured)
+                    if (this.DeviceType == DeviceType.Device_None)
                     {
                         return;
                     }
@@ -1080,7 +1077,7 @@ namespace Obvavia.LinLab3.ViewModels
 
             foreach (DeviceProfileSettingsViewModel vm in this.DeviceProfiles)
             {
-                vm.AxisAssignment = AxisFlags.NONE;
+                vm.AxisAssignment = AxisFlags.None;
             }
             foreach (DeviceAxisViewModel vm in this.DeviceAxes)
             {
@@ -1093,11 +1090,11 @@ namespace Obvavia.LinLab3.ViewModels
             //Select the right pre-defined configuration number based on current type selected
             switch (this.DeviceType)
             {
-                case DeviceType.NotConfigured:
+                case DeviceType.Device_None:
                     this.HasObjective = false;
                     this.IsPatchScope = false;
                     this.HasAngle = false;
-                    this.AxesUsed = AxisFlags.NONE;
+                    this.AxesUsed = AxisFlags.None;
                     break;
 
                 case DeviceType.PatchStar:
@@ -1123,9 +1120,9 @@ namespace Obvavia.LinLab3.ViewModels
                     DeviceAxes[0].Visible = true;
                     DeviceAxes[1].Visible = true;
                     DeviceAxes[2].Visible = true;
-                    DeviceAxes[0].AxisType = AxisType.PrimaryLinear;
-                    DeviceAxes[1].AxisType = AxisType.PrimaryLinear;
-                    DeviceAxes[2].AxisType = AxisType.PrimaryLinear;
+                    DeviceAxes[0].AxisType = AxisType.Normal;
+                    DeviceAxes[1].AxisType = AxisType.Normal;
+                    DeviceAxes[2].AxisType = AxisType.Normal;
                     break;
                 case DeviceType.MSS:
                 case DeviceType.UMIIMM:
@@ -1138,26 +1135,26 @@ namespace Obvavia.LinLab3.ViewModels
                     // profile is assigned to T.
                     if (this.HasMOC)
                     {
-                        this.AxesUsed = AxisFlags.X | AxisFlags.Y | AxisFlags.Z | AxisFlags.S | AxisFlags.T;
+                        this.AxesUsed = AxisFlags.X | AxisFlags.Y | AxisFlags.Z | AxisFlags.C | AxisFlags.O;
                     }
                     else
                     {
-                        this.AxesUsed = AxisFlags.X | AxisFlags.Y | AxisFlags.Z | AxisFlags.S;
+                        this.AxesUsed = AxisFlags.X | AxisFlags.Y | AxisFlags.Z | AxisFlags.C;
                     }
 
                     DeviceProfiles[0].AxisAssignment = AxisFlags.X | AxisFlags.Y;
                     DeviceProfiles[1].AxisAssignment = AxisFlags.Z;
-                    DeviceProfiles[2].AxisAssignment = AxisFlags.S;
+                    DeviceProfiles[2].AxisAssignment = AxisFlags.C;
 
                     DeviceAxes[0].Visible = true;
                     DeviceAxes[1].Visible = true;
                     DeviceAxes[2].Visible = true;
                     DeviceAxes[4].Visible = true;
 
-                    DeviceAxes[0].AxisType = AxisType.PrimaryLinear;
-                    DeviceAxes[1].AxisType = AxisType.PrimaryLinear;
-                    DeviceAxes[2].AxisType = AxisType.PrimaryLinear;
-                    DeviceAxes[4].AxisType = AxisType.PrimaryLinear;
+                    DeviceAxes[0].AxisType = AxisType.Normal;
+                    DeviceAxes[1].AxisType = AxisType.Normal;
+                    DeviceAxes[2].AxisType = AxisType.Normal;
+                    DeviceAxes[4].AxisType = AxisType.Normal;
                     break;
 
                 case DeviceType.MOC:
@@ -1166,50 +1163,50 @@ namespace Obvavia.LinLab3.ViewModels
                     this.HasObjective = false;
                     this.IsPatchScope = false;
                     this.HasAngle = true;
-                    this.AxesUsed = AxisFlags.X | AxisFlags.Y | AxisFlags.Z | AxisFlags.W;
+                    this.AxesUsed = AxisFlags.X | AxisFlags.Y | AxisFlags.Z | AxisFlags.A;
 
                     DeviceProfiles[0].AxisAssignment = AxisFlags.X | AxisFlags.Y | AxisFlags.Z;
 
                     DeviceAxes[0].Visible = true;
                     DeviceAxes[1].Visible = true;
                     DeviceAxes[2].Visible = true;
-                    DeviceAxes[0].AxisType = AxisType.PrimaryLinear;
-                    DeviceAxes[1].AxisType = AxisType.PrimaryLinear;
-                    DeviceAxes[2].AxisType = AxisType.PrimaryLinear;
+                    DeviceAxes[0].AxisType = AxisType.Normal;
+                    DeviceAxes[1].AxisType = AxisType.Normal;
+                    DeviceAxes[2].AxisType = AxisType.Normal;
                     // Axis 3 is built from X and Z, with W as the angle source. It is not made
                     // visible.
-                    DeviceAxes[3].AxisType = AxisType.Secondary4AxisMOC;
+                    DeviceAxes[3].AxisType = AxisType.Virtual;
 
                     DeviceAxes[3].VirtualComponent1 = Axis.X;
                     DeviceAxes[3].VirtualComponent2 = Axis.Z;
-                    DeviceAxes[3].VirtualAngleSource = Axis.W;
+                    DeviceAxes[3].VirtualAngleSource = Axis.A;
                     break;
                 case DeviceType.BridgeCore1:
                 case DeviceType.BridgeCore3:
                     this.HasObjective = false;
                     this.IsPatchScope = false;
                     this.HasAngle = true;
-                    this.AxesUsed = AxisFlags.X | AxisFlags.Y | AxisFlags.Z | AxisFlags.W;
+                    this.AxesUsed = AxisFlags.X | AxisFlags.Y | AxisFlags.Z | AxisFlags.A;
                     // BridgeCore1 and BridgeCore3 combine W into axes 0 and 2, with Z as the angle
                     // source.
-                    DeviceProfiles[0].AxisAssignment = AxisFlags.X | AxisFlags.Y | AxisFlags.W;
+                    DeviceProfiles[0].AxisAssignment = AxisFlags.X | AxisFlags.Y | AxisFlags.A;
 
                     DeviceAxes[0].Visible = true;
                     DeviceAxes[1].Visible = true;
                     DeviceAxes[2].Visible = true;
 
-                    DeviceAxes[0].AxisType = AxisType.Secondary4Axis2ndGen;
-                    DeviceAxes[0].VirtualComponent1 = Axis.W;
+                    DeviceAxes[0].AxisType = AxisType.VirtualCos;
+                    DeviceAxes[0].VirtualComponent1 = Axis.A;
                     DeviceAxes[0].VirtualAngleSource = Axis.Z;
 
-                    DeviceAxes[1].AxisType = AxisType.PrimaryLinear;
+                    DeviceAxes[1].AxisType = AxisType.Normal;
 
-                    DeviceAxes[2].AxisType = AxisType.Tertiary4Axis2ndGen;
-                    DeviceAxes[2].VirtualComponent1 = Axis.W;
+                    DeviceAxes[2].AxisType = AxisType.PartialSin;
+                    DeviceAxes[2].VirtualComponent1 = Axis.A;
                     DeviceAxes[2].VirtualComponent2 = Axis.X;
                     DeviceAxes[2].VirtualAngleSource = Axis.Z;
 
-                    DeviceAxes[3].AxisType = AxisType.PrimaryLinear;
+                    DeviceAxes[3].AxisType = AxisType.Normal;
                     break;
                 case DeviceType.SliceScope:
                 case DeviceType.SliceScopePPM:
@@ -1217,11 +1214,11 @@ namespace Obvavia.LinLab3.ViewModels
                     this.IsPatchScope = true;
                     this.HasAngle = true;
 
-                    this.AxesUsed = AxisFlags.X | AxisFlags.Y | AxisFlags.Z | AxisFlags.T | AxisFlags.U;
+                    this.AxesUsed = AxisFlags.X | AxisFlags.Y | AxisFlags.Z | AxisFlags.O | AxisFlags.F;
 
                     DeviceProfiles[0].AxisAssignment = AxisFlags.X | AxisFlags.Y;
                     DeviceProfiles[1].AxisAssignment = AxisFlags.Z;
-                    DeviceProfiles[2].AxisAssignment = AxisFlags.U;
+                    DeviceProfiles[2].AxisAssignment = AxisFlags.F;
 
                     DeviceAxes[0].Visible = true;
                     DeviceAxes[1].Visible = true;
@@ -1229,10 +1226,10 @@ namespace Obvavia.LinLab3.ViewModels
                     DeviceAxes[6].Visible = true;
                     DeviceAxes[5].Visible = true;
 
-                    DeviceAxes[0].AxisType = AxisType.PrimaryLinear;
-                    DeviceAxes[1].AxisType = AxisType.PrimaryLinear;
-                    DeviceAxes[2].AxisType = AxisType.PrimaryLinear;
-                    DeviceAxes[6].AxisType = AxisType.PrimaryLinear;
+                    DeviceAxes[0].AxisType = AxisType.Normal;
+                    DeviceAxes[1].AxisType = AxisType.Normal;
+                    DeviceAxes[2].AxisType = AxisType.Normal;
+                    DeviceAxes[6].AxisType = AxisType.Normal;
 
                     break;
             }

@@ -126,7 +126,7 @@ public class DroViewModel : SelectableViewModelBase
             {
                 return "";
             }
-            return $"{_Motion8Device.Motion8.UidString ?? _Motion8Device.Motion8.LocalRackID.ToString()}{((_Motion8Device.Device == Device.A) ? "A" : "B")}";
+            return $"{_Motion8Device.Motion8.UidString ?? _Motion8Device.Motion8.LocalRackID.ToString()}{((_Motion8Device.Device == Device.Device1) ? "A" : "B")}";
         }
     }
 
@@ -534,7 +534,7 @@ public class DroViewModel : SelectableViewModelBase
         get
         {
             Objective? objective = _Objective;
-            Objective objective2 = Objective.Front;
+            Objective objective2 = Obvavia.Motion8.Objective.Front;
             // With a null _Objective, GetValueOrDefault would return the enum default. The
             // HasValue check stops that default from counting as Front. The same pattern holds for
             // every nullable comparison in this class.
@@ -547,7 +547,7 @@ public class DroViewModel : SelectableViewModelBase
         get
         {
             Objective? objective = _Objective;
-            Objective objective2 = Objective.Rear;
+            Objective objective2 = Obvavia.Motion8.Objective.Rear;
             return objective.GetValueOrDefault() == objective2 && objective.HasValue;
         }
     }
@@ -567,22 +567,22 @@ public class DroViewModel : SelectableViewModelBase
             {
                 // FEnabled branch: the reported states read as the opposite direction.
                 ObjectiveState? objectiveState = _ObjectiveState;
-                ObjectiveState objectiveState2 = ObjectiveState.RearReorientingLowering;
+                ObjectiveState objectiveState2 = Obvavia.Motion8.ObjectiveState.Lower;
                 if (!(objectiveState.GetValueOrDefault() == objectiveState2 && objectiveState.HasValue))
                 {
                     objectiveState = _ObjectiveState;
-                    objectiveState2 = ObjectiveState.RearFocusingLowering;
+                    objectiveState2 = Obvavia.Motion8.ObjectiveState.LowerWaiting;
                     return objectiveState.GetValueOrDefault() == objectiveState2 && objectiveState.HasValue;
                 }
                 return true;
             }
             // No F axis: the state names are taken literally.
             ObjectiveState? objectiveState3 = _ObjectiveState;
-            ObjectiveState objectiveState4 = ObjectiveState.RearReorientingLifting;
+            ObjectiveState objectiveState4 = Obvavia.Motion8.ObjectiveState.Lift;
             if (!(objectiveState3.GetValueOrDefault() == objectiveState4 && objectiveState3.HasValue))
             {
                 objectiveState3 = _ObjectiveState;
-                objectiveState4 = ObjectiveState.RearFocusingLifting;
+                objectiveState4 = Obvavia.Motion8.ObjectiveState.LiftWaiting;
                 return objectiveState3.GetValueOrDefault() == objectiveState4 && objectiveState3.HasValue;
             }
             return true;
@@ -598,21 +598,21 @@ public class DroViewModel : SelectableViewModelBase
             if (FEnabled)
             {
                 ObjectiveState? objectiveState = _ObjectiveState;
-                ObjectiveState objectiveState2 = ObjectiveState.RearReorientingLifting;
+                ObjectiveState objectiveState2 = Obvavia.Motion8.ObjectiveState.Lift;
                 if (!(objectiveState.GetValueOrDefault() == objectiveState2 && objectiveState.HasValue))
                 {
                     objectiveState = _ObjectiveState;
-                    objectiveState2 = ObjectiveState.RearFocusingLifting;
+                    objectiveState2 = Obvavia.Motion8.ObjectiveState.LiftWaiting;
                     return objectiveState.GetValueOrDefault() == objectiveState2 && objectiveState.HasValue;
                 }
                 return true;
             }
             ObjectiveState? objectiveState3 = _ObjectiveState;
-            ObjectiveState objectiveState4 = ObjectiveState.RearReorientingLowering;
+            ObjectiveState objectiveState4 = Obvavia.Motion8.ObjectiveState.Lower;
             if (!(objectiveState3.GetValueOrDefault() == objectiveState4 && objectiveState3.HasValue))
             {
                 objectiveState3 = _ObjectiveState;
-                objectiveState4 = ObjectiveState.RearFocusingLowering;
+                objectiveState4 = Obvavia.Motion8.ObjectiveState.LowerWaiting;
                 return objectiveState3.GetValueOrDefault() == objectiveState4 && objectiveState3.HasValue;
             }
             return true;
@@ -624,11 +624,11 @@ public class DroViewModel : SelectableViewModelBase
         get
         {
             ObjectiveState? objectiveState = _ObjectiveState;
-            ObjectiveState objectiveState2 = ObjectiveState.ChangingToFront;
+            ObjectiveState objectiveState2 = Obvavia.Motion8.ObjectiveState.Change;
             if (!(objectiveState.GetValueOrDefault() == objectiveState2 && objectiveState.HasValue))
             {
                 objectiveState = _ObjectiveState;
-                objectiveState2 = ObjectiveState.ChangingToRear;
+                objectiveState2 = Obvavia.Motion8.ObjectiveState.ChangeWaiting;
                 return objectiveState.GetValueOrDefault() == objectiveState2 && objectiveState.HasValue;
             }
             return true;
@@ -654,9 +654,9 @@ public class DroViewModel : SelectableViewModelBase
             }
             switch (objective.GetValueOrDefault())
             {
-                case Objective.Front:
+                case Obvavia.Motion8.Objective.Front:
                     return _Motion8Device.ObjectiveFrontDescription;
-                case Objective.Rear:
+                case Obvavia.Motion8.Objective.Rear:
                     return _Motion8Device.ObjectiveRearDescription;
                 default:
                     return DynamicResource.GetString("Dro_Null");
@@ -714,7 +714,7 @@ public class DroViewModel : SelectableViewModelBase
         get
         {
             Filter? filter = _Filter;
-            Filter filter2 = Filter.Filter1;
+            Filter filter2 = Obvavia.Motion8.Filter.Cube1;
             return filter.GetValueOrDefault() == filter2 && filter.HasValue;
         }
     }
@@ -724,7 +724,7 @@ public class DroViewModel : SelectableViewModelBase
         get
         {
             Filter? filter = _Filter;
-            Filter filter2 = Filter.Filter2;
+            Filter filter2 = Obvavia.Motion8.Filter.Cube2;
             return filter.GetValueOrDefault() == filter2 && filter.HasValue;
         }
     }
@@ -734,7 +734,7 @@ public class DroViewModel : SelectableViewModelBase
         get
         {
             Filter? filter = _Filter;
-            Filter filter2 = Filter.Filter3;
+            Filter filter2 = Obvavia.Motion8.Filter.Cube3;
             return filter.GetValueOrDefault() == filter2 && filter.HasValue;
         }
     }
@@ -746,7 +746,7 @@ public class DroViewModel : SelectableViewModelBase
         get
         {
             FilterState? filterState = _FilterState;
-            FilterState filterState2 = FilterState.Changing;
+            FilterState filterState2 = Obvavia.Motion8.FilterState.Changing;
             return filterState.GetValueOrDefault() == filterState2 && filterState.HasValue;
         }
     }
@@ -756,7 +756,7 @@ public class DroViewModel : SelectableViewModelBase
         get
         {
             FilterState? filterState = _FilterState;
-            FilterState filterState2 = FilterState.Shipping;
+            FilterState filterState2 = Obvavia.Motion8.FilterState.Shipping;
             return filterState.GetValueOrDefault() == filterState2 && filterState.HasValue;
         }
     }
@@ -1088,7 +1088,7 @@ public class DroViewModel : SelectableViewModelBase
                 XDroViewModel?.Update(e.Values.X);
                 // An axis is shown only if the device marks it for display and it has a limit mode
                 // other than None.
-                XEnabled = e.Values.X.ShouldDisplay && e.Values.X.LimitMode != LimitMode.None;
+                XEnabled = e.Values.X.ShouldDisplay && e.Values.X.LimitMode != BobLimitMode.None;
             }
             if (e.Values.Y != null)
             {
@@ -1097,7 +1097,7 @@ public class DroViewModel : SelectableViewModelBase
                     flag = true;
                 }
                 YDroViewModel?.Update(e.Values.Y);
-                YEnabled = e.Values.Y.ShouldDisplay && e.Values.Y.LimitMode != LimitMode.None;
+                YEnabled = e.Values.Y.ShouldDisplay && e.Values.Y.LimitMode != BobLimitMode.None;
             }
             if (e.Values.Z != null)
             {
@@ -1106,7 +1106,7 @@ public class DroViewModel : SelectableViewModelBase
                     flag = true;
                 }
                 ZDroViewModel?.Update(e.Values.Z);
-                ZEnabled = e.Values.Z.ShouldDisplay && e.Values.Z.LimitMode != LimitMode.None;
+                ZEnabled = e.Values.Z.ShouldDisplay && e.Values.Z.LimitMode != BobLimitMode.None;
             }
             if (e.Values.A != null)
             {
@@ -1115,7 +1115,7 @@ public class DroViewModel : SelectableViewModelBase
                     flag = true;
                 }
                 ADroViewModel?.Update(e.Values.A);
-                AEnabled = e.Values.A.ShouldDisplay && e.Values.A.LimitMode != LimitMode.None;
+                AEnabled = e.Values.A.ShouldDisplay && e.Values.A.LimitMode != BobLimitMode.None;
             }
             if (e.Values.C != null)
             {
@@ -1124,7 +1124,7 @@ public class DroViewModel : SelectableViewModelBase
                     flag = true;
                 }
                 CDroViewModel?.Update(e.Values.C);
-                CEnabled = e.Values.C.ShouldDisplay && e.Values.C.LimitMode != LimitMode.None;
+                CEnabled = e.Values.C.ShouldDisplay && e.Values.C.LimitMode != BobLimitMode.None;
             }
             // O carries no readout. It only contributes to objective detection.
             if (e.Values.O != null && e.Values.O.HasObjective)
@@ -1725,7 +1725,7 @@ public class DroViewModel : SelectableViewModelBase
         if (_Motion8Device != null)
         {
             Log.Information("DRO VM - Change To Filter 1 Command (Device {Device})", _Motion8Device.LocalID);
-            _Motion8Device.MoveToFilter(Filter.Filter1);
+            _Motion8Device.MoveToFilter(Obvavia.Motion8.Filter.Cube1);
         }
         else
         {
@@ -1738,7 +1738,7 @@ public class DroViewModel : SelectableViewModelBase
         if (_Motion8Device != null)
         {
             Log.Information("DRO VM - Change To Filter 2 Command (Device {Device})", _Motion8Device.LocalID);
-            _Motion8Device.MoveToFilter(Filter.Filter2);
+            _Motion8Device.MoveToFilter(Obvavia.Motion8.Filter.Cube2);
         }
         else
         {
@@ -1751,7 +1751,7 @@ public class DroViewModel : SelectableViewModelBase
         if (_Motion8Device != null)
         {
             Log.Information("DRO VM - Change To Filter 3 Command (Device {Device})", _Motion8Device.LocalID);
-            _Motion8Device.MoveToFilter(Filter.Filter3);
+            _Motion8Device.MoveToFilter(Obvavia.Motion8.Filter.Cube3);
         }
         else
         {

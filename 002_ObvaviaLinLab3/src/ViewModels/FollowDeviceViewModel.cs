@@ -98,8 +98,8 @@ namespace Obvavia.LinLab3.ViewModels
             // Order sets the index used by ModeSelectedIndex: 0 is XYZ, 1 is XY, 2 is Z.
             _ModeList = new StringValuePair<FollowMode>[3]
             {
-            new StringValuePair<FollowMode>("XYZ", FollowMode.XYZ),
-            new StringValuePair<FollowMode>("XY", FollowMode.XY),
+            new StringValuePair<FollowMode>("XYZ", FollowMode.Xyz),
+            new StringValuePair<FollowMode>("XY", FollowMode.Xy),
             new StringValuePair<FollowMode>("Z", FollowMode.Z)
             };
 

@@ -372,7 +372,7 @@ namespace Obvavia.LinLab3.ViewModels
             if (_Motion8 != null)
             {
                 Log.Information("Goto VM - A:{A} (Device {Device})", A, _Motion8.LocalID);
-                _Motion8.Absolute(Axis.A, ExtensionMethods.MicronsToM8Raw(_A));
+                _Motion8.Absolute(Axis.A, Motion8.Utils.ExtensionMethods.MicronsToM8Raw(_A));
             }
         }
 
@@ -381,7 +381,7 @@ namespace Obvavia.LinLab3.ViewModels
             if (_Motion8 != null)
             {
                 Log.Information("Goto VM - C:{C} (Device {Device})", C, _Motion8.LocalID);
-                _Motion8.Absolute(Axis.C, ExtensionMethods.MicronsToM8Raw(_C));
+                _Motion8.Absolute(Axis.C, Motion8.Utils.ExtensionMethods.MicronsToM8Raw(_C));
             }
         }
 
@@ -391,27 +391,27 @@ namespace Obvavia.LinLab3.ViewModels
             {
                 if (_Motion8.HasX && _Motion8.DroData.X != null)
                 {
-                    X = ExtensionMethods.M8RawToMicrons(_Motion8.DroData.X.Position).ToString();
+                    X = Motion8.Utils.ExtensionMethods.M8RawToMicrons(_Motion8.DroData.X.Position).ToString();
                 }
 
                 if (_Motion8.HasY && _Motion8.DroData.Y != null)
                 {
-                    Y = ExtensionMethods.M8RawToMicrons(_Motion8.DroData.Y.Position).ToString();
+                    Y = Motion8.Utils.ExtensionMethods.M8RawToMicrons(_Motion8.DroData.Y.Position).ToString();
                 }
 
                 if (_Motion8.HasZ && _Motion8.DroData.Z != null)
                 {
-                    Z = ExtensionMethods.M8RawToMicrons(_Motion8.DroData.Z.Position).ToString();
+                    Z = Motion8.Utils.ExtensionMethods.M8RawToMicrons(_Motion8.DroData.Z.Position).ToString();
                 }
 
                 if (_Motion8.HasA && _Motion8.DroData.A != null)
                 {
-                    A = ExtensionMethods.M8RawToMicrons(_Motion8.DroData.A.Position).ToString();
+                    A = Motion8.Utils.ExtensionMethods.M8RawToMicrons(_Motion8.DroData.A.Position).ToString();
                 }
 
                 if (_Motion8.HasC && _Motion8.DroData.C != null)
                 {
-                    C = ExtensionMethods.M8RawToMicrons(_Motion8.DroData.C.Position).ToString();
+                    C = Motion8.Utils.ExtensionMethods.M8RawToMicrons(_Motion8.DroData.C.Position).ToString();
                 }
             }
 

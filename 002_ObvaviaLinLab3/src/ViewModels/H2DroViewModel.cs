@@ -42,6 +42,35 @@ namespace Obvavia.LinLab3.ViewModels
         private byte _ChartMinutes;
 
         /// <summary>
+        /// Builds the history, the chart (bath and heater lines over the last ten minutes, with the
+        /// target as a section) and the commands; the view creates one with no device.
+        /// </summary>
+        public H2DroViewModel()
+        {
+            _History = new List<H2HistoryPoint>();
+            _GraphPoints = new List<DateTimePoint>();
+            _HeaterGraphPoints = new List<DateTimePoint>();
+            _ChartMinutes = 10;
+            _Sections = new RectangularSection[1];
+            SetTargetTemperatureSection();
+            Sync = new object();
+
+            Series = new ObservableCollection<ISeries>
+            {
+                new LineSeries<DateTimePoint> { Name = "Bath", Values = _GraphPoints, GeometrySize = 0, Fill = null },
+                new LineSeries<DateTimePoint> { Name = "Heater", Values = _HeaterGraphPoints, GeometrySize = 0, Fill = null },
+            };
+            _XAxis = new DateTimeAxis(TimeSpan.FromMinutes(1), Formatter);
+            XAxes = new Axis[] { _XAxis };
+            YAxes = new Axis[] { new Axis { Labeler = value => $"{value:0.0}°C" } };
+
+            HeaterToggleCommand = ReactiveCommand.Create(HeaterToggleCommandMethod);
+            ExportCommand = ReactiveCommand.Create<UserControl>(ExportCommandMethod);
+            TargetTemperatureOpenedCommand = ReactiveCommand.Create(TargetTemperatureOpenedCommandMethod);
+            SettingsCommand = ReactiveCommand.Create(SettingsCommandMethod);
+        }
+
+        /// <summary>
         /// Events are hooked only when a device is given. With a null device this view model never
         /// receives data, and the commands only log.
         /// </summary>

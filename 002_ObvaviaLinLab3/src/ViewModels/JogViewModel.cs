@@ -1,5 +1,4 @@
 using ReactiveUI;
-using Obvavia.LinLab3.Models;
 using Obvavia.LinLab3.Util;
 using Obvavia.Motion8;
 using Obvavia.Motion8.Utils;

@@ -2,7 +2,6 @@ using ReactiveUI;
 using Obvavia.Motion8;
 using Obvavia.Motion8.Utils;
 using System;
-using Obvavia.LinLab3.Models;
 using Obvavia.LinLab3.Util;
 using System.Reactive;
 using System.Reactive.Linq;

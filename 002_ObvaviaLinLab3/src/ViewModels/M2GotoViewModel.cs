@@ -4,7 +4,6 @@ using Serilog;
 using Obvavia.Motion8.Utils;
 using Obvavia.LinLab3.Util;
 using System.Reactive;
-using Obvavia.Motion2.Classes;
 
 namespace Obvavia.LinLab3.ViewModels
 {

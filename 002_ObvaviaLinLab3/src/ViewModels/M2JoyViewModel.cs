@@ -1,7 +1,6 @@
 using ReactiveUI;
 using System;
 using System.Reactive;
-using Motion2;
 using Obvavia.Motion2;
 using Obvavia.LinLab3.Util;
 using Avalonia.Controls;

@@ -1,19 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Obvavia.LinLab3.Resources;
-using Obvavia.LinLab3.Services;
 using Obvavia.LinLab3.Util;
-using Obvavia.LinLab3.ViewModels.Settings;
 
 using System.Reactive;
 using System.Timers;
 
 using ReactiveUI;
 using Avalonia.Data;
-using Obvavia.Double2;
-using Obvavia.Motion8.Types.Legacy;
-using Obvavia.Motion8.Types;
 using Obvavia.Motion8.Utils;
 using Obvavia.Motion8;
 

@@ -8,9 +8,7 @@ using System.Reflection;
 using Avalonia.Controls;
 using DynamicData;
 using ReactiveUI;
-using Obvavia.CommunicationsLib.Utility;
 using Obvavia.Heater2;
-using Obvavia.Helpers;
 using Serilog;
 
 namespace Obvavia.LinLab3.ViewModels

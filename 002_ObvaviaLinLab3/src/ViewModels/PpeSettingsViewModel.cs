@@ -8,11 +8,9 @@ using MsBox.Avalonia;
 using ReactiveUI;
 using Obvavia.LinLab3.Util;
 using Obvavia.PatchPadEvo;
-using Obvavia.ObvaviaUpdateLibrary;
 using System;
 using Avalonia;
 using System.Globalization;
-using static Obvavia.ObvaviaUpdateLibrary.DataConvStrings;
 using Obvavia.LinLab3.Converters;
 
 namespace Obvavia.LinLab3.ViewModels
@@ -74,18 +72,18 @@ namespace Obvavia.LinLab3.ViewModels
             [
                 GetFromWheelAction(PatchPadEvoWheelAction.ClockwiseZUp),
                 GetFromWheelAction(PatchPadEvoWheelAction.CounterClockwiseZUp),
-                GetFromWheelAction(PatchPadEvoWheelAction.Disabled),
+                GetFromWheelAction(PatchPadEvoWheelAction.Action_None),
             ];
 
             // The order here defines the LED mode indices, including the initial dark and light
             // selections.
             _LedModeList =
             [
-                GetFromLedMode(PatchPadEvoLEDMode.Off),
+                GetFromLedMode(PatchPadEvoLEDMode.PPE_LEDs_Off),
                 GetFromLedMode(PatchPadEvoLEDMode.Bluetooth),
-                GetFromLedMode(PatchPadEvoLEDMode.On),
+                GetFromLedMode(PatchPadEvoLEDMode.PPE_LEDs_Bright),
                 GetFromLedMode(PatchPadEvoLEDMode.ArrowKeys),
-                GetFromLedMode(PatchPadEvoLEDMode.Pulse),
+                GetFromLedMode(PatchPadEvoLEDMode.PPE_LEDs_pulsed_Bright),
                 GetFromLedMode(PatchPadEvoLEDMode.Ambient)
             ];
         }

@@ -43,9 +43,9 @@ namespace Obvavia.LinLab3.ViewModels
             //We design the GUI to update with the topdown channel order as seen from the rack
             _ChannelMaps = new List<ChannelMapSettingsViewModel>()
             {
-                new ChannelMapSettingsViewModel(BobChannel.HR0), new ChannelMapSettingsViewModel(BobChannel.HR1), new ChannelMapSettingsViewModel(BobChannel.HR2),
-                new ChannelMapSettingsViewModel(BobChannel.HR3), new ChannelMapSettingsViewModel(BobChannel.HR4), new ChannelMapSettingsViewModel(BobChannel.HR5),
-                new ChannelMapSettingsViewModel(BobChannel.HR6), new ChannelMapSettingsViewModel(BobChannel.HR7),
+                new ChannelMapSettingsViewModel(BobChannel.Channel1), new ChannelMapSettingsViewModel(BobChannel.Channel2), new ChannelMapSettingsViewModel(BobChannel.Channel3),
+                new ChannelMapSettingsViewModel(BobChannel.Channel4), new ChannelMapSettingsViewModel(BobChannel.Channel5), new ChannelMapSettingsViewModel(BobChannel.Channel6),
+                new ChannelMapSettingsViewModel(BobChannel.Channel7), new ChannelMapSettingsViewModel(BobChannel.Channel8),
             };
 
             _Auto = true;
@@ -204,12 +204,12 @@ namespace Obvavia.LinLab3.ViewModels
         {
             // Device0 is shown as Device1 and Device1 as Device2. A Device value other than these
             // two changes no description, but the header is still refreshed.
-            if (device == Device.Device0)
+            if (device == Device.Device1)
             {
                 _Device1Description = description;
                 this.RaisePropertyChanged(nameof(Device1Description));    
             }
-            else if (device == Device.Device1)
+            else if (device == Device.Device2)
             {
                 _Device2Description = description;
                 this.RaisePropertyChanged(nameof(Device2Description));    
@@ -222,11 +222,11 @@ namespace Obvavia.LinLab3.ViewModels
         {
             switch (device)
             {
-                case Device.Device0:
+                case Device.Device1:
                     _Device1Type = type;
                     _Device1HasMOC = hasMOC;
                     break;
-                case Device.Device1:
+                case Device.Device2:
                     _Device2Type =  type;
                     _Device2HasMOC = hasMOC;
                     break;
@@ -380,10 +380,10 @@ namespace Obvavia.LinLab3.ViewModels
         /// <summary>
         /// Calculate an automatic configuration based on the input devices
         /// </summary>
-        /// <param name="device1Type">The <see cref="DeviceType"/> on <see cref="Device.Device0"/></param>
-        /// <param name="device1HasMOC">Whether or not the MC200B on <see cref="Device.Device0"/> has an MOC attached</param>
-        /// <param name="device2Type">The <see cref="DeviceType"/> on <see cref="Device.Device1"/></param>
-        /// <param name="device2HasMOC">Whether or not the MC200B on <see cref="Device.Device1"/> has an MOC attached</param>
+        /// <param name="device1Type">The <see cref="DeviceType"/> on <see cref="Device.Device1"/></param>
+        /// <param name="device1HasMOC">Whether or not the MC200B on <see cref="Device.Device1"/> has an MOC attached</param>
+        /// <param name="device2Type">The <see cref="DeviceType"/> on <see cref="Device.Device2"/></param>
+        /// <param name="device2HasMOC">Whether or not the MC200B on <see cref="Device.Device2"/> has an MOC attached</param>
         /// <returns>A list of <see cref="ChannelMap"/>s</returns>
         private ChannelMap[] CalculatedAutoConfig(DeviceType device1Type, bool device1HasMOC, DeviceType device2Type, bool device2HasMOC)
         {
@@ -400,14 +400,14 @@ namespace Obvavia.LinLab3.ViewModels
             // in ApplyChannelMap.
             ChannelMap[] newConfig = new[]
             {
-                new ChannelMap(BobChannel.HR0, Motion8.Device.Device0, Motion8.Axis.NoAxis),
-                new ChannelMap(BobChannel.HR1, Motion8.Device.Device0, Motion8.Axis.NoAxis),
-                new ChannelMap(BobChannel.HR2, Motion8.Device.Device0, Motion8.Axis.NoAxis),
-                new ChannelMap(BobChannel.HR3, Motion8.Device.Device0, Motion8.Axis.NoAxis),
-                new ChannelMap(BobChannel.HR4, Motion8.Device.Device1, Motion8.Axis.NoAxis),
-                new ChannelMap(BobChannel.HR5, Motion8.Device.Device1, Motion8.Axis.NoAxis),
-                new ChannelMap(BobChannel.HR6, Motion8.Device.Device1, Motion8.Axis.NoAxis),
-                new ChannelMap(BobChannel.HR7, Motion8.Device.Device1, Motion8.Axis.NoAxis),
+                new ChannelMap(BobChannel.Channel1, Motion8.Device.Device1, Motion8.Axis.None),
+                new ChannelMap(BobChannel.Channel2, Motion8.Device.Device1, Motion8.Axis.None),
+                new ChannelMap(BobChannel.Channel3, Motion8.Device.Device1, Motion8.Axis.None),
+                new ChannelMap(BobChannel.Channel4, Motion8.Device.Device1, Motion8.Axis.None),
+                new ChannelMap(BobChannel.Channel5, Motion8.Device.Device2, Motion8.Axis.None),
+                new ChannelMap(BobChannel.Channel6, Motion8.Device.Device2, Motion8.Axis.None),
+                new ChannelMap(BobChannel.Channel7, Motion8.Device.Device2, Motion8.Axis.None),
+                new ChannelMap(BobChannel.Channel8, Motion8.Device.Device2, Motion8.Axis.None),
             };
             
             // Both devices fit side by side only when their counts sum to 8 or less, for example 4
@@ -449,10 +449,10 @@ namespace Obvavia.LinLab3.ViewModels
                     // listed elsewhere in this switch gets the three-axis layout, with HR0
                     // unmapped.
                     default:
-                        newConfig[0] = new ChannelMap(BobChannel.HR0, Motion8.Device.Device0, Motion8.Axis.NoAxis);
-                        newConfig[1] = new ChannelMap(BobChannel.HR1, Motion8.Device.Device0, Motion8.Axis.Axis2);
-                        newConfig[2] = new ChannelMap(BobChannel.HR2, Motion8.Device.Device0, Motion8.Axis.Axis1);
-                        newConfig[3] = new ChannelMap(BobChannel.HR3, Motion8.Device.Device0, Motion8.Axis.Axis0);
+                        newConfig[0] = new ChannelMap(BobChannel.Channel1, Motion8.Device.Device1, Motion8.Axis.None);
+                        newConfig[1] = new ChannelMap(BobChannel.Channel2, Motion8.Device.Device1, Motion8.Axis.Z);
+                        newConfig[2] = new ChannelMap(BobChannel.Channel3, Motion8.Device.Device1, Motion8.Axis.Y);
+                        newConfig[3] = new ChannelMap(BobChannel.Channel4, Motion8.Device.Device1, Motion8.Axis.X);
                         break;
                     case DeviceType.Gemini:
                     case DeviceType.Mini25:
@@ -461,44 +461,44 @@ namespace Obvavia.LinLab3.ViewModels
                     case DeviceType.MC325B: //We need an NX3 or later to activate the BOB's MOC mode with a MC325B or MC200B
                     case DeviceType.MP285:
                     case DeviceType.LMT220:
-                        newConfig[0] = new ChannelMap(BobChannel.HR0, Motion8.Device.Device0, Motion8.Axis.Axis3);
-                        newConfig[1] = new ChannelMap(BobChannel.HR1, Motion8.Device.Device0, Motion8.Axis.Axis2);
-                        newConfig[2] = new ChannelMap(BobChannel.HR2, Motion8.Device.Device0, Motion8.Axis.Axis1);
-                        newConfig[3] = new ChannelMap(BobChannel.HR3, Motion8.Device.Device0, Motion8.Axis.Axis0);
+                        newConfig[0] = new ChannelMap(BobChannel.Channel1, Motion8.Device.Device1, Motion8.Axis.A);
+                        newConfig[1] = new ChannelMap(BobChannel.Channel2, Motion8.Device.Device1, Motion8.Axis.Z);
+                        newConfig[2] = new ChannelMap(BobChannel.Channel3, Motion8.Device.Device1, Motion8.Axis.Y);
+                        newConfig[3] = new ChannelMap(BobChannel.Channel4, Motion8.Device.Device1, Motion8.Axis.X);
                         break;
                     case DeviceType.LMT286:
                     case DeviceType.MC265:
                     case DeviceType.MC289:
-                        newConfig[0] = new ChannelMap(BobChannel.HR0, Motion8.Device.Device0, Motion8.Axis.NoAxis);
-                        newConfig[1] = new ChannelMap(BobChannel.HR1, Motion8.Device.Device0, Motion8.Axis.Axis2);
-                        newConfig[2] = new ChannelMap(BobChannel.HR2, Motion8.Device.Device0, Motion8.Axis.Axis1);
-                        newConfig[3] = new ChannelMap(BobChannel.HR3, Motion8.Device.Device0, Motion8.Axis.Axis0);
+                        newConfig[0] = new ChannelMap(BobChannel.Channel1, Motion8.Device.Device1, Motion8.Axis.None);
+                        newConfig[1] = new ChannelMap(BobChannel.Channel2, Motion8.Device.Device1, Motion8.Axis.Z);
+                        newConfig[2] = new ChannelMap(BobChannel.Channel3, Motion8.Device.Device1, Motion8.Axis.Y);
+                        newConfig[3] = new ChannelMap(BobChannel.Channel4, Motion8.Device.Device1, Motion8.Axis.X);
                         break;
                     case DeviceType.MC200B:
-                        newConfig[0] = new ChannelMap(BobChannel.HR0, Motion8.Device.Device0, Motion8.Axis.Axis4);
-                        newConfig[1] = new ChannelMap(BobChannel.HR1, Motion8.Device.Device0, Motion8.Axis.Axis2);
-                        newConfig[2] = new ChannelMap(BobChannel.HR2, Motion8.Device.Device0, Motion8.Axis.Axis1);
-                        newConfig[3] = new ChannelMap(BobChannel.HR3, Motion8.Device.Device0, Motion8.Axis.Axis0);
+                        newConfig[0] = new ChannelMap(BobChannel.Channel1, Motion8.Device.Device1, Motion8.Axis.C);
+                        newConfig[1] = new ChannelMap(BobChannel.Channel2, Motion8.Device.Device1, Motion8.Axis.Z);
+                        newConfig[2] = new ChannelMap(BobChannel.Channel3, Motion8.Device.Device1, Motion8.Axis.Y);
+                        newConfig[3] = new ChannelMap(BobChannel.Channel4, Motion8.Device.Device1, Motion8.Axis.X);
                         // The fifth channel, HR4, is taken from Device1's half only when the MOC
                         // is present. This matches the 4 + 1 count in GetChannelCountRequired.
                         if (device1HasMOC)
                         {
-                            newConfig[4] = new ChannelMap(BobChannel.HR4, Motion8.Device.Device0, Motion8.Axis.Axis5);
+                            newConfig[4] = new ChannelMap(BobChannel.Channel5, Motion8.Device.Device1, Motion8.Axis.O);
                         }
                         break;
                     case DeviceType.MC2000B:
-                        newConfig[0] = new ChannelMap(BobChannel.HR0, Motion8.Device.Device0, Motion8.Axis.Axis2);
-                        newConfig[1] = new ChannelMap(BobChannel.HR1, Motion8.Device.Device0, Motion8.Axis.Axis3);
-                        newConfig[2] = new ChannelMap(BobChannel.HR2, Motion8.Device.Device0, Motion8.Axis.Axis1);
-                        newConfig[3] = new ChannelMap(BobChannel.HR3, Motion8.Device.Device0, Motion8.Axis.Axis0);
+                        newConfig[0] = new ChannelMap(BobChannel.Channel1, Motion8.Device.Device1, Motion8.Axis.Z);
+                        newConfig[1] = new ChannelMap(BobChannel.Channel2, Motion8.Device.Device1, Motion8.Axis.A);
+                        newConfig[2] = new ChannelMap(BobChannel.Channel3, Motion8.Device.Device1, Motion8.Axis.Y);
+                        newConfig[3] = new ChannelMap(BobChannel.Channel4, Motion8.Device.Device1, Motion8.Axis.X);
                         break;
                     case DeviceType.MC200BM:
                     case DeviceType.MC325:
-                        newConfig[0] = new ChannelMap(BobChannel.HR0, Motion8.Device.Device0, Motion8.Axis.Axis6);
-                        newConfig[1] = new ChannelMap(BobChannel.HR1, Motion8.Device.Device0, Motion8.Axis.Axis2);
-                        newConfig[2] = new ChannelMap(BobChannel.HR2, Motion8.Device.Device0, Motion8.Axis.Axis1);
-                        newConfig[3] = new ChannelMap(BobChannel.HR3, Motion8.Device.Device0, Motion8.Axis.Axis0);
-                        newConfig[4] = new ChannelMap(BobChannel.HR4, Motion8.Device.Device0, Motion8.Axis.Axis5);
+                        newConfig[0] = new ChannelMap(BobChannel.Channel1, Motion8.Device.Device1, Motion8.Axis.F);
+                        newConfig[1] = new ChannelMap(BobChannel.Channel2, Motion8.Device.Device1, Motion8.Axis.Z);
+                        newConfig[2] = new ChannelMap(BobChannel.Channel3, Motion8.Device.Device1, Motion8.Axis.Y);
+                        newConfig[3] = new ChannelMap(BobChannel.Channel4, Motion8.Device.Device1, Motion8.Axis.X);
+                        newConfig[4] = new ChannelMap(BobChannel.Channel5, Motion8.Device.Device1, Motion8.Axis.O);
                         break;
                 }
             }
@@ -518,10 +518,10 @@ namespace Obvavia.LinLab3.ViewModels
                     // Unlike the Device0 default, the Device1 default maps Axis3 on HR4 rather
                     // than leaving it unmapped.
                     default:
-                        newConfig[4] = new ChannelMap(BobChannel.HR4, Motion8.Device.Device1, Motion8.Axis.Axis3);
-                        newConfig[5] = new ChannelMap(BobChannel.HR5, Motion8.Device.Device1, Motion8.Axis.Axis2);
-                        newConfig[6] = new ChannelMap(BobChannel.HR6, Motion8.Device.Device1, Motion8.Axis.Axis1);
-                        newConfig[7] = new ChannelMap(BobChannel.HR7, Motion8.Device.Device1, Motion8.Axis.Axis0);
+                        newConfig[4] = new ChannelMap(BobChannel.Channel5, Motion8.Device.Device2, Motion8.Axis.A);
+                        newConfig[5] = new ChannelMap(BobChannel.Channel6, Motion8.Device.Device2, Motion8.Axis.Z);
+                        newConfig[6] = new ChannelMap(BobChannel.Channel7, Motion8.Device.Device2, Motion8.Axis.Y);
+                        newConfig[7] = new ChannelMap(BobChannel.Channel8, Motion8.Device.Device2, Motion8.Axis.X);
                         break;
                     case DeviceType.Gemini:
                     case DeviceType.Mini25:
@@ -530,47 +530,47 @@ namespace Obvavia.LinLab3.ViewModels
                     case DeviceType.MP285:
                     case DeviceType.LMT220:
                     case DeviceType.MC325B:
-                        newConfig[4] = new ChannelMap(BobChannel.HR4, Motion8.Device.Device1, Motion8.Axis.Axis3);
-                        newConfig[5] = new ChannelMap(BobChannel.HR5, Motion8.Device.Device1, Motion8.Axis.Axis2);
-                        newConfig[6] = new ChannelMap(BobChannel.HR6, Motion8.Device.Device1, Motion8.Axis.Axis1);
-                        newConfig[7] = new ChannelMap(BobChannel.HR7, Motion8.Device.Device1, Motion8.Axis.Axis0);
+                        newConfig[4] = new ChannelMap(BobChannel.Channel5, Motion8.Device.Device2, Motion8.Axis.A);
+                        newConfig[5] = new ChannelMap(BobChannel.Channel6, Motion8.Device.Device2, Motion8.Axis.Z);
+                        newConfig[6] = new ChannelMap(BobChannel.Channel7, Motion8.Device.Device2, Motion8.Axis.Y);
+                        newConfig[7] = new ChannelMap(BobChannel.Channel8, Motion8.Device.Device2, Motion8.Axis.X);
                         break;
                     case DeviceType.MC289:
                     case DeviceType.LMT286:
                     case DeviceType.MC265:
-                        newConfig[4] = new ChannelMap(BobChannel.HR4, Motion8.Device.Device1, Motion8.Axis.NoAxis);
-                        newConfig[5] = new ChannelMap(BobChannel.HR5, Motion8.Device.Device1, Motion8.Axis.Axis2);
-                        newConfig[6] = new ChannelMap(BobChannel.HR6, Motion8.Device.Device1, Motion8.Axis.Axis1);
-                        newConfig[7] = new ChannelMap(BobChannel.HR7, Motion8.Device.Device1, Motion8.Axis.Axis0);
+                        newConfig[4] = new ChannelMap(BobChannel.Channel5, Motion8.Device.Device2, Motion8.Axis.None);
+                        newConfig[5] = new ChannelMap(BobChannel.Channel6, Motion8.Device.Device2, Motion8.Axis.Z);
+                        newConfig[6] = new ChannelMap(BobChannel.Channel7, Motion8.Device.Device2, Motion8.Axis.Y);
+                        newConfig[7] = new ChannelMap(BobChannel.Channel8, Motion8.Device.Device2, Motion8.Axis.X);
                         break;
                     case DeviceType.MC200B:
-                        newConfig[4] = new ChannelMap(BobChannel.HR4, Motion8.Device.Device1, Motion8.Axis.Axis4);
-                        newConfig[5] = new ChannelMap(BobChannel.HR5, Motion8.Device.Device1, Motion8.Axis.Axis2);
-                        newConfig[6] = new ChannelMap(BobChannel.HR6, Motion8.Device.Device1, Motion8.Axis.Axis1);
-                        newConfig[7] = new ChannelMap(BobChannel.HR7, Motion8.Device.Device1, Motion8.Axis.Axis0);
+                        newConfig[4] = new ChannelMap(BobChannel.Channel5, Motion8.Device.Device2, Motion8.Axis.C);
+                        newConfig[5] = new ChannelMap(BobChannel.Channel6, Motion8.Device.Device2, Motion8.Axis.Z);
+                        newConfig[6] = new ChannelMap(BobChannel.Channel7, Motion8.Device.Device2, Motion8.Axis.Y);
+                        newConfig[7] = new ChannelMap(BobChannel.Channel8, Motion8.Device.Device2, Motion8.Axis.X);
                         if (device2HasMOC)
                         {
                             // The MOC axis takes HR3, which is at the top of Device0's half.
                             // Because this block runs after the Device0 block, it overwrites
                             // anything Device0 placed on HR3.
-                            newConfig[3] = new ChannelMap(BobChannel.HR3, Motion8.Device.Device1, Motion8.Axis.Axis5);
+                            newConfig[3] = new ChannelMap(BobChannel.Channel4, Motion8.Device.Device2, Motion8.Axis.O);
                         }
                         break;
                     case DeviceType.MC2000B:
-                        newConfig[4] = new ChannelMap(BobChannel.HR4, Motion8.Device.Device1, Motion8.Axis.Axis2);
-                        newConfig[5] = new ChannelMap(BobChannel.HR5, Motion8.Device.Device1, Motion8.Axis.Axis3);
-                        newConfig[6] = new ChannelMap(BobChannel.HR6, Motion8.Device.Device1, Motion8.Axis.Axis1);
-                        newConfig[7] = new ChannelMap(BobChannel.HR7, Motion8.Device.Device1, Motion8.Axis.Axis0);
+                        newConfig[4] = new ChannelMap(BobChannel.Channel5, Motion8.Device.Device2, Motion8.Axis.Z);
+                        newConfig[5] = new ChannelMap(BobChannel.Channel6, Motion8.Device.Device2, Motion8.Axis.A);
+                        newConfig[6] = new ChannelMap(BobChannel.Channel7, Motion8.Device.Device2, Motion8.Axis.Y);
+                        newConfig[7] = new ChannelMap(BobChannel.Channel8, Motion8.Device.Device2, Motion8.Axis.X);
                         break;
                     case DeviceType.MC325:
                     case DeviceType.MC200BM:
                         // The HR3 assignment switches HR3's owner to Device1. ApplyChannelMap then
                         // counts five channels for Device1 and three for Device0.
-                        newConfig[3] = new ChannelMap(BobChannel.HR3, Motion8.Device.Device1, Motion8.Axis.Axis6);
-                        newConfig[4] = new ChannelMap(BobChannel.HR4, Motion8.Device.Device1, Motion8.Axis.Axis5);
-                        newConfig[5] = new ChannelMap(BobChannel.HR5, Motion8.Device.Device1, Motion8.Axis.Axis2);
-                        newConfig[6] = new ChannelMap(BobChannel.HR6, Motion8.Device.Device1, Motion8.Axis.Axis1);
-                        newConfig[7] = new ChannelMap(BobChannel.HR7, Motion8.Device.Device1, Motion8.Axis.Axis0);
+                        newConfig[3] = new ChannelMap(BobChannel.Channel4, Motion8.Device.Device2, Motion8.Axis.F);
+                        newConfig[4] = new ChannelMap(BobChannel.Channel5, Motion8.Device.Device2, Motion8.Axis.O);
+                        newConfig[5] = new ChannelMap(BobChannel.Channel6, Motion8.Device.Device2, Motion8.Axis.Z);
+                        newConfig[6] = new ChannelMap(BobChannel.Channel7, Motion8.Device.Device2, Motion8.Axis.Y);
+                        newConfig[7] = new ChannelMap(BobChannel.Channel8, Motion8.Device.Device2, Motion8.Axis.X);
                         break;
                 }
             }
@@ -593,11 +593,11 @@ namespace Obvavia.LinLab3.ViewModels
             
             foreach (ChannelMap cmap in map)
             {
-                if (cmap.Device == Device.Device0)
+                if (cmap.Device == Device.Device1)
                 {
                     device1Count++;
                 }
-                else if (cmap.Device == Device.Device1)
+                else if (cmap.Device == Device.Device2)
                 {
                     device2Count++;
                 }
@@ -625,35 +625,35 @@ namespace Obvavia.LinLab3.ViewModels
         {
             switch (map.Channel)
             {
-                case BobChannel.HR0:
+                case BobChannel.Channel1:
                     Channel1.Device = map.Device;
                     Channel1.Axis = map.Axis;
                     break;
-                case BobChannel.HR1:
+                case BobChannel.Channel2:
                     Channel2.Device = map.Device;
                     Channel2.Axis = map.Axis;
                     break;
-                case BobChannel.HR2:
+                case BobChannel.Channel3:
                     Channel3.Device = map.Device;
                     Channel3.Axis = map.Axis;
                     break;
-                case BobChannel.HR3:
+                case BobChannel.Channel4:
                     Channel4.Device = map.Device;
                     Channel4.Axis = map.Axis;
                     break;
-                case BobChannel.HR4:
+                case BobChannel.Channel5:
                     Channel5.Device = map.Device;
                     Channel5.Axis = map.Axis;
                     break;
-                case BobChannel.HR5:
+                case BobChannel.Channel6:
                     Channel6.Device = map.Device;
                     Channel6.Axis = map.Axis;
                     break;
-                case BobChannel.HR6:
+                case BobChannel.Channel7:
                     Channel7.Device = map.Device;
                     Channel7.Axis = map.Axis;
                     break;
-                case BobChannel.HR7:
+                case BobChannel.Channel8:
                     Channel8.Device = map.Device;
                     Channel8.Axis = map.Axis;
                     break;
@@ -690,13 +690,13 @@ namespace Obvavia.LinLab3.ViewModels
             // This collects, for each device, the union of axes that its channels carry. All axes
             // count as configured only when that union exactly equals the device's AxesUsed. A
             // missing axis fails the check, and so does an extra one.
-            var device0range = AxisFlags.NoAxis;
-            var device1range = AxisFlags.NoAxis;
+            var device0range = AxisFlags.None;
+            var device1range = AxisFlags.None;
             foreach (var chanmap in _ChannelMaps)
             {
-                if (chanmap.Device == Device.Device0)
+                if (chanmap.Device == Device.Device1)
                     device0range |= chanmap.Axis.ToAxisFlag();
-                else if (chanmap.Device == Device.Device1)
+                else if (chanmap.Device == Device.Device2)
                     device1range |= chanmap.Axis.ToAxisFlag();
             }
             var device1 = _DeviceViewModels[0];

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using LiveChartsCore.Defaults;
 using ReactiveUI;
 using Obvavia.Heater2;
-using Obvavia.LinLab3.Models;
 using Obvavia.LinLab3.Util;
 using Obvavia.Motion2;
 using Obvavia.Motion8;

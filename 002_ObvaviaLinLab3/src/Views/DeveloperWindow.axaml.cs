@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Obvavia.LinLab3.ViewModels;
 
 namespace Obvavia.LinLab3.Views;
@@ -22,22 +23,21 @@ public partial class DeveloperWindow : Window
         // Without a DevViewModel as DataContext the click does nothing.
         if (DataContext is DevViewModel model)
         {
-            var saveFileDialog = new SaveFileDialog
+            var saveFile = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = "Save Document As...",
-                InitialFileName = Path.GetFullPath("temperaure-log.csv"),
-                Filters = new List<FileDialogFilter>
+                SuggestedFileName = Path.GetFileName("temperaure-log.csv"),
+                FileTypeChoices = new List<FilePickerFileType>
                 {
-                    new FileDialogFilter
+                    new FilePickerFileType("Comma-separated values")
                     {
-                        Name = "Comma-separated values",
-                        Extensions = new List<string> { "csv" }
+                        Patterns = new List<string> { "*.csv" }
                     }
                 },
                 DefaultExtension = "csv"
-            };
+            });
 
-            var destFile = await saveFileDialog.ShowAsync(this);
+            var destFile = saveFile?.TryGetLocalPath();
             // Null means the technician cancelled the dialog, so no log is started.
             if (destFile != null)
             {

@@ -31,7 +31,7 @@ public class SnailModeWindow
         if (loadXaml)
         {
             AvaloniaXamlLoader.Load(
-                serviceProvider: null,
+                sp: null,
                 obj: this
             );
         }

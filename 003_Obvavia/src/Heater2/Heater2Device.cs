@@ -359,7 +359,13 @@ namespace Obvavia.Heater2
 		/// a higher Slice nuber not otherwise 
 		/// supported.
 		/// </summary>
-		ObvaviaHigh
+		ObvaviaHigh,
+		// Heater types named by LinLab 3 (002 H2SettingsViewModel); raw types 4.05 to 4.09.
+		DualCoaxBluTacCoplanar,
+		DualCoaxNonMagnetic,
+		SingleCoaxCrossbar,
+		TripleCoaxMagnetic,
+		TripleCoaxNonMagnetic,
 	}
 
 	/// <summary>

@@ -9,4 +9,5 @@ public enum BobLimitMode
 	Switch = 0x01,
 	// absent is 0x02
 	Resistive = 0x03,
+	None = 0x02,
 }

@@ -6,4 +6,5 @@ namespace Obvavia.Motion8;
 public enum FanSpeed
 {
 	Low, MediumLow, MediumHigh, High,
+	Off,
 }

@@ -1,0 +1,72 @@
+using Obvavia.Motion8;
+using Obvavia.Motion8.Exceptions;
+using Xunit;
+
+namespace LinLab3.Tests;
+
+/// <summary>One discovery of the simulated rack (stubs/LibUsbDotNet/SimulatedRack*.cs) for all tests.</summary>
+public sealed class Motion8RackFixture : IDisposable
+{
+    public Motion8Rack Rack { get; } = Motion8Rack.GetDevices(true).Single();
+    public void Dispose() => Rack.Dispose();
+}
+
+[CollectionDefinition("Motion8 rack", DisableParallelization = true)]
+public class Motion8RackCollection : ICollectionFixture<Motion8RackFixture> { }
+
+/// <summary>The project's own Motion 8 code (EsDevice, Motion8Rack, Motion8Device) over the simulated rack.</summary>
+[Collection("Motion8 rack")]
+public class Motion8RackTests(Motion8RackFixture fixture)
+{
+    private readonly Motion8Rack _Rack = fixture.Rack;
+
+    [Fact]
+    public void GetDevices_FindsRack_ReadsVersionMapAndSettings()
+    {
+        Assert.Equal(new Version(0, 11, 18), _Rack.Version);
+        Assert.Contains(_Rack.Mapping, m => m.Device == Device.Device1 && m.Axis == Axis.A);
+        _ = _Rack.DroData; // positions reach the devices
+        foreach (var device in _Rack.Devices)
+        {
+            var settings = device.GetSettings();
+            Assert.True(settings.AxesUsed.HasFlag(AxisFlags.X | AxisFlags.Y | AxisFlags.Z));
+            Assert.Equal(_Rack.AxisCount, settings.Axes.Count);
+            Assert.False(device.HasNoAxes);
+        }
+    }
+
+    [Fact]
+    public void RelativeMoveOfX_ShowsInNextDro_ThenAxisIsIdle()
+    {
+        var device = _Rack.Devices[0];
+        _ = _Rack.DroData;
+        double before = device.DroData.X.PositionMicrons;
+
+        device.Relative(Axis.X, 1000); // +10 µm
+        _ = _Rack.DroData;
+
+        Assert.Equal(before + 10, device.DroData.X.PositionMicrons, 6);
+        for (int i = 0; i < 40 && device.DroData.X.AxisState != AxisState.Idle; i++)
+        {
+            Thread.Sleep(25);
+            _ = _Rack.DroData;
+        }
+        Assert.Equal(AxisState.Idle, device.DroData.X.AxisState);
+    }
+
+    [Fact]
+    public void TopSpeedWritten_ReadsBack()
+    {
+        double speed = _Rack.GetTopSpeed(Device.Device2, 1).Value + 111.5;
+        _Rack.SetTopSpeed(Device.Device2, 1, speed);
+        Assert.Equal(speed, _Rack.GetTopSpeed(Device.Device2, 1).Value);
+        Assert.Equal(speed, _Rack.GetProfileSettings(Device.Device2, 1).TopSpeed);
+    }
+
+    [Fact]
+    public void CommandTheRackRejects_Throws()
+    {
+        Assert.Throws<CommandFailedException>(() => _Rack.SetTopSpeed(Device.Device1, 0, -5));
+        Assert.Throws<CommandFailedException>(() => _Rack.Devices[1].Relative(Axis.F, 100)); // F is not mapped
+    }
+}
