@@ -317,8 +317,11 @@ namespace Obvavia {
 
             else if (Directory.Exists("/sys/class/tty")) {
                 foreach (string tty in Directory.GetDirectories("/sys/class/tty")) {
-                    var device = new DirectoryInfo(Path.Combine(tty, "device"));
-                    // device is a link into the USB device tree, whose parents hold the ids
+                    // the tty and its device are links into the device tree, whose parents hold
+                    // the ids; each is resolved from the real folder of the one before
+                    var ttyDir = new DirectoryInfo(tty);
+                    ttyDir = ttyDir.ResolveLinkTarget(true) as DirectoryInfo ?? ttyDir;
+                    var device = new DirectoryInfo(Path.Combine(ttyDir.FullName, "device"));
                     var dir = device.Exists ? device.ResolveLinkTarget(true) as DirectoryInfo ?? device : null;
                     for (int i = 0; i < 4 && dir != null && dir.Exists; i++, dir = dir.Parent) {
                         string vidFile = Path.Combine(dir.FullName, "idVendor");

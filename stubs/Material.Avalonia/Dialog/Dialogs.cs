@@ -109,7 +109,7 @@ internal static class DialogWindow
         DialogButton[] dialogButtons = p.DialogButtons ?? Array.Empty<DialogButton>();
         foreach (DialogButton b in dialogButtons)
         {
-            var button = new Button { Content = b.Content, MinWidth = 72, HorizontalContentAlignment = HorizontalAlignment.Center };
+            var button = new Button { Content = b.Content, Tag = b.Result, MinWidth = 72, HorizontalContentAlignment = HorizontalAlignment.Center };
             button.Click += (_, _) =>
             {
                 // The last (rightmost) button is the confirming one, e.g. [Cancel, Next]: only it waits
@@ -138,7 +138,11 @@ internal static class DialogWindow
             if (e.Key == Key.Escape)
                 window.Close();
         };
-        window.Opened += (_, _) => boxes.FirstOrDefault()?.Focus();
+        window.Opened += (_, _) =>
+        {
+            boxes.FirstOrDefault()?.Focus();
+            DialogHelper.RaiseDialogOpened(window);
+        };
 
         if (owner != null)
         {

@@ -1,0 +1,102 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.ReactiveUI;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Material.Dialog;
+using Obvavia.LinLab3;
+
+namespace LinLab3.Tests;
+
+/// <summary>
+/// One headless Avalonia UI thread running the program's own App (its theme, resources and view
+/// locator), for the tests of the program's view models and windows.
+/// </summary>
+internal static class Ui
+{
+    private static HeadlessUnitTestSession? _Session;
+
+    /// <summary>Preferences and logs of the tests go to a folder of their own, not the user's.</summary>
+    [ModuleInitializer]
+    internal static void UseTestFolders()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "linlab3-tests");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+        Environment.SetEnvironmentVariable("HOME", root);
+    }
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    private static HeadlessUnitTestSession Session
+    {
+        get
+        {
+            lock (typeof(Ui))
+            {
+                return _Session ??= HeadlessUnitTestSession.StartNew(typeof(Ui));
+            }
+        }
+    }
+
+    public static void Run(Action action) => Session.Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
+
+    public static T Run<T>(Func<T> func) => Session.Dispatch(func, CancellationToken.None).GetAwaiter().GetResult();
+
+    /// <summary>On the UI thread: runs its queued work until the condition holds; fails after the timeout.</summary>
+    public static void WaitFor(Func<bool> condition, int timeoutMs = 10000)
+    {
+        var until = DateTime.Now.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            if (DateTime.Now > until)
+                throw new TimeoutException("condition not met");
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(20);
+        }
+    }
+
+    /// <summary>The program's main window, shown, as the owner its dialogs need.</summary>
+    public static Window ShowMainWindow()
+    {
+        GlobalWindows.MainWindow.Show();
+        return GlobalWindows.MainWindow;
+    }
+
+    /// <summary>
+    /// Answers each dialog that opens from now on with the next of these results, clicking the
+    /// dialog's button as a user would; typed, when given, goes into its text field first.
+    /// Returns the headers of the dialogs seen.
+    /// </summary>
+    public static List<string> AnswerDialogs(params string[] results) => AnswerDialogs(null, results);
+
+    public static List<string> AnswerDialogs(string? typed, params string[] results)
+    {
+        var seen = new List<string>();
+        var queue = new Queue<string>(results);
+        EventHandler<Window>? handler = null;
+        handler = (_, window) =>
+        {
+            seen.Add(window.Title ?? "");
+            if (queue.Count == 0)
+            {
+                DialogHelper.DialogOpened -= handler;
+                return;
+            }
+            string result = queue.Dequeue();
+            Dispatcher.UIThread.Post(() =>
+            {
+                var descendants = window.GetVisualDescendants().ToList();
+                if (typed != null)
+                    descendants.OfType<TextBox>().First().Text = typed;
+                var button = descendants.OfType<Button>().First(b => Equals(b.Tag, result));
+                button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            });
+        };
+        DialogHelper.DialogOpened += handler;
+        return seen;
+    }
+}
