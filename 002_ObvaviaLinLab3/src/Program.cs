@@ -95,6 +95,8 @@ internal class Program
     {
         SplashWindow splashWindow = new SplashWindow();
         splashWindow.Show();
+        // The device scan below holds the UI thread, so the splash is laid out and drawn first.
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         // Measures time from process start until the splash is visible.
         Stopwatch.Stop();
         Log.Information("Splash Screen - {@SplashScreen}", Stopwatch.ElapsedMilliseconds);
