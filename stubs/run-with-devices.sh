@@ -32,7 +32,7 @@ work=$LINLAB_SIM_WORK
 unset LINLAB_SIM_WORK
 mount -t tmpfs linlab-sim "$work"
 mkdir -p "$work/sys" "$work/tty" "$work/upper" "$work/ovl" "$work/pts"
-export LINLAB_SIM_PORTS_FILE="$work/ports"
+export LINLAB_SIM_PORTS_FILE="$work/ports" LINLAB_SIM_USB_DIR="$work/sys/devices/usb9"
 dotnet "$dll" > "$work/sim.out" &
 sim=$!
 cleanup() {

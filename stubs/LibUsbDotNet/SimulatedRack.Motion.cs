@@ -23,6 +23,7 @@ namespace LibUsbDotNet.Simulation
         private readonly Channel[] _Ch = new Channel[Channels];
         private readonly int?[,][] _Home = new int?[DeviceCount, 2][];      // [dev, in/out][axis], internal positions
         private readonly double?[,] _CondenserHome = new double?[DeviceCount, 2];
+        private readonly Dictionary<int, double>[] _HomeOutFrom = new Dictionary<int, double>[DeviceCount]; // where the last home out began
 
         // Objective and filter changers, per device.
         private readonly byte[] _Objective = { 0, 0 }, _ObjectiveTarget = { 0, 0 }, _Filter = { 0, 0 }, _FilterTarget = { 0, 0 };
@@ -31,7 +32,7 @@ namespace LibUsbDotNet.Simulation
         // Follow, per device.
         private readonly bool[] _FollowEnable = new bool[DeviceCount];
         private readonly int[][] _LastMaster = { new int[3], new int[3] };
-        private readonly int[][][] _FollowCalibration = { new int[3][], new int[3][] };
+        private readonly int[][][] _FollowCalibration = { new int[4][], new int[4][] }; // reference (SetOffset), points 1-3: master xyz + own xyz
 
         private byte[] MapBytes => Value(24);
         private (byte dev, byte axis) MapAt(int ch) => (MapBytes[2 * ch], MapBytes[2 * ch + 1]);
@@ -80,7 +81,7 @@ namespace LibUsbDotNet.Simulation
                     if (ch.Snail)
                     {
                         double move = Math.Min(Math.Abs(ch.Velocity) * dt, ch.SnailRemaining);
-                        ch.Pos += ch.SnailDir * move;
+                        ch.Pos += ch.SnailDir * Math.Sign(ch.Velocity) * move; // a negative speed runs it backwards
                         ch.SnailRemaining -= move;
                         if (ch.SnailRemaining <= 0) { ch.SnailRemaining = 0; ch.Snail = false; ch.Mode = Idle; }
                     }
@@ -193,7 +194,7 @@ namespace LibUsbDotNet.Simulation
                     int size = a.Length == 4 ? a.I32() : BitConverter.ToInt32(Value(1, dev));
                     int ch = ChannelOf(dev, AxisA);
                     if (ch < 0) ch = NeedChannel(dev, AxisZ);
-                    MoveTo(ch, _Ch[ch].Pos + (dir == 0 ? size : -size));
+                    MoveTo(ch, _Ch[ch].Pos + (dir == 0 ? -size : size)); // forward steps in (down), backward out (up, as home out)
                     break;
                 }
                 case 5: case 6: // HomeIn / HomeOut
@@ -201,6 +202,12 @@ namespace LibUsbDotNet.Simulation
                     Len(a, 1);
                     byte dev = Dev(a);
                     var home = _Home[dev, sub - 5];
+                    if (sub == 6) _HomeOutFrom[dev] = ChannelsOf(dev).ToDictionary(ch => ch, ch => _Ch[ch].Pos);
+                    else if (Value(3, dev)[0] == 0 && _HomeOutFrom[dev] != null) // dynamic home in: back to where home out began, Z above it by the offset
+                    {
+                        foreach (var (ch, p) in _HomeOutFrom[dev]) MoveTo(ch, MapAt(ch).axis == AxisZ ? p + BitConverter.ToInt32(Value(25, dev)) : p);
+                        break;
+                    }
                     foreach (int ch in ChannelsOf(dev))
                         if (home[MapAt(ch).axis] is int p) MoveTo(ch, p);
                     break;
@@ -228,7 +235,13 @@ namespace LibUsbDotNet.Simulation
                     foreach (int ch in chs) { _Ch[ch].Snail = false; MoveTo(ch, _Ch[ch].SnailStart); }
                     break;
                 }
-                case 12: foreach (var (ch, v) in AxisValues(a)) _Ch[ch].Offset = (int)Math.Round(_Ch[ch].Pos) - v; break;
+                case 12: // set position; an axis the device lacks is passed over (the host's Zero All sets X, Y, Z, A and C)
+                {
+                    var rest = a.Rest();
+                    if (rest.Length == 6 && rest[0] < DeviceCount && ChannelOf(rest[0], rest[1]) < 0) break;
+                    foreach (var (ch, v) in AxisValues(new Args(rest, 0))) _Ch[ch].Offset = (int)Math.Round(_Ch[ch].Pos) - v;
+                    break;
+                }
                 case 13: // Objective: [dev] reads it, [dev][objective] changes it
                 {
                     Len(a, 1, 2);
@@ -310,13 +323,13 @@ namespace LibUsbDotNet.Simulation
             switch (sub)
             {
                 case 1: { Len(a, 1); byte dev = Dev(a); r.Add(dev); foreach (var p in Own(dev)) Put(r, p); break; }
-                case 2: // follow the master: only while enabled
+                case 2: // follow the master: only while enabled (the host sends it to every non-master)
                 {
                     Len(a, 13);
                     byte dev = Dev(a);
                     var m = new[] { a.I32(), a.I32(), a.I32() };
-                    Need(_FollowEnable[dev], NotPossible);
                     _LastMaster[dev] = m;
+                    if (!_FollowEnable[dev]) break;
                     var t = Transform(dev, m);
                     var off = Value(38, dev);
                     byte mode = Value(39, dev)[0];
@@ -328,12 +341,13 @@ namespace LibUsbDotNet.Simulation
                     }
                     break;
                 }
-                case 3: { Len(a, 1); byte dev = Dev(a); SetFollowOffset(dev, _LastMaster[dev]); break; }
+                case 3: { Len(a, 1); byte dev = Dev(a); SetFollowOffset(dev, _LastMaster[dev]); _FollowCalibration[dev][0] = _LastMaster[dev].Concat(Own(dev)).ToArray(); break; }
                 case 4: case 5: case 6:
                 {
                     Len(a, 13);
                     byte dev = Dev(a);
-                    _FollowCalibration[dev][sub - 4] = new[] { a.I32(), a.I32(), a.I32() }.Concat(Own(dev)).ToArray();
+                    _FollowCalibration[dev][sub - 3] = new[] { a.I32(), a.I32(), a.I32() }.Concat(Own(dev)).ToArray();
+                    if (sub == 6) FollowCalibrate(dev);
                     break;
                 }
                 case 7:

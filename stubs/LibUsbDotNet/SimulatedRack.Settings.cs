@@ -45,6 +45,10 @@ namespace LibUsbDotNet.Simulation
         private static byte[] U16s(params ushort[] v) => v.SelectMany(BitConverter.GetBytes).ToArray();
         private static byte[] Ascii(string s) => Encoding.ASCII.GetBytes(s);
 
+        /// <summary>LINLAB_SIM_M8_SCOPE=C or F: device 1 is a PatchScope Pro (objective changer, filter cubes) with a condenser C or a filter axis F on channel 8.</summary>
+        private static readonly string ScopeAxis = Environment.GetEnvironmentVariable("LINLAB_SIM_M8_SCOPE") ?? "";
+        private static readonly bool Scope = ScopeAxis is "C" or "F";
+
         /// <summary>Factory values: device 0 a PatchStar on channels 1-4 (X, Y, Z, A), device 1 an MMTP on 5-7.</summary>
         private static byte[] Default(byte sub, byte[] key)
         {
@@ -57,10 +61,10 @@ namespace LibUsbDotNet.Simulation
                 12 => B(2), 13 => B((byte)(k <= AxisA ? 1 : 0)),     // tenths; Normal for X-A, Disabled for the rest
                 14 or 15 or 16 => B(NoAxis),
                 17 => B(k switch { 0 => 0x03, 1 => 0x04, _ => 0x18 }), // profiles: XY, Z, A+C
-                18 => B(dev == 0 ? (byte)5 : (byte)3),                // PatchStar, MMTP
-                19 => Ascii(dev == 0 ? "Simulated PatchStar" : "Simulated MMTP"),
-                20 => B(dev == 0 ? (byte)0x0F : (byte)0x07),
-                24 => B(0, AxisX, 0, AxisY, 0, AxisZ, 0, AxisA, 1, AxisX, 1, AxisY, 1, AxisZ, 1, NoAxis),
+                18 => B(dev == 0 ? (byte)5 : Scope ? (byte)20 : (byte)3), // PatchStar, MMTP (or PatchScopePro)
+                19 => Ascii(dev == 0 ? "Simulated PatchStar" : Scope ? "Simulated PatchScope" : "Simulated MMTP"),
+                20 => B(dev == 0 ? (byte)0x0F : (byte)(0x07 | (ScopeAxis == "C" ? 0x10 : ScopeAxis == "F" ? 0x40 : 0))),
+                24 => B(0, AxisX, 0, AxisY, 0, AxisZ, 0, AxisA, 1, AxisX, 1, AxisY, 1, AxisZ, 1, ScopeAxis == "C" ? AxisC : ScopeAxis == "F" ? (byte)6 : NoAxis),
                 27 => F64s(0),
                 28 => B(0, 0, 0, 0, 0).Concat(BitConverter.GetBytes(1f)).Concat(BitConverter.GetBytes(1f)).Concat(I32s(1000, 10000)).ToArray(),
                 32 => I32s(1000, 200000, 0),
@@ -83,8 +87,9 @@ namespace LibUsbDotNet.Simulation
             {
                 _Home[d, 0] = new int?[] { 0, 0, 0, 0, null, null, null };
                 _Home[d, 1] = new int?[] { null, null, 1_500_000, null, null, null, null }; // home out lifts Z 15 mm
-                _CondenserHome[d, 0] = _CondenserHome[d, 1] = null;
+                _CondenserHome[d, 0] = 0; _CondenserHome[d, 1] = 1_000_000; // condenser home in at 0, out 10 mm up
                 _FollowEnable[d] = false;
+                _HomeOutFrom[d] = null;
             }
             _Fan = 255; _BobPower = true; _Logo = true;
         }
@@ -370,8 +375,9 @@ namespace LibUsbDotNet.Simulation
                 }
                 case 9: Len(a, 0); points.Clear(); Record(dev, 6, 0); _GotoIndex[dev] = -1; break;
                 case 10: Len(a, 2); GotoPoint(dev, a.U16()); break;
-                case 11: Len(a, 0); Need(points.Count > 0, NotPossible); GotoPoint(dev, (_GotoIndex[dev] + 1) % points.Count); break;
-                case 12: Len(a, 0); Need(points.Count > 0, NotPossible); GotoPoint(dev, _GotoIndex[dev] <= 0 ? points.Count - 1 : _GotoIndex[dev] - 1); break;
+                // next / previous with no points: nothing to go to, nothing moves (the host's DRO buttons send them unchecked)
+                case 11: Len(a, 0); if (points.Count > 0) GotoPoint(dev, (_GotoIndex[dev] + 1) % points.Count); break;
+                case 12: Len(a, 0); if (points.Count > 0) GotoPoint(dev, _GotoIndex[dev] <= 0 ? points.Count - 1 : _GotoIndex[dev] - 1); break;
                 case 13: Len(a, 4); GotoPoint(dev, IndexOfId(dev, a.U32())); break;
                 case 14: Len(a, 0); foreach (var h in _History[dev]) Put(r, h); break;
                 default: throw new Reject(UnknownCommand);

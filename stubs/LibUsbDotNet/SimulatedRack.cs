@@ -7,6 +7,7 @@
 // Environment:
 //   LINLAB_SIM_RACKS       number of racks to attach (default 1, 0 = none)
 //   LINLAB_SIM_M8_VERSION  firmware version the racks report (default 0.11.18)
+//   LINLAB_SIM_M8_SCOPE    C or F: the second device is a PatchScope Pro with a condenser C or filter axis F (SimulatedRack.Settings.cs)
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text;
@@ -58,7 +59,7 @@ namespace LibUsbDotNet.Simulation
         private readonly object _Lock = new();
         private readonly Stopwatch _Clock = Stopwatch.StartNew();
         private double _LastTime;
-        private readonly System.Version _Version;
+        private System.Version _Version;
         private readonly byte[] _Uid;
 
         public SimulatedRack(int index, System.Version version)
@@ -138,7 +139,7 @@ namespace LibUsbDotNet.Simulation
             byte slot = request[0];
             if (request.Length < 3) return new byte[] { BadLength, slot };
             byte group = request[1], sub = request[2];
-            if (group == 1 && sub == 7) return null; // Bootloader: the rack leaves its firmware and never answers
+            if (group == 1 && sub == 7) { EnterBootloader(); return null; } // Bootloader: the rack leaves its firmware and never answers (SimulatedBootloader.cs)
             var reply = new List<byte> { 0, slot, group, sub };
             lock (_Lock)
             {
@@ -267,7 +268,7 @@ namespace LibUsbDotNet.Simulation
                 case 14: Len(a, 0); r.AddRange(new byte[3]); Put(r, 0u); Put(r, 0u); r.AddRange(new byte[2]); break; // ACC update info
                 case 15: Len(a, 0); r.Add(0); break;
                 case 16: Len(a, 0); r.AddRange(new byte[27]); break;                       // ACC link info: nothing linked
-                case 17: Len(a, 0); r.Add(22); Put(r, 0u); Put(r, 0u); break;               // BoB update info: Running (value 22 of BobStartupState)
+                case 17: Len(a, 0); BobUpdateInfo(r); break;                                // BoB update info (SimulatedBootloader.cs)
                 case 18: Len(a, 0); FactoryDefaults(); break;
                 default: throw new Reject(UnknownCommand);
             }

@@ -6,7 +6,7 @@ using System.Globalization;
 
 namespace LinLab.SerialDevices;
 
-public sealed class Motion2Sim : SimDevice
+public sealed partial class Motion2Sim : SimDevice
 {
     const double UnitsPerMm = 100000, Range = 2500000; // soft limits at +-25 mm
 
@@ -178,13 +178,7 @@ SAURONPOS=0
         Commands["STEP B"] = _ => MoveTo(null, null, _Target[2] + Num("SETSTEP"), null, true);
         Commands["IN"] = _ => MoveTo(_HomeIn[0], _HomeIn[1], _HomeIn[2], null, true);
         Commands["OUT"] = _ => { var s = Get("SET").Split(' '); return MoveTo(I(s[0]), I(s[1]), I(s[2]), null, true); };
-        Commands["FOLLOW"] = a => a.Length switch
-        {
-            1 => MoveTo(null, null, I(a[0]), null, true),
-            2 => MoveTo(I(a[0]), I(a[1]), null, null, true),
-            3 => MoveTo(I(a[0]), I(a[1]), I(a[2]), null, true),
-            _ => BadArgs,
-        };
+        FollowCommands(); // FOLLOW, FQ P, FCAL (Motion2Follow.cs)
         foreach (var (axis, i) in new[] { ("X", 0), ("Y", 1), ("Z", 2), ("A", 3) })
         {
             Commands[$"CREEP {axis}"] = a => Creep(i, a);

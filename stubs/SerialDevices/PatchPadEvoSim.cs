@@ -46,13 +46,12 @@ THEME1 1=64 1 1 1
             if (a.Length == 0 || a[0] is not ("0" or "1")) return BadArgs;
             if (a.Length == 1) return Get($"THEME1 {a[0]}");
             if (a.Length != 5 || !byte.TryParse(a[1], System.Globalization.NumberStyles.HexNumber, Inv, out var b)) return BadArgs;
-            if (I(a[3]) is < 0 or > 4) return OutOfRange;
+            if (I(a[3]) is < 0 or > 5) return OutOfRange;
             Set($"THEME1 {a[0]}", $"{b:X2} {(I(a[2]) != 0 ? 1 : 0)} {I(a[3])} {(I(a[4]) != 0 ? 1 : 0)}");
             return Ack;
         };
         Commands["SAVE"] = _ => { foreach (var k in Stored) _Saved[k] = Get(k); return Ack; };
         Commands["DEFAULT"] = _ => { foreach (var k in Stored) Set(k, _Factory[k]); return Ack; };
-        Commands["PROG"] = _ => Ack;
     }
 
     protected override string? Validate(string key, string value) =>

@@ -12,6 +12,8 @@ var lines = new List<string>();
 foreach (var kind in kinds)
 {
     var d = SimDevice.Start(kind);
+    // the folder run-with-devices.sh makes for this device (a PatchPad Evo rewrites its idProduct)
+    if (Environment.GetEnvironmentVariable("LINLAB_SIM_USB_DIR") is { } usbDir) d.UsbDevicePath = Path.Combine(usbDir, $"9-{devices.Count + 1}");
     if (log) d.Traffic += (dev, req, rep) => Console.Error.WriteLine($"[{dev.Kind} {dev.PortName}] {req.Replace('\t', ' ')} -> {rep}");
     devices.Add(d);
     string type = d.Handle("TYPE"), usb = Environment.GetEnvironmentVariable($"LINLAB_SIM_{d.Kind.ToUpperInvariant()}_USBID")

@@ -8,7 +8,7 @@ using System.Text;
 
 namespace LinLab.SerialDevices;
 
-public abstract class SimDevice : IDisposable
+public abstract partial class SimDevice : IDisposable
 {
     protected static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     public const string Ack = "A";
@@ -49,9 +49,11 @@ public abstract class SimDevice : IDisposable
             if (ro) _ReadOnly.Add(name);
             if (text) _Text.Add(name);
         }
+        RememberShipped();
         Commands["W8KE"] = _ => Ack;
         Commands["OBVAVIA"] = _ => "Y519";
         ApplyEnvironment();
+        AddLoaderCommands();
         _Pty = new Pty();
         _Thread = new Thread(ReadLoop) { IsBackground = true, Name = $"sim-{kind}" };
     }
@@ -99,7 +101,7 @@ public abstract class SimDevice : IDisposable
     }
 
     /// <summary>Answers one request line (without its "\r").</summary>
-    public string Handle(string line)
+    public string? Handle(string line)
     {
         var parts = line.Split('\t');
         string name = parts[0].Trim();
@@ -107,6 +109,7 @@ public abstract class SimDevice : IDisposable
         if (_Rejects.TryGetValue(name, out int code)) return $"E,{code}";
         lock (Sync)
         {
+            if (_Loader != null) return _Loader.Handle(line);
             double now = _Clock.Elapsed.TotalSeconds;
             Advance(now - _LastTime);
             _LastTime = now;
@@ -170,11 +173,11 @@ public abstract class SimDevice : IDisposable
                 if (c != '\r') { line.Append(c); continue; }
                 var request = line.ToString();
                 line.Clear();
-                string reply;
+                string? reply;
                 try { reply = Handle(request); }
                 catch (Exception) { reply = BadArgs; }
-                _Pty.Write(reply + "\r");
-                Traffic?.Invoke(this, request, reply);
+                if (reply != null) _Pty.Write(reply + "\r");
+                Traffic?.Invoke(this, request, reply ?? "");
             }
         }
     }

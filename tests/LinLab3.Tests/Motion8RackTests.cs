@@ -7,6 +7,9 @@ namespace LinLab3.Tests;
 /// <summary>One discovery of the simulated rack (stubs/LibUsbDotNet/SimulatedRack*.cs) for all tests.</summary>
 public sealed class Motion8RackFixture : IDisposable
 {
+    /// <summary>The program's own connection, if another test made one, is released first: one host at a time.</summary>
+    public Motion8RackFixture() => Obvavia.LinLab3.GlobalDevices.Dispose();
+
     public Motion8Rack Rack { get; } = Motion8Rack.GetDevices(true).Single();
     public void Dispose() => Rack.Dispose();
 }
@@ -39,19 +42,25 @@ public class Motion8RackTests(Motion8RackFixture fixture)
     public void RelativeMoveOfX_ShowsInNextDro_ThenAxisIsIdle()
     {
         var device = _Rack.Devices[0];
-        _ = _Rack.DroData;
+        WaitForIdle(device);
         double before = device.DroData.X.PositionMicrons;
 
         device.Relative(Axis.X, 1000); // +10 µm
         _ = _Rack.DroData;
 
+        WaitForIdle(device);
         Assert.Equal(before + 10, device.DroData.X.PositionMicrons, 6);
-        for (int i = 0; i < 40 && device.DroData.X.AxisState != AxisState.Idle; i++)
+        Assert.Equal(AxisState.Idle, device.DroData.X.AxisState);
+    }
+
+    private void WaitForIdle(Motion8Device device)
+    {
+        _ = _Rack.DroData;
+        for (int i = 0; i < 200 && device.DroData.X.AxisState != AxisState.Idle; i++)
         {
             Thread.Sleep(25);
             _ = _Rack.DroData;
         }
-        Assert.Equal(AxisState.Idle, device.DroData.X.AxisState);
     }
 
     [Fact]

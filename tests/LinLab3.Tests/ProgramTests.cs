@@ -18,6 +18,7 @@ public class ProgramTests
             Assert.False(vm.HasFoundDevices);
             Assert.Empty(vm.FilteredTabViewModels);
             Assert.Equal("No devices found", DynamicResource.GetString("NoDevicesFound"));
+            GlobalPreferences.PreferenceChanged = null;
         });
     }
 

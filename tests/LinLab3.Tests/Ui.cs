@@ -9,6 +9,9 @@ using Avalonia.VisualTree;
 using Material.Dialog;
 using Obvavia.LinLab3;
 
+// The tests share one simulated rack and one UI thread, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace LinLab3.Tests;
 
 /// <summary>
@@ -68,12 +71,13 @@ internal static class Ui
 
     /// <summary>
     /// Answers each dialog that opens from now on with the next of these results, clicking the
-    /// dialog's button as a user would; typed, when given, goes into its text field first.
+    /// dialog's button as a user would; typed, when given, goes first into its text field, if any.
     /// Returns the headers of the dialogs seen.
     /// </summary>
     public static List<string> AnswerDialogs(params string[] results) => AnswerDialogs(null, results);
 
-    public static List<string> AnswerDialogs(string? typed, params string[] results)
+    /// <remarks>No params here: with it, C# binds AnswerDialogs("yes") to this overload as typed text.</remarks>
+    public static List<string> AnswerDialogs(string? typed, string[] results)
     {
         var seen = new List<string>();
         var queue = new Queue<string>(results);
@@ -90,8 +94,8 @@ internal static class Ui
             Dispatcher.UIThread.Post(() =>
             {
                 var descendants = window.GetVisualDescendants().ToList();
-                if (typed != null)
-                    descendants.OfType<TextBox>().First().Text = typed;
+                if (typed != null && descendants.OfType<TextBox>().FirstOrDefault() is { } box)
+                    box.Text = typed;
                 var button = descendants.OfType<Button>().First(b => Equals(b.Tag, result));
                 button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             });

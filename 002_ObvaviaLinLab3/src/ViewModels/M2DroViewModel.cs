@@ -80,6 +80,14 @@ namespace Obvavia.LinLab3.ViewModels
 
         public ReactiveCommand<Unit, Unit> AngleSettingsOpenedCommand { get; }
 
+        public ReactiveCommand<Unit, Unit> CondenserHomeInCommand { get; }
+
+        public ReactiveCommand<Unit, Unit> CondenserHomeOutCommand { get; }
+
+        public ReactiveCommand<Unit, Unit> SetCondenserHomeInCommand { get; }
+
+        public ReactiveCommand<Unit, Unit> SetCondenserHomeOutCommand { get; }
+
         #endregion
 
         #region Step Controls
@@ -169,6 +177,10 @@ namespace Obvavia.LinLab3.ViewModels
             SetHomeInCommand = ReactiveCommand.Create(SetHomeInMethod);
             UseDynamicHomeInCommand = ReactiveCommand.Create(UseDynamicHomeInMethod);
             AngleSettingsOpenedCommand = ReactiveCommand.Create(AngleSettingsOpenedCommandMethod);
+            CondenserHomeInCommand = ReactiveCommand.Create(() => GlobalDevices.Condenser?.HomeIn());
+            CondenserHomeOutCommand = ReactiveCommand.Create(() => GlobalDevices.Condenser?.HomeOut());
+            SetCondenserHomeInCommand = ReactiveCommand.Create(() => GlobalDevices.Condenser?.SetHomeInPosition());
+            SetCondenserHomeOutCommand = ReactiveCommand.Create(() => GlobalDevices.Condenser?.SetHomeOutPosition());
 
             StepInCommand = ReactiveCommand.Create(StepInCommandMethod);
             StepOutCommand = ReactiveCommand.Create(StepOutCommandMethod);

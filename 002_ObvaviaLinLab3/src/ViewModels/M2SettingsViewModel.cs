@@ -714,7 +714,8 @@ namespace Obvavia.LinLab3.ViewModels
         }
 
         /// <summary>
-        /// A type not present in DeviceTypeList leaves both the selection and DeviceType unchanged.
+        /// A type not present in DeviceTypeList leaves the selection unchanged; DeviceType still
+        /// takes it, so Apply does not rewrite the device's type.
         /// </summary>
         private void SetDeviceType(DeviceType type)
         {
@@ -725,6 +726,7 @@ namespace Obvavia.LinLab3.ViewModels
                     SetDeviceTypeSelectedIndex(i);
                 } 
             }
+            _DeviceType = type;
         }
 
         /// <summary>
@@ -778,6 +780,7 @@ namespace Obvavia.LinLab3.ViewModels
                     SetDeviceSubTypeSelectedIndex(i);
                 } 
             }
+            _DeviceSubType = type;
         }
 
         private void SetDeviceSubTypeSelectedIndex(int index)

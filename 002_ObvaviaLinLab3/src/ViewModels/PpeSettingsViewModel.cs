@@ -31,7 +31,7 @@ namespace Obvavia.LinLab3.ViewModels
         private int _WheelDisableTime = 0;
 
         /// <summary>
-        /// These initial indices are 1 (Bluetooth) and 2 (On) in _LedModeList. They remain in
+        /// These initial indices are 1 (Dull) and 2 (Bright) in _LedModeList. They remain in
         /// effect when the device value is not found in the list.
         /// </summary>
         private int _LedModeSelectedIndexDark = 1;
@@ -80,11 +80,11 @@ namespace Obvavia.LinLab3.ViewModels
             _LedModeList =
             [
                 GetFromLedMode(PatchPadEvoLEDMode.PPE_LEDs_Off),
-                GetFromLedMode(PatchPadEvoLEDMode.Bluetooth),
+                GetFromLedMode(PatchPadEvoLEDMode.PPE_LEDs_Dull),
                 GetFromLedMode(PatchPadEvoLEDMode.PPE_LEDs_Bright),
-                GetFromLedMode(PatchPadEvoLEDMode.ArrowKeys),
+                GetFromLedMode(PatchPadEvoLEDMode.PPE_LEDs_pulsed_Dull),
                 GetFromLedMode(PatchPadEvoLEDMode.PPE_LEDs_pulsed_Bright),
-                GetFromLedMode(PatchPadEvoLEDMode.Ambient)
+                GetFromLedMode(PatchPadEvoLEDMode.PPE_LEDs_Bright_then_Dull)
             ];
         }
 
@@ -361,7 +361,7 @@ namespace Obvavia.LinLab3.ViewModels
             // Theme settings
             Dark_Brightness = 0;
             _Settings.ThemeDark.Brightness = Dark_Brightness;
-            _Settings.ThemeDark.LED_Mode = PatchPadEvoLEDMode.ArrowKeys;
+            _Settings.ThemeDark.LED_Mode = PatchPadEvoLEDMode.PPE_LEDs_pulsed_Dull;
             Dark_SoundOn = true;
             Dark_GridLinesOn = true;
             _Settings.ThemeDark.GridLinesOn = Dark_GridLinesOn;
@@ -379,7 +379,7 @@ namespace Obvavia.LinLab3.ViewModels
 
             Light_Brightness = 0xff;
             _Settings.ThemeLight.Brightness = Light_Brightness;
-            _Settings.ThemeLight.LED_Mode = PatchPadEvoLEDMode.ArrowKeys;
+            _Settings.ThemeLight.LED_Mode = PatchPadEvoLEDMode.PPE_LEDs_pulsed_Dull;
             Light_SoundOn = true;
             _Settings.ThemeLight.SoundOn = Light_SoundOn;
             Light_GridLinesOn = true;
@@ -393,6 +393,10 @@ namespace Obvavia.LinLab3.ViewModels
             _Settings.ThemeLight.LimitActive = System.Drawing.Color.FromArgb(255, 0, 0);
             _Settings.ThemeLight.LimitInactive = System.Drawing.Color.FromArgb(0, 128, 0);
             _Settings.ThemeLight.Background = System.Drawing.Color.FromArgb(255, 255, 255);
+
+            // The lists show the default LED modes, so a later Apply keeps them.
+            LedModeSelectedIndexDark = Array.FindIndex(_LedModeList, (item) => { return item.Value == _Settings.ThemeDark.LED_Mode; });
+            LedModeSelectedIndexLight = Array.FindIndex(_LedModeList, (item) => { return item.Value == _Settings.ThemeLight.LED_Mode; });
 
             _PpeDevice.Settings = _Settings;
             _PpeDevice.TheemeSave();

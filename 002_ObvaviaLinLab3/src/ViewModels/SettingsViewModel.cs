@@ -5,6 +5,7 @@ using Obvavia.Heater2;
 using Obvavia.LinLab3.Util;
 using Obvavia.Motion2;
 using Obvavia.Motion8;
+using Obvavia.PatchPadEvo;
 using System;
 using System.Collections.Generic;
 using System.Reactive;
@@ -14,8 +15,8 @@ using System.Reactive.Linq;
 namespace Obvavia.LinLab3.ViewModels
 {
     /// <summary>
-    /// Settings dialog model that gathers one tab per Heater2, Motion2 and Motion8 device plus one
-    /// tab per Motion8 rack, and applies or resets them together.
+    /// Settings dialog model that gathers one tab per Heater2, Motion2, PatchPad Evo and Motion8
+    /// device plus one tab per Motion8 rack, and applies or resets them together.
     /// </summary>
     public class SettingsViewModel : ViewModelBase
     {
@@ -58,6 +59,15 @@ namespace Obvavia.LinLab3.ViewModels
                     _DeviceViewModels.Add(new TabViewModel<SettingsViewModelBase>
                         (() => (device.Description != null) ? $"{device.Description} ({device.ConnectionName})"
                                 : device.ConnectionName, new M2SettingsViewModel(device)));
+                }
+            }
+
+            if (GlobalDevices.PatchPadEvoDevices != null)
+            {
+                foreach (PatchPadEvoDevice device in GlobalDevices.PatchPadEvoDevices)
+                {
+                    _DeviceViewModels.Add(new TabViewModel<SettingsViewModelBase>
+                        (() => $"{device.Description} ({device.ConnectionName})", new PpeSettingsViewModel(device)));
                 }
             }
 

@@ -48,7 +48,7 @@ public class StoredPointsViewModel : ViewModelBase
 
     public StoredPointsViewModel()
     {
-        PlayPauseCommand = ReactiveCommand.Create(PlayPauseAutoRun);
+        PlayPauseCommand = ReactiveCommand.Create(PlayPauseAutoRun, this.WhenAnyValue(x => x.DelayMilliSecondsValid));
         StopCommand = ReactiveCommand.Create(StopAutoRun);
 
 
@@ -136,6 +136,7 @@ public class StoredPointsViewModel : ViewModelBase
         {
             Log.Information("Selection Changed");
             _Selected = value;
+            this.RaisePropertyChanged(nameof(HasSelection));
         }
     }
 

@@ -103,10 +103,10 @@ public class ViewSettingsViewModel : SettingsViewModelBase
     /// </summary>
     public override void Defaults()
     {
-        _HideEmptyTabs = true;
-        _ShowMotionZeroAllButton = true;
-        _AlwaysOnTop = false;
-        _UserFollowChoice = false;
+        HideEmptyTabs = true;
+        ShowMotionZeroAllButton = true;
+        AlwaysOnTop = false;
+        UserFollowChoice = false;
         _SelectedDevice = null;
         SetSelectedDevice();
         Apply();

@@ -2,11 +2,13 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Dto;
 using MsBox.Avalonia.Models;
 using Obvavia.LinLab3.Util;
 using Obvavia.LinLab3.ViewModels;
+using Obvavia.Motion8;
 using System;
 using System.Collections.Generic;
 
@@ -22,6 +24,12 @@ namespace Obvavia.LinLab3.Views
         {
             InitializeComponent();
             DataContextChanged += (s, e) => SetAxisHeaders();
+            // the axes come with the rack's first stored-points report, on its polling thread
+            DataContextChanged += (s, e) =>
+            {
+                if (DataContext is StoredPointsViewModel vm)
+                    vm.PropertyChanged += (_, a) => { if (a.PropertyName?.StartsWith("Axis") == true) Dispatcher.UIThread.Post(SetAxisHeaders); };
+            };
         }
 
         /// <summary>
@@ -35,8 +43,8 @@ namespace Obvavia.LinLab3.Views
                 for (int i = 0; i < axes.Length; i++)
                 {
                     var column = storedPointsDataGrid.Columns[i + 2];
-                    column.IsVisible = axes[i].HasValue;
-                    column.Header = axes[i].HasValue ? DynamicResource.GetString($"Axis_{axes[i]}") : "";
+                    column.IsVisible = axes[i] is Axis axis && axis != Axis.None;
+                    column.Header = column.IsVisible ? DynamicResource.GetString($"Axis_{axes[i]}") : "";
                 }
             }
         }

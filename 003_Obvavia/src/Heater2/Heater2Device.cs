@@ -288,12 +288,12 @@ namespace Obvavia.Heater2
 		/// <summary>
 		/// The device reports the type as 4 plus the enum index in hundredths: 4.02 gives Round(402
 		/// - 400) = 2, SliceMate. Round absorbs binary error such as 401.99999. Null, values
-		/// outside the open range 4 to 5, and indices past the last member give null.
+		/// outside 4 (included) to 5, and indices past the last member give null.
 		/// </summary>
 		internal static HeaterType? RawTypeToType(double? type)
 		{
 			HeaterType? result = null;
-			if (type > 4 && type < 5)
+			if (type >= 4 && type < 5)
 			{
 				var raw = (int)Math.Round((type.Value * 100) - 400);
 				var max = Enum.GetValues<HeaterType>().Max();

@@ -747,9 +747,9 @@ namespace Obvavia.Motion2
             settings.ZUStep = _Interface.GetZUStep();
             settings.AUStep = _Interface.GetAUStep();
             settings.XScale = _Interface.GetXScale();
-            settings.YScale = _Interface.GetXScale();
-            settings.ZScale = _Interface.GetXScale();
-            settings.AScale = _Interface.GetXScale();
+            settings.YScale = _Interface.GetYScale();
+            settings.ZScale = _Interface.GetZScale();
+            settings.AScale = _Interface.GetAScale();
             settings.ReverseX = _Interface.GetRDX();
             settings.ReverseY = _Interface.GetRDY();
             settings.ReverseZ = _Interface.GetRDZ();

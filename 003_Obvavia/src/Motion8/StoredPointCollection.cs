@@ -91,9 +91,9 @@ namespace Obvavia.Motion8
                 // History is replayed only while the device's sync ID is fewer than 15 past the
                 // last reload's. For example, last 100: 110 replays, 115 reloads.
                 int syncLimit = _SyncId.GetValueOrDefault() + 15;
-                // A null _LastCount does not equal 0 here, so the first sync tries history from ID
-                // 0 before falling back to a reload.
-                bool reload = _LastCount == 0 || !((int)info.SyncId < syncLimit);
+                // History is replayed onto a list that a reload has loaded; before the first reload
+                // there is none, so the first sync reloads.
+                bool reload = _LastCount == 0 || !_SyncId.HasValue || !((int)info.SyncId < syncLimit);
                 if (!reload)
                 {
                     // Returns true when the replayed list's CRC does not match the device's, which

@@ -10,10 +10,6 @@ namespace Obvavia.PatchPadEvo
 		PPE_LEDs_Bright = 2,
 		PPE_LEDs_pulsed_Dull = 3,
 		PPE_LEDs_pulsed_Bright = 4,
-		PPE_LEDs_Bright_then_Dull = 5,
-		// LED modes named by LinLab 3 (002 PpeSettingsViewModel).
-		Bluetooth = 6,
-		ArrowKeys = 7,
-		Ambient = 8
+		PPE_LEDs_Bright_then_Dull = 5
 	}
 }

@@ -1,0 +1,217 @@
+using System.Reactive.Linq;
+using Avalonia.Controls;
+using Avalonia.VisualTree;
+using Material.Dialog;
+using Obvavia;
+using Obvavia.LinLab3;
+using Obvavia.LinLab3.ViewModels;
+using Obvavia.LinLab3.Views;
+using Obvavia.Motion8;
+
+namespace LinLab3.Tests;
+
+/// <summary>
+/// The settings window's pages (device, calibrations, rack, view) through their view models over the
+/// simulated rack (device 0 PatchStar X,Y,Z,A on channels 1-4; device 1 MMTP X,Y,Z on 5-7).
+/// Each test puts the rack back to its factory values afterwards.
+/// </summary>
+[Collection("Program Motion8")]
+public class SettingsWindowTests(ProgramMotion8Fixture _) : IDisposable
+{
+    private static Motion8Rack Rack => GlobalDevices.Motion8Racks![0];
+    private static Motion8Device Dev(int i) => GlobalDevices.Motion8Devices![i];
+
+    /// <summary>Opens the settings window as the device tab's button does; returns its view model.</summary>
+    private static SettingsViewModel Open()
+    {
+        GlobalWindows.ShowSettingsWindow();
+        Ui.WaitFor(() => GlobalWindows.SettingsWindow!.IsVisible);
+        return (SettingsViewModel)GlobalWindows.SettingsWindow!.DataContext!;
+    }
+
+    private static DeviceSettingsViewModel Page(SettingsViewModel settings, int i) => (DeviceSettingsViewModel)settings.MotionDeviceViewModels[i].ViewModel;
+
+    /// <summary>Selects the window's Devices page and returns the first device's view.</summary>
+    private static DeviceSettingsView ShowDevicesPage()
+    {
+        var window = GlobalWindows.SettingsWindow!;
+        window.GetVisualDescendants().OfType<TabControl>().First().SelectedIndex = 1;
+        DeviceSettingsView? view = null;
+        Ui.WaitFor(() => (view = window.GetVisualDescendants().OfType<DeviceSettingsView>().FirstOrDefault()) != null);
+        return view!;
+    }
+
+    private static void Ok(SettingsViewModel settings)
+    {
+        var window = GlobalWindows.SettingsWindow!;
+        settings.OkCommand.Execute(window).Subscribe();
+        Ui.WaitFor(() => !window.IsVisible);
+    }
+
+    public void Dispose() => Ui.Run(() =>
+    {
+        GlobalWindows.SettingsWindow?.Close();
+        Rack.FactoryReset();
+        foreach (var device in GlobalDevices.Motion8Devices!)
+        {
+            device.RefreshMap();
+            device.GetSettings();
+        }
+    });
+
+    [Fact]
+    public void DevicePage_DescriptionAndRunCurrent_AppliedToRack_ReadBackOnReopen_AndInTabHeader()
+    {
+        Ui.Run(() =>
+        {
+            var settings = Open();
+            ShowDevicesPage();
+            var page = Page(settings, 0);
+            ushort current = (ushort)(page.DeviceAxes[0].RunCurrent + 40);
+            page.Description = "Left rig";
+            page.DeviceAxes[0].RunCurrent = current;
+
+            settings.ApplyCommand.Execute().Subscribe();
+            Ui.WaitFor(() => Rack.GetRunCurrent(Device.Device1, Axis.X).Value == current && Dev(0).Description == "Left rig");
+            Ui.WaitFor(() => settings.MotionDeviceViewModels[0].Header == "Left rig (R0D0)");
+            Ok(settings);
+
+            var reopened = Page(Open(), 0);
+            var view = ShowDevicesPage();
+            Assert.Equal("Left rig", reopened.Description);
+            Assert.Contains(view.GetVisualDescendants().OfType<TextBox>(), t => t.Text == "Left rig");
+            Assert.Equal(current, reopened.DeviceAxes[0].RunCurrent);
+        });
+    }
+
+    [Fact]
+    public void AxesCheck_MessageWhenTheMapLeavesAnAxisOfTheTypeUnassigned_OrAddsOne()
+    {
+        Ui.Run(() =>
+        {
+            var settings = Open();
+            var page = Page(settings, 0);
+            // the rack's auto configuration gives device 1 channels 2-4 (Z, Y, X) and device 2 channels 5-8 (A, Z, Y, X)
+            page.DeviceType = DeviceType.MOC; // needs X, Y, Z and A
+            Assert.True(page.HasMessage);
+            Assert.Equal(DynamicResource.GetString("DeviceSettingsVM_NotAllConfigured"), page.Message);
+
+            page.DeviceType = DeviceType.Micromanipulator; // X, Y, Z: all there
+            Assert.False(page.HasMessage);
+
+            Page(settings, 1).DeviceType = DeviceType.Micromanipulator; // device 2 also has an A it does not use
+            Assert.True(Page(settings, 1).HasMessage);
+        });
+    }
+
+    [Fact]
+    public void TypeChosen_LoadsThatTypesFactoryValues_AndItsName()
+    {
+        Ui.Run(() =>
+        {
+            var page = Page(Open(), 0);
+            page.DeviceType = DeviceType.UMIStep;
+            Assert.Equal(new ushort[] { 2540, 2540, 2000 }, page.DeviceAxes.Take(3).Select(a => a.UStep));
+            Assert.All(page.DeviceAxes, a => Assert.Equal(460, a.RunCurrent));
+            Assert.All(page.DeviceProfiles, p => Assert.Equal(4500, p.TopSpeed));
+            Assert.Equal(DynamicResource.GetString("DeviceType_UMIStep"), page.Description);
+        });
+    }
+
+    [Fact]
+    public void RackPage_ChannelMovedToTheOtherDevice_AfterOkThatDeviceHasTheAxis()
+    {
+        Ui.Run(() =>
+        {
+            var settings = Open();
+            var rack = settings.Motion8RackViewModels[0].ViewModel;
+            rack.Auto = false;
+            Assert.Equal((Device.Device2, Axis.A), (rack.Channel5.Device, rack.Channel5.Axis));
+            rack.Channel5.DeviceSelectedIndex = 0; // "Device 1"
+            rack.LogoBrightness = 40;
+            Ok(settings);
+
+            Assert.Contains(Rack.Mapping, m => m.Channel == BobChannel.Channel5 && m.Device == Device.Device1 && m.Axis == Axis.A);
+            Assert.True(Dev(0).HasA);
+            Assert.False(Dev(1).HasA);
+            Assert.False(Rack.GetAutoConfig());
+            Assert.Equal(40, Rack.GetLogoBrightness());
+        });
+    }
+
+    [Fact]
+    public void AngleCalibration_ZeroPlus90Minus90_EachStepRecordedOnTheRack_CancelStops()
+    {
+        Ui.Run(() =>
+        {
+            var page = Page(Open(), 0);
+            var before = Rack.GetAngleCalibration()[3]; // channel 4 carries device 1's A
+
+            var seen = Ui.AnswerDialogs("yes", "next", "cancel");
+            page.AngleCalibrationCommand.Execute().Subscribe();
+            Ui.WaitFor(() => seen.Count == 3);
+            var zeroOnly = Rack.GetAngleCalibration()[3];
+            Assert.NotEqual(before.Zero, zeroOnly.Zero);
+            Assert.Equal((before.P90, before.M90), (zeroOnly.P90, zeroOnly.M90));
+
+            seen = Ui.AnswerDialogs("yes", "next", "next", "next", "ok");
+            page.AngleCalibrationCommand.Execute().Subscribe();
+            Ui.WaitFor(() => seen.Count == 5);
+            var all = Rack.GetAngleCalibration()[3];
+            // the stand-in's sensor stays at 30°, so +90 and -90 are recorded at the zero reading
+            Assert.Equal((zeroOnly.Zero, zeroOnly.Zero), (all.P90, all.M90));
+        });
+    }
+
+    [Fact]
+    public void FocusCalibration_DisplacementIsRearMinusFront_CancelKeepsIt()
+    {
+        Ui.Run(() =>
+        {
+            var page = Page(Open(), 0);
+            var device = Dev(0);
+            page.ObjectiveDisplacementDistance = 500;
+
+            var seen = Ui.AnswerDialogs("cancel");
+            page.FocusDisplacementCalibrationCommand.Execute().Subscribe();
+            Ui.WaitFor(() => seen.Count == 1);
+            Assert.Equal(500, page.ObjectiveDisplacementDistance);
+
+            double rear = device.DroData.Z.PositionMicrons;
+            seen = Ui.AnswerDialogs("next", "finish");
+            EventHandler<Window> moveToFront = (_, _) => { if (seen.Count == 2) device.Relative(Axis.Z, 100_000); }; // +1 mm
+            DialogHelper.DialogOpened += moveToFront;
+            try
+            {
+                page.FocusDisplacementCalibrationCommand.Execute().Subscribe();
+                Ui.WaitFor(() => page.ObjectiveDisplacementDistance != 500);
+            }
+            finally
+            {
+                DialogHelper.DialogOpened -= moveToFront;
+            }
+            Assert.Equal(-1000, page.ObjectiveDisplacementDistance, 0);
+            device.Absolute(Axis.Z, (int)(rear * 100));
+        });
+    }
+
+    [Fact]
+    public void ViewPage_ZeroAllButtonOff_HidesItOnTheDeviceTab_DefaultsShowItAgain()
+    {
+        Ui.Run(() =>
+        {
+            var tab = new DroViewModel(Dev(0));
+            var settings = Open();
+            settings.ViewSettingsViewModel.ShowMotionZeroAllButton = false;
+            settings.ViewSettingsViewModel.AlwaysOnTop = true;
+            settings.ApplyCommand.Execute().Subscribe();
+            Assert.False(tab.ShowZeroAll);
+            Assert.True(GlobalWindows.MainWindow.Topmost);
+
+            settings.DefaultCommand.Execute().Subscribe();
+            Assert.True(settings.ViewSettingsViewModel.ShowMotionZeroAllButton);
+            Assert.True(tab.ShowZeroAll);
+            Assert.False(GlobalWindows.MainWindow.Topmost);
+        });
+    }
+}
