@@ -94,7 +94,7 @@ namespace LibUsbDotNet.Simulation
                 // the flash holds the rack's running firmware, stood in for by its UID repeated
                 _Flash = Enumerable.Range(0, (int)FlashSize).Select(i => rack._Uid[i % rack._Uid.Length]).ToArray();
                 SerialNumber = rack.SerialNumber;
-                Endpoints = new Dictionary<byte, IUsbEndpoint> { [0x82] = new In(this), [0x01] = new Out(this, false), [0x03] = new Out(this, true) };
+                Endpoints = new Dictionary<byte, IUsbEndpoint> { [0x82] = new InEndpoint(_Replies, Reset), [0x01] = new OutEndpoint(Handle, _Replies), [0x03] = new OutEndpoint(data => { Bulk(data); return null; }, _Replies) };
             }
 
             public ushort VendorId => 0x3592;
@@ -190,39 +190,6 @@ namespace LibUsbDotNet.Simulation
                     for (int i = 0; i < 8; i++) crc = (crc & 0x80000000) != 0 ? crc << 1 ^ 0x04C11DB7 : crc << 1;
                 }
                 return crc;
-            }
-
-            private sealed class Out : IUsbEndpoint
-            {
-                private readonly Bootloader _Loader;
-                private readonly bool _Bulk;
-                public Out(Bootloader loader, bool bulk) { _Loader = loader; _Bulk = bulk; }
-                public Error Write(byte[] buffer, int timeout, out int transferLength)
-                {
-                    transferLength = buffer.Length;
-                    if (_Bulk) { _Loader.Bulk(buffer); return Error.Success; }
-                    var reply = _Loader.Handle(buffer);
-                    if (reply != null) _Loader._Replies.Add(reply);
-                    return Error.Success;
-                }
-                public Error Read(byte[] buffer, int timeout, out int transferLength) { transferLength = 0; return Error.Io; }
-                public void Flush() { }
-            }
-
-            private sealed class In : IUsbEndpoint
-            {
-                private readonly Bootloader _Loader;
-                public In(Bootloader loader) => _Loader = loader;
-                public Error Write(byte[] buffer, int timeout, out int transferLength) { transferLength = 0; return Error.Io; }
-                public Error Read(byte[] buffer, int timeout, out int transferLength)
-                {
-                    transferLength = 0;
-                    if (!_Loader._Replies.TryTake(out var packet, Math.Max(0, timeout))) return Error.Timeout;
-                    transferLength = Math.Min(packet.Length, buffer.Length);
-                    Array.Copy(packet, buffer, transferLength);
-                    return Error.Success;
-                }
-                public void Flush() => _Loader.Reset();
             }
         }
     }

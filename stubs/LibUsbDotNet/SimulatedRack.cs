@@ -67,7 +67,7 @@ namespace LibUsbDotNet.Simulation
             _Version = version;
             _Uid = new byte[] { 0x53, 0x49, 0x4D, 0x38, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, (byte)(index >> 8), (byte)index };
             SerialNumber = "SIM" + Convert.ToHexString(_Uid, 8, 4);
-            Endpoints = new Dictionary<byte, IUsbEndpoint> { [0x82] = new InEndpoint(this), [0x01] = new OutEndpoint(this) };
+            Endpoints = new Dictionary<byte, IUsbEndpoint> { [0x82] = new InEndpoint(_Replies, Reset), [0x01] = new OutEndpoint(Handle, _Replies) };
             for (int i = 0; i < Channels; i++) _Ch[i] = new Channel();
             FactoryDefaults();
         }
@@ -83,35 +83,39 @@ namespace LibUsbDotNet.Simulation
             while (_Replies.TryTake(out _)) { }
         }
 
-        private sealed class OutEndpoint : IUsbEndpoint
+        /// <summary>Host to device: each write is handed to the device, whose reply (if any) is queued.</summary>
+        internal sealed class OutEndpoint : IUsbEndpoint
         {
-            private readonly SimulatedRack _Rack;
-            public OutEndpoint(SimulatedRack rack) => _Rack = rack;
+            private readonly Func<byte[], byte[]?> _Handle;
+            private readonly BlockingCollection<byte[]> _Replies;
+            public OutEndpoint(Func<byte[], byte[]?> handle, BlockingCollection<byte[]> replies) { _Handle = handle; _Replies = replies; }
             public Error Write(byte[] buffer, int timeout, out int transferLength)
             {
                 transferLength = buffer.Length;
-                var reply = _Rack.Handle(buffer);
-                if (reply != null) _Rack._Replies.Add(reply);
+                var reply = _Handle(buffer);
+                if (reply != null) _Replies.Add(reply);
                 return Error.Success;
             }
             public Error Read(byte[] buffer, int timeout, out int transferLength) { transferLength = 0; return Error.Io; }
             public void Flush() { }
         }
 
-        private sealed class InEndpoint : IUsbEndpoint
+        /// <summary>Device to host: the next queued reply, or Timeout after the timeout.</summary>
+        internal sealed class InEndpoint : IUsbEndpoint
         {
-            private readonly SimulatedRack _Rack;
-            public InEndpoint(SimulatedRack rack) => _Rack = rack;
+            private readonly BlockingCollection<byte[]> _Replies;
+            private readonly Action _Flush;
+            public InEndpoint(BlockingCollection<byte[]> replies, Action flush) { _Replies = replies; _Flush = flush; }
             public Error Write(byte[] buffer, int timeout, out int transferLength) { transferLength = 0; return Error.Io; }
             public Error Read(byte[] buffer, int timeout, out int transferLength)
             {
                 transferLength = 0;
-                if (!_Rack._Replies.TryTake(out var packet, Math.Max(0, timeout))) return Error.Timeout;
+                if (!_Replies.TryTake(out var packet, Math.Max(0, timeout))) return Error.Timeout;
                 transferLength = Math.Min(packet.Length, buffer.Length);
                 Array.Copy(packet, buffer, transferLength);
                 return Error.Success;
             }
-            public void Flush() => _Rack.Reset();
+            public void Flush() => _Flush();
         }
 
         // ------------------------------------------------------------------ dispatch
