@@ -9,9 +9,12 @@ var kinds = (Environment.GetEnvironmentVariable("LINLAB_SIM_SERIAL") ?? "m2,h2,p
 bool log = Environment.GetEnvironmentVariable("LINLAB_SIM_LOG") is "1" or "true";
 var devices = new List<SimDevice>();
 var lines = new List<string>();
-foreach (var kind in kinds)
+foreach (var entry in kinds)
 {
+    // "m2:3.11" plays a Motion 2 of that TYPE (e.g. a SliceScope 3.11 beside its condenser 3.12)
+    var kind = entry.Split(':')[0];
     var d = SimDevice.Start(kind);
+    if (entry.Contains(':')) d.Handle("TYPE\t" + entry.Split(':')[1]);
     // the folder run-with-devices.sh makes for this device (a PatchPad Evo rewrites its idProduct)
     if (Environment.GetEnvironmentVariable("LINLAB_SIM_USB_DIR") is { } usbDir) d.UsbDevicePath = Path.Combine(usbDir, $"9-{devices.Count + 1}");
     if (log) d.Traffic += (dev, req, rep) => Console.Error.WriteLine($"[{dev.Kind} {dev.PortName}] {req.Replace('\t', ' ')} -> {rep}");
