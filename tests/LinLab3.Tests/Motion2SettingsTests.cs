@@ -36,7 +36,7 @@ public class Motion2SettingsTests
                     lock (_Sent) _Sent.Add(request.Replace('\t', ' '));
             };
             DialogHelper.DialogOpened += Opened;
-            GlobalWindows.SettingsWindow!.Show();   // the wizards' dialogs belong to it
+            GlobalWindows.ShowSettingsWindow();     // the wizards' dialogs belong to it
         }
 
         private void Opened(object? sender, Window dialog)
