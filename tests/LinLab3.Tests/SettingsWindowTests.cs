@@ -24,6 +24,8 @@ public class SettingsWindowTests(ProgramMotion8Fixture _) : IDisposable
     /// <summary>Opens the settings window as the device tab's button does; returns its view model.</summary>
     private static SettingsViewModel Open()
     {
+        // one made by another test may list other devices: a new window and view model, over the devices found now
+        GlobalWindows.SettingsWindow?.Close();
         GlobalWindows.ShowSettingsWindow();
         Ui.WaitFor(() => GlobalWindows.SettingsWindow!.IsVisible);
         return (SettingsViewModel)GlobalWindows.SettingsWindow!.DataContext!;
