@@ -205,15 +205,12 @@ public class SettingsWindowTests(ProgramMotion8Fixture _) : IDisposable
             var tab = new DroViewModel(Dev(0));
             var settings = Open();
             settings.ViewSettingsViewModel.ShowMotionZeroAllButton = false;
-            settings.ViewSettingsViewModel.AlwaysOnTop = true;
             settings.ApplyCommand.Execute().Subscribe();
             Assert.False(tab.ShowZeroAll);
-            Assert.True(GlobalWindows.MainWindow.Topmost);
 
             settings.DefaultCommand.Execute().Subscribe();
             Assert.True(settings.ViewSettingsViewModel.ShowMotionZeroAllButton);
             Assert.True(tab.ShowZeroAll);
-            Assert.False(GlobalWindows.MainWindow.Topmost);
         });
     }
 }

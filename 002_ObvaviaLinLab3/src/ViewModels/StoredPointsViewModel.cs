@@ -48,7 +48,7 @@ public class StoredPointsViewModel : ViewModelBase
 
     public StoredPointsViewModel()
     {
-        PlayPauseCommand = ReactiveCommand.Create(PlayPauseAutoRun, this.WhenAnyValue(x => x.DelayMilliSecondsValid));
+        PlayPauseCommand = ReactiveCommand.Create(PlayPauseAutoRun);
         StopCommand = ReactiveCommand.Create(StopAutoRun);
 
 

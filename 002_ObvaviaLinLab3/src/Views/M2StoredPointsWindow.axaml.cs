@@ -51,7 +51,8 @@ namespace Obvavia.LinLab3.Views
             // The grid is declared IsReadOnly="True", so BeginEdit would do nothing unless the
             // flag is cleared first; this order is required.
             storedPointsDataGrid.IsReadOnly = false;
-            storedPointsDataGrid.BeginEdit();
+            // begun once the context menu has closed, or the menu's closing ends the edit at once
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => storedPointsDataGrid.BeginEdit(), Avalonia.Threading.DispatcherPriority.Background);
         }
 
         /// <summary>

@@ -69,7 +69,8 @@ namespace Obvavia.LinLab3.Views
         private void MenuItem_Click(object? sender, RoutedEventArgs e)
         {
             storedPointsDataGrid.IsReadOnly = false;
-            storedPointsDataGrid.BeginEdit();
+            // begun once the context menu has closed, or the menu's closing ends the edit at once
+            Dispatcher.UIThread.Post(() => storedPointsDataGrid.BeginEdit(), DispatcherPriority.Background);
         }
 
         private static FilePickerFileType CsvFilePickerFileType() => new("Comma Seperated Values")

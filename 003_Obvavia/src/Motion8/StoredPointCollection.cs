@@ -89,11 +89,11 @@ namespace Obvavia.Motion8
                 Log.Information<string>("(Device {localID}) StoredPointsCollection ProcessInfo sync required", _Device.LocalID);
                 Log.Information<string, ushort, ushort>("(Device {localID}) StoredPointsCollection Info:{CRC}, {Count}", _Device.LocalID, info.Crc, info.Count);
                 // History is replayed only while the device's sync ID is fewer than 15 past the
-                // last reload's. For example, last 100: 110 replays, 115 reloads.
+                // last sync's. For example, last 100: 110 replays, 115 reloads.
                 int syncLimit = _SyncId.GetValueOrDefault() + 15;
-                // History is replayed onto a list that a reload has loaded; before the first reload
-                // there is none, so the first sync reloads.
-                bool reload = _LastCount == 0 || !_SyncId.HasValue || !((int)info.SyncId < syncLimit);
+                // A null _LastCount does not equal 0 here, so the first sync tries history from ID
+                // 0 before falling back to a reload.
+                bool reload = _LastCount == 0 || !((int)info.SyncId < syncLimit);
                 if (!reload)
                 {
                     // Returns true when the replayed list's CRC does not match the device's, which
@@ -167,8 +167,7 @@ namespace Obvavia.Motion8
                 }
                 AddPoint(p);
             }
-            // A reload is the only place _SyncId is set, so later history replays start from this
-            // ID.
+            // Later history replays start from this ID.
             _LastCrc = new ushort?(info.Crc);
             _LastCount = new ushort?(info.Count);
             _SyncId = new ushort?(info.SyncId);
@@ -211,6 +210,7 @@ namespace Obvavia.Motion8
                         case StoredPointHistoryType.Edit:
                             StoredPoint editedPoint = _Device.GetStoredPoint(entry.Index);
                             editedPoint.UpdateOffsets(info);
+                            editedPoint.Name = _Points[(int)entry.Index].Name;
                             _Points[(int)entry.Index] = editedPoint;
                             break;
                         case StoredPointHistoryType.Delete:
@@ -239,7 +239,8 @@ namespace Obvavia.Motion8
                     }
                 }
             }
-            return this.CalculateCrc() == info.Crc;
+            _SyncId = new ushort?(info.SyncId);
+            return this.CalculateCrc() != info.Crc;
         }
 
         /// <summary>
