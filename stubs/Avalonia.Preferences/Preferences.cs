@@ -27,10 +27,11 @@ public class Preferences
         _Values = Load(_FilePath);
     }
 
+    /// <summary>A key that holds null counts as absent.</summary>
     public bool ContainsKey(string key)
     {
         lock (_Lock)
-            return _Values.ContainsKey(key);
+            return _Values[key] != null;
     }
 
     /// <summary>The stored value, or defaultValue when the key is missing or cannot be read as T.</summary>

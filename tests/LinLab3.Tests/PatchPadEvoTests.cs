@@ -40,7 +40,7 @@ public class PatchPadEvoTests
         });
         device.Dispose();
         Assert.Equal("40 1 4 1", sim.Get("THEME1 0"));
-        Assert.Equal("0 30", sim.Get("WHEELS"));
+        Assert.Equal("1 30", sim.Get("WHEELS"));
 
         device = Open(sim);
         Ui.Run(() =>
@@ -49,7 +49,7 @@ public class PatchPadEvoTests
             var boxes = Show(page);
             Assert.Equal(0x40u, page.Light_Brightness);
             Assert.Equal(PatchPadEvoLEDMode.PPE_LEDs_pulsed_Bright, ((dynamic)boxes[1].SelectedItem!).Value);
-            Assert.Equal(PatchPadEvoWheelAction.Action_None, ((dynamic)boxes[0].SelectedItem!).Value);
+            Assert.Equal(PatchPadEvoWheelAction.Action_Disable, ((dynamic)boxes[0].SelectedItem!).Value);
 
             page.Defaults();
             Assert.Equal(255u, page.Light_Brightness);

@@ -23,6 +23,16 @@ public class ProgramTests
     }
 
     [Fact]
+    public void ViewSettings_WithNoMotionDevice_AppliedThenOpenedAgain()
+    {
+        Ui.Run(() =>
+        {
+            new ViewSettingsViewModel().Apply();
+            Assert.Null(new ViewSettingsViewModel().SelectedDevice);
+        });
+    }
+
+    [Fact]
     public void TypeConverter_ShowsTheEnumValuesResourceText_OrItsKey()
     {
         Ui.Run(() =>

@@ -1164,7 +1164,7 @@ namespace Obvavia.LinLab3.ViewModels
                         var stepThree = new AlertDialogBuilderParams()
                         {
                             ContentHeader = DynamicResource.GetString("M2DeviceSettingsVM_AngleCalibrationHeader"),
-                            SupportingText = DynamicResource.GetString("M2DeviceSettingsVM_AngleCalibrationStep"),
+                            SupportingText = string.Format(DynamicResource.GetString("M2DeviceSettingsVM_AngleCalibrationStep"), 0),
                             StartupLocation = WindowStartupLocation.CenterOwner,
                             NegativeResult = new DialogResult("cancel"),
                             Borderless = true,

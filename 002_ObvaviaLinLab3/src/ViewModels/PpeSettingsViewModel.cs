@@ -66,13 +66,13 @@ namespace Obvavia.LinLab3.ViewModels
         public PpeSettingsViewModel()
             : base()
         {
-            // The order here defines WheelActionSelectedIndex. Index 0 must stay ClockwiseZUp
+            // The order here defines WheelActionSelectedIndex. Index 0 must stay Action_None
             // because Defaults selects index 0.
             _WheelActionList =
             [
-                GetFromWheelAction(PatchPadEvoWheelAction.ClockwiseZUp),
-                GetFromWheelAction(PatchPadEvoWheelAction.CounterClockwiseZUp),
                 GetFromWheelAction(PatchPadEvoWheelAction.Action_None),
+                GetFromWheelAction(PatchPadEvoWheelAction.Action_Enable),
+                GetFromWheelAction(PatchPadEvoWheelAction.Action_Disable),
             ];
 
             // The order here defines the LED mode indices, including the initial dark and light
@@ -352,9 +352,9 @@ namespace Obvavia.LinLab3.ViewModels
             }
 
             // Wheel Settings
-            WheelAction = PatchPadEvoWheelAction.ClockwiseZUp;
+            WheelAction = PatchPadEvoWheelAction.Action_None;
             WheelDisableTime = 0;
-            // Index 0 is ClockwiseZUp in _WheelActionList. This call also sets _WheelAction from
+            // Index 0 is Action_None in _WheelActionList. This call also sets _WheelAction from
             // that entry, so it must agree with the value assigned above.
             SetWheelActionSelectedIndex(0);
 

@@ -48,6 +48,15 @@ namespace Obvavia.LinLab3.ViewModels
                 }
             }
 
+            if (GlobalDevices.PatchPadEvoDevices != null)
+            {
+                foreach (PatchPadEvoDevice device in GlobalDevices.PatchPadEvoDevices)
+                {
+                    _DeviceViewModels.Add(new TabViewModel<SettingsViewModelBase>
+                        (() => $"{device.Description} ({device.ConnectionName})", new PpeSettingsViewModel(device)));
+                }
+            }
+
             if (GlobalDevices.Motion2Devices != null)
             {
                 foreach (Motion2Device device in GlobalDevices.Motion2Devices)
@@ -59,15 +68,6 @@ namespace Obvavia.LinLab3.ViewModels
                     _DeviceViewModels.Add(new TabViewModel<SettingsViewModelBase>
                         (() => (device.Description != null) ? $"{device.Description} ({device.ConnectionName})"
                                 : device.ConnectionName, new M2SettingsViewModel(device)));
-                }
-            }
-
-            if (GlobalDevices.PatchPadEvoDevices != null)
-            {
-                foreach (PatchPadEvoDevice device in GlobalDevices.PatchPadEvoDevices)
-                {
-                    _DeviceViewModels.Add(new TabViewModel<SettingsViewModelBase>
-                        (() => $"{device.Description} ({device.ConnectionName})", new PpeSettingsViewModel(device)));
                 }
             }
 

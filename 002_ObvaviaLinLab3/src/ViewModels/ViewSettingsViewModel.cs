@@ -94,7 +94,7 @@ public class ViewSettingsViewModel : SettingsViewModelBase
         GlobalPreferences.Set("ShowMotionZeroAllButton", _ShowMotionZeroAllButton);
         GlobalPreferences.Set("AlwaysOnTop", _AlwaysOnTop);
         GlobalPreferences.Set("UserFollowChoice", _UserFollowChoice);
-        GlobalPreferences.Set("SelectedDevice", _SelectedDevice);
+        if (_SelectedDevice != null) GlobalPreferences.Set("SelectedDevice", _SelectedDevice);
     }
 
     /// <summary>

@@ -7,9 +7,6 @@ namespace Obvavia.PatchPadEvo
 	{
 		Action_None = 0,
 		Action_Disable = 1,
-		Action_Enable = 2,
-		// Wheel directions named by LinLab 3 (002 PpeSettingsViewModel).
-		ClockwiseZUp = 3,
-		CounterClockwiseZUp = 4
+		Action_Enable = 2
 	}
 }
