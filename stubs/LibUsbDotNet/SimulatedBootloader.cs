@@ -24,13 +24,10 @@ namespace LibUsbDotNet.Simulation
     {
         /// <summary>The version of the firmware a programmed flash holds.</summary>
         private static readonly System.Version ProgrammedVersion = new(0, 11, 18);
-        private const double FirstBootSeconds = 3;
+        private const double FirstBootSeconds = 12; // longer than the program's 5 s wait before it finds the rack again
         private const uint FirstBootTotal = 120;
 
         private readonly Stopwatch _FirstBoot = new();
-
-        /// <summary>The firmware version the rack reports (LINLAB_SIM_M8_VERSION at start).</summary>
-        public System.Version Firmware { get => _Version; set => _Version = value; }
 
         /// <summary>(1,7): leaves the firmware, drops off the bus and comes back as the bootloader.</summary>
         private void EnterBootloader()

@@ -74,7 +74,7 @@ namespace LibUsbDotNet.Simulation
                 38 => I32s(0, 0, 0),
                 40 => I32s(1000, 100000),
                 41 => Ascii("Cube 1"), 42 => Ascii("Cube 2"), 43 => Ascii("Cube 3"),
-                45 => B(1), 46 => B(128),
+                45 => B(0), 46 => B(128),                            // auto-configuration off: the map above stays
                 49 => Enumerable.Range(0, Channels).SelectMany(_ => U16s(2048, 1148, 2948)).ToArray(), // zero, -90°, +90° readings
                 _ => new byte[Spec.TryGetValue(sub, out var s) && s.len > 0 ? s.len : 0],
             };

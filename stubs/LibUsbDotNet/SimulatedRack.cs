@@ -263,14 +263,13 @@ namespace LibUsbDotNet.Simulation
         {
             switch (sub)
             {
-                case 1: case 2: case 5: case 6: case 8: case 10: case 13: break; // accepted, nothing to model
+                case 8: case 10: case 13: break; // accepted, nothing to model
                 case 3: Len(a, 1); var f = a.U8(); Need(f <= 3 || f == 255); _Fan = f; break;
                 case 4: Len(a, 1); _BobPower = a.U8() != 0; break;
                 case 9: Len(a, 0); Put(r, (ushort)0); Put(r, (ushort)0); break;           // ACC fitted (none)
                 case 11: Len(a, 1); break;                                                  // lost-traffic reconnect
                 case 12: Len(a, 0, 1); if (a.Length == 1) _Logo = a.U8() != 0; else r.Add((byte)(_Logo ? 1 : 0)); break;
                 case 14: Len(a, 0); r.AddRange(new byte[3]); Put(r, 0u); Put(r, 0u); r.AddRange(new byte[2]); break; // ACC update info
-                case 15: Len(a, 0); r.Add(0); break;
                 case 16: Len(a, 0); r.AddRange(new byte[27]); break;                       // ACC link info: nothing linked
                 case 17: Len(a, 0); BobUpdateInfo(r); break;                                // BoB update info (SimulatedBootloader.cs)
                 case 18: Len(a, 0); FactoryDefaults(); break;

@@ -80,7 +80,4 @@ SENSTIME=100
             Get("VALVE R"), "0", F(Target, "0.0"), Enabled ? "1" : "0",
             F(_Bath * 100, "0"), F(p, "0.00"), F(i, "0.00"), F(d, "0.00"), stable.ToString(), "0");
     }
-
-    /// <summary>Bath and heater temperatures (for tests), after advancing the simulation.</summary>
-    public (double Bath, double Heater) Temperatures { get { Handle("W8KE"); lock (Sync) return (_Bath, _Heater); } }
 }

@@ -240,8 +240,7 @@ SAURONPOS=0
             };
 
         // Actions that only acknowledge
-        foreach (var name in new[] { "ZCAL", "SAURONCAL", "PPLRESET", "JOYCALC", "JOYCALR", "OBJU", "OBJD",
-                                     "FCAL 1", "FCAL 2", "FCAL 3", "FCAL 4", "FCAL 5", "FCAL 6" })
+        foreach (var name in new[] { "ZCAL", "SAURONCAL", "PPLRESET", "JOYCALC", "JOYCALR", "OBJU", "OBJD", "FCAL 5" })
             Commands[name] = _ => Ack;
 
         // Stored points

@@ -2,7 +2,7 @@
 // parsing in 003 PatchPadEvoInterface.cs and BasicConnectionSearch.CheckPatchPadEvoConnection
 // (VER is "x.y.z"). Holds a light and a dark theme (THEME: 8 colours, read back as ARGB hex;
 // THEME1: brightness hex, sound, LED mode, grid lines) and the wheel settings (WHEELS action
-// time); SAVE keeps them, DEFAULT restores the factory set.
+// time); DEFAULT restores the factory set.
 namespace LinLab.SerialDevices;
 
 public sealed class PatchPadEvoSim : SimDevice
@@ -23,14 +23,13 @@ THEME1 0=C8 1 2 1
 THEME1 1=64 1 1 1
 ";
 
-    readonly Dictionary<string, string> _Factory = new(), _Saved = new();
+    readonly Dictionary<string, string> _Factory = new();
     static readonly string[] Stored = { "WHEELS", "THEME 0", "THEME 1", "THEME1 0", "THEME1 1", "DESC" };
-    int _WheelX, _WheelY, _WheelZ;
 
     public PatchPadEvoSim() : base("ppe", Table)
     {
-        foreach (var k in Stored) _Factory[k] = _Saved[k] = Get(k);
-        Commands["V"] = _ => $"{_WheelX} {_WheelY} {_WheelZ} 0 0";
+        foreach (var k in Stored) _Factory[k] = Get(k);
+        Commands["V"] = _ => "0 0 0 0 0";
         Commands["THEME"] = a =>
         {
             if (a.Length == 0 || a[0] is not ("0" or "1")) return BadArgs;
@@ -50,13 +49,10 @@ THEME1 1=64 1 1 1
             Set($"THEME1 {a[0]}", $"{b:X2} {(I(a[2]) != 0 ? 1 : 0)} {I(a[3])} {(I(a[4]) != 0 ? 1 : 0)}");
             return Ack;
         };
-        Commands["SAVE"] = _ => { foreach (var k in Stored) _Saved[k] = Get(k); return Ack; };
+        Commands["SAVE"] = _ => Ack;
         Commands["DEFAULT"] = _ => { foreach (var k in Stored) Set(k, _Factory[k]); return Ack; };
     }
 
     protected override string? Validate(string key, string value) =>
         key == "WHEELS" && (I(value.Split(' ')[0]) is < 0 or > 2) ? OutOfRange : null;
-
-    /// <summary>Turns the simulated wheels (for tests and demos); V reports the counters.</summary>
-    public void TurnWheels(int x, int y, int z) { lock (Sync) { _WheelX += x; _WheelY += y; _WheelZ += z; } }
 }

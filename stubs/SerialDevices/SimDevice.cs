@@ -23,6 +23,7 @@ public abstract partial class SimDevice : IDisposable
     protected readonly object Sync = new();
     readonly System.Diagnostics.Stopwatch _Clock = System.Diagnostics.Stopwatch.StartNew();
     double _LastTime;
+    static int _Played;
 
     /// <summary>Short name used in environment variables and logs: m2, h2, ppe.</summary>
     public string Kind { get; }
@@ -49,6 +50,8 @@ public abstract partial class SimDevice : IDisposable
             if (ro) _ReadOnly.Add(name);
             if (text) _Text.Add(name);
         }
+        // each device played has a UID of its own: the table's, its last digits counting the devices
+        _Settings["UID"] = _Settings["UID"][..^4] + Interlocked.Increment(ref _Played).ToString("X4", Inv);
         RememberShipped();
         Commands["W8KE"] = _ => Ack;
         Commands["OBVAVIA"] = _ => "Y519";
@@ -82,7 +85,6 @@ public abstract partial class SimDevice : IDisposable
 
     /// <summary>Makes every later request named <paramref name="command"/> answer E,code.</summary>
     public void Reject(string command, int code) => _Rejects[command.Trim()] = code;
-    public void Accept(string command) => _Rejects.TryRemove(command.Trim(), out _);
 
     /// <summary>Reads a setting as the device holds it (space separated tokens).</summary>
     public string Get(string name) { lock (Sync) return _Settings[name]; }

@@ -9,7 +9,7 @@ namespace SerilogTraceListener;
 
 /// <summary>
 /// Forwards System.Diagnostics.Trace output to Serilog's static Log. Write collects text until
-/// WriteLine ends the line; TraceEvent maps the event type to a Serilog level.
+/// WriteLine ends the line.
 /// </summary>
 public class SerilogTraceListener : TraceListener
 {
@@ -32,36 +32,4 @@ public class SerilogTraceListener : TraceListener
         }
         Log.Write(LogEventLevel.Debug, "{TraceMessage:l}", line);
     }
-
-    public override void TraceEvent(TraceEventCache? eventCache, string source, TraceEventType eventType, int id, string? message)
-    {
-        Log.Write(ToLevel(eventType), "{TraceSource:l} {TraceMessage:l}", source, message);
-    }
-
-    public override void TraceEvent(TraceEventCache? eventCache, string source, TraceEventType eventType, int id, string? format, params object?[]? args)
-    {
-        string? message = args == null || args.Length == 0 || format == null ? format : string.Format(format, args);
-        TraceEvent(eventCache, source, eventType, id, message);
-    }
-
-    public override void Flush()
-    {
-        string line;
-        lock (_Pending)
-        {
-            line = _Pending.ToString();
-            _Pending.Clear();
-        }
-        if (line.Length > 0)
-            Log.Write(LogEventLevel.Debug, "{TraceMessage:l}", line);
-    }
-
-    private static LogEventLevel ToLevel(TraceEventType type) => type switch
-    {
-        TraceEventType.Critical => LogEventLevel.Fatal,
-        TraceEventType.Error => LogEventLevel.Error,
-        TraceEventType.Warning => LogEventLevel.Warning,
-        TraceEventType.Information => LogEventLevel.Information,
-        _ => LogEventLevel.Debug
-    };
 }

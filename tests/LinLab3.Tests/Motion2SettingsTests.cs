@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using LinLab.SerialDevices;
-using Material.Dialog;
 using Obvavia;
 using Obvavia.LinLab3;
 using Obvavia.LinLab3.ViewModels;
@@ -21,8 +20,7 @@ public class Motion2SettingsTests
         public readonly SimDevice Sim = SimDevice.Start("m2");
         public readonly Motion2Device Device;
         public readonly M2SettingsViewModel Vm;
-        public readonly List<Window> Dialogs = new();
-        public Action<int>? OnDialog;
+        public List<Window> Dialogs = new();
         private readonly List<string> _Sent = new();
 
         public Page()
@@ -35,14 +33,7 @@ public class Motion2SettingsTests
                 if (request.StartsWith("JOYCAL") || request.StartsWith("ANGLE C") || request.StartsWith("ZCAL"))
                     lock (_Sent) _Sent.Add(request.Replace('\t', ' '));
             };
-            DialogHelper.DialogOpened += Opened;
             GlobalWindows.ShowSettingsWindow();     // the wizards' dialogs belong to it
-        }
-
-        private void Opened(object? sender, Window dialog)
-        {
-            Dialogs.Add(dialog);
-            OnDialog?.Invoke(Dialogs.Count - 1);
         }
 
         public string[] Sent { get { lock (_Sent) return _Sent.ToArray(); } }
@@ -58,7 +49,6 @@ public class Motion2SettingsTests
 
         public void Dispose()
         {
-            DialogHelper.DialogOpened -= Opened;
             Device.Dispose();
             Sim.Dispose();
         }
@@ -90,12 +80,13 @@ public class Motion2SettingsTests
             using var page = new Page();
             page.Sim.Handle("PZ\t120000");                             // rear objective in focus at 1200 um
             Ui.WaitFor(() => page.Device.VolatileInfo!.Z == 120000);
-            page.OnDialog = i => { if (i == 1) page.Sim.Handle("PZ\t20000"); };   // front one at 200 um
+            var dialogs = Ui.AnswerDialogs("next");
+            page.Vm.FocusDisplacementCalibrationCommand.Execute().Subscribe();
+            Ui.WaitFor(() => dialogs.Count == 2);                     // the second step is open
+            page.Sim.Handle("PZ\t20000");                              // front one at 200 um
 
-            Ui.AnswerDialogs("next", "finish");
-            page.Run(page.Vm.FocusDisplacementCalibrationCommand, 2);
-
-            Assert.Equal(1000, page.Vm.ObjectiveDisplacementDistance);
+            Ui.AnswerDialogs("finish");
+            Ui.WaitFor(() => page.Vm.ObjectiveDisplacementDistance == 1000);
             page.Vm.Apply();
             Ui.WaitFor(() => page.Sim.Get("OBJDISP") == "100000");
         });
@@ -107,7 +98,7 @@ public class Motion2SettingsTests
         Ui.Run(() =>
         {
             using var page = new Page();
-            Ui.AnswerDialogs("cancel");
+            page.Dialogs = Ui.AnswerDialogs("cancel");
             page.Run(page.Vm.FocusDisplacementCalibrationCommand, 1);
             Assert.Equal(0, page.Vm.ObjectiveDisplacementDistance);
         });
@@ -122,7 +113,7 @@ public class Motion2SettingsTests
         Ui.Run(() =>
         {
             using var page = new Page();
-            Ui.AnswerDialogs(answers);
+            page.Dialogs = Ui.AnswerDialogs(answers);
             page.Run(page.Vm.JoystickCalibrationCommand, answers.Length);
             Assert.Equal(sent, page.Sent);
         });
@@ -136,7 +127,7 @@ public class Motion2SettingsTests
         Ui.Run(() =>
         {
             using var page = new Page();
-            Ui.AnswerDialogs(answers);
+            page.Dialogs = Ui.AnswerDialogs(answers);
             page.Run(page.Vm.AngleSensorCalibrationCommand, answers.Length);
             Assert.Equal(sent, page.Sent);
         });
@@ -151,7 +142,7 @@ public class Motion2SettingsTests
         Ui.Run(() =>
         {
             using var page = new Page();
-            Ui.AnswerDialogs("250", answers);
+            page.Dialogs = Ui.AnswerDialogs("250", answers);
             page.Run(page.Vm.ZFocusCalibrationCommand, answers.Length);
             Assert.Equal(sent, page.Sent);
         });
@@ -163,7 +154,7 @@ public class Motion2SettingsTests
         Ui.Run(() =>
         {
             using var page = new Page();
-            Ui.AnswerDialogs("25O", new[] { "next" });
+            page.Dialogs = Ui.AnswerDialogs("25O", new[] { "next" });
 
             page.Vm.ZFocusCalibrationCommand.Execute().Subscribe();
             Ui.WaitFor(() => page.Dialogs.Count == 1 && page.Dialogs[0].GetVisualDescendants().OfType<TextBlock>()

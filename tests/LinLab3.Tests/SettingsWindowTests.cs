@@ -1,7 +1,6 @@
 using System.Reactive.Linq;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
-using Material.Dialog;
 using Obvavia;
 using Obvavia.LinLab3;
 using Obvavia.LinLab3.ViewModels;
@@ -93,16 +92,16 @@ public class SettingsWindowTests(ProgramMotion8Fixture _) : IDisposable
         {
             var settings = Open();
             var page = Page(settings, 0);
-            // the rack's auto configuration gives device 1 channels 2-4 (Z, Y, X) and device 2 channels 5-8 (A, Z, Y, X)
-            page.DeviceType = DeviceType.MOC; // needs X, Y, Z and A
-            Assert.True(page.HasMessage);
-            Assert.Equal(DynamicResource.GetString("DeviceSettingsVM_NotAllConfigured"), page.Message);
+            // the rack's map gives device 1 channels 1-4 (X, Y, Z, A) and device 2 channels 5-7 (X, Y, Z)
+            Page(settings, 1).DeviceType = DeviceType.MOC; // needs X, Y, Z and A
+            Assert.True(Page(settings, 1).HasMessage);
+            Assert.Equal(DynamicResource.GetString("DeviceSettingsVM_NotAllConfigured"), Page(settings, 1).Message);
 
-            page.DeviceType = DeviceType.Micromanipulator; // X, Y, Z: all there
+            page.DeviceType = DeviceType.MOC; // X, Y, Z, A: all there
             Assert.False(page.HasMessage);
 
-            Page(settings, 1).DeviceType = DeviceType.Micromanipulator; // device 2 also has an A it does not use
-            Assert.True(Page(settings, 1).HasMessage);
+            page.DeviceType = DeviceType.Micromanipulator; // device 1 also has an A it does not use
+            Assert.True(page.HasMessage);
         });
     }
 
@@ -127,16 +126,14 @@ public class SettingsWindowTests(ProgramMotion8Fixture _) : IDisposable
         {
             var settings = Open();
             var rack = settings.Motion8RackViewModels[0].ViewModel;
-            rack.Auto = false;
-            Assert.Equal((Device.Device2, Axis.A), (rack.Channel5.Device, rack.Channel5.Axis));
-            rack.Channel5.DeviceSelectedIndex = 0; // "Device 1"
+            Assert.Equal((Device.Device1, Axis.A), (rack.Channel4.Device, rack.Channel4.Axis));
+            rack.Channel4.DeviceSelectedIndex = 1; // "Device 2"
             rack.LogoBrightness = 40;
             Ok(settings);
 
-            Assert.Contains(Rack.Mapping, m => m.Channel == BobChannel.Channel5 && m.Device == Device.Device1 && m.Axis == Axis.A);
-            Assert.True(Dev(0).HasA);
-            Assert.False(Dev(1).HasA);
-            Assert.False(Rack.GetAutoConfig());
+            Assert.Contains(Rack.Mapping, m => m.Channel == BobChannel.Channel4 && m.Device == Device.Device2 && m.Axis == Axis.A);
+            Assert.True(Dev(1).HasA);
+            Assert.False(Dev(0).HasA);
             Assert.Equal(40, Rack.GetLogoBrightness());
         });
     }
@@ -180,18 +177,12 @@ public class SettingsWindowTests(ProgramMotion8Fixture _) : IDisposable
             Assert.Equal(500, page.ObjectiveDisplacementDistance);
 
             double rear = device.DroData.Z.PositionMicrons;
-            seen = Ui.AnswerDialogs("next", "finish");
-            EventHandler<Window> moveToFront = (_, _) => { if (seen.Count == 2) device.Relative(Axis.Z, 100_000); }; // +1 mm
-            DialogHelper.DialogOpened += moveToFront;
-            try
-            {
-                page.FocusDisplacementCalibrationCommand.Execute().Subscribe();
-                Ui.WaitFor(() => page.ObjectiveDisplacementDistance != 500);
-            }
-            finally
-            {
-                DialogHelper.DialogOpened -= moveToFront;
-            }
+            seen = Ui.AnswerDialogs("next");
+            page.FocusDisplacementCalibrationCommand.Execute().Subscribe();
+            Ui.WaitFor(() => seen.Count == 2); // the second step is open
+            device.Relative(Axis.Z, 100_000); // +1 mm
+            Ui.AnswerDialogs("finish");
+            Ui.WaitFor(() => page.ObjectiveDisplacementDistance != 500);
             Assert.Equal(-1000, page.ObjectiveDisplacementDistance, 0);
             device.Absolute(Axis.Z, (int)(rear * 100));
         });

@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.ReactiveUI;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Material.Dialog;
 using Obvavia.LinLab3;
 
 // The tests share one simulated rack and one UI thread, so they run one at a time.
@@ -49,6 +48,9 @@ internal static class Ui
 
     public static T Run<T>(Func<T> func) => Session.Dispatch(func, CancellationToken.None).GetAwaiter().GetResult();
 
+    /// <summary>Answers the dialogs that have opened (AnswerDialogs), while WaitFor waits.</summary>
+    private static Action? _Answer;
+
     /// <summary>On the UI thread: runs its queued work until the condition holds; fails after the timeout.</summary>
     public static void WaitFor(Func<bool> condition, int timeoutMs = 10000)
     {
@@ -58,6 +60,7 @@ internal static class Ui
             if (DateTime.Now > until)
                 throw new TimeoutException("condition not met");
             Dispatcher.UIThread.RunJobs();
+            _Answer?.Invoke();
             Thread.Sleep(20);
         }
     }
@@ -70,37 +73,37 @@ internal static class Ui
     }
 
     /// <summary>
-    /// Answers each dialog that opens from now on with the next of these results, clicking the
-    /// dialog's button as a user would; typed, when given, goes first into its text field, if any.
-    /// Returns the headers of the dialogs seen.
+    /// Answers each dialog that opens from now on (a window the main or the settings window owns)
+    /// with the next of these results, clicking the dialog's button as a user would; typed, when
+    /// given, goes first into its text field, if any. Returns the dialogs seen; the one seen after
+    /// the last result stays open.
     /// </summary>
-    public static List<string> AnswerDialogs(params string[] results) => AnswerDialogs(null, results);
+    public static List<Window> AnswerDialogs(params string[] results) => AnswerDialogs(null, results);
 
     /// <remarks>No params here: with it, C# binds AnswerDialogs("yes") to this overload as typed text.</remarks>
-    public static List<string> AnswerDialogs(string? typed, string[] results)
+    public static List<Window> AnswerDialogs(string? typed, string[] results)
     {
-        var seen = new List<string>();
+        var seen = new List<Window>();
         var queue = new Queue<string>(results);
-        EventHandler<Window>? handler = null;
-        handler = (_, window) =>
+        _Answer = () =>
         {
-            seen.Add(window.Title ?? "");
-            if (queue.Count == 0)
+            var open = new Window?[] { GlobalWindows.MainWindow, GlobalWindows.SettingsWindow }.SelectMany(w => w?.OwnedWindows ?? []);
+            foreach (var window in open.Where(w => w.IsVisible).Except(seen).ToList())
             {
-                DialogHelper.DialogOpened -= handler;
-                return;
-            }
-            string result = queue.Dequeue();
-            Dispatcher.UIThread.Post(() =>
-            {
+                seen.Add(window);
+                if (queue.Count == 0)
+                {
+                    _Answer = null;
+                    return;
+                }
+                string result = queue.Dequeue();
                 var descendants = window.GetVisualDescendants().ToList();
                 if (typed != null && descendants.OfType<TextBox>().FirstOrDefault() is { } box)
                     box.Text = typed;
                 var button = descendants.OfType<Button>().First(b => Equals(b.Tag, result));
                 button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            });
+            }
         };
-        DialogHelper.DialogOpened += handler;
         return seen;
     }
 }

@@ -2,6 +2,7 @@
 // stand-in rack (which goes to its bootloader and back), and the Motion 2 update dialogues of 004
 // with the program's own image over the serial stand-in.
 using System.ComponentModel;
+using LibUsbDotNet.LibUsb;
 using LibUsbDotNet.Simulation;
 using LinLab.SerialDevices;
 using Obvavia;
@@ -33,26 +34,32 @@ public class UpdateTests
     public void Update_OfAnOldRack_RunsToComplete_ReportsTheExpectedVersion_KeepsItsSettings()
     {
         SimulatedHardware.EnsureStarted();
-        SimulatedHardware.Racks[0].Firmware = new Version(0, 11, 2);
+        var plugged = SimulatedHardware.Racks[0];
+        var old = new SimulatedRack(0, new Version(0, 11, 2)); // the same rack, with older firmware
+        UsbBus.Detach(plugged);
+        UsbBus.Attach(old);
         GlobalDevices.Dispose();
         GlobalDevices.FindAllMotion8();
         Assert.True(GlobalDevices.UpdateRequired);
         var device = GlobalDevices.Motion8RackRequiresUpdate!.Single().Devices[0];
-        string description = device.Description;
         device.Description = "Rig 3 PatchStar";
 
         var vm = Ui.Run(() => new UpdateViewModel());
         var states = new List<string>();
+        var finalising = new List<int>();
         vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName!.StartsWith("UpdateStateIs") && (bool)typeof(UpdateViewModel).GetProperty(e.PropertyName)!.GetValue(vm)!)
                 lock (states) states.Add(e.PropertyName[13..]);
+            if (e.PropertyName == nameof(vm.FinalisingProgress))
+                lock (states) finalising.Add(vm.FinalisingProgress);
         };
         Ui.Run(() => vm.UpdateCommand.Execute().Subscribe());
         WaitFor(() => vm.UpdateStateIsComplete || vm.UpdateStateIsError, 90000);
 
         Assert.Equal(new[] { "FindingLoaders", "Updating", "Finalising", "Complete" }, states.Distinct());
         Assert.Equal(100, vm.Progress);
+        Assert.Contains(finalising, p => p < 80); // the bar followed the rack's first boot before its last 20%
         var rack = GlobalDevices.Motion8Racks!.Single();
         Assert.Equal(GlobalDevices.ExpectedMotion8Version, rack.Version);
         Assert.False(GlobalDevices.UpdateRequired);
@@ -61,8 +68,9 @@ public class UpdateTests
         Assert.Equal(2, Ui.Run(() => new MainWindowViewModel().FilteredTabViewModels.Count()));
         // that main window lives as long as the program; its preference handler goes with the test
         GlobalPreferences.PreferenceChanged = null;
-        rack.Devices[0].Description = description;
         GlobalDevices.Dispose();
+        UsbBus.Detach(old);
+        UsbBus.Attach(plugged);
     }
 
     [Fact]

@@ -138,11 +138,7 @@ internal static class DialogWindow
             if (e.Key == Key.Escape)
                 window.Close();
         };
-        window.Opened += (_, _) =>
-        {
-            boxes.FirstOrDefault()?.Focus();
-            DialogHelper.RaiseDialogOpened(window);
-        };
+        window.Opened += (_, _) => boxes.FirstOrDefault()?.Focus();
 
         if (owner != null)
         {
