@@ -1,17 +1,38 @@
+using LibUsbDotNet.LibUsb;
+using LibUsbDotNet.Simulation;
 using Obvavia.Motion8;
 using Obvavia.Motion8.Exceptions;
 using Xunit;
 
 namespace LinLab3.Tests;
 
-/// <summary>One discovery of the simulated rack (stubs/LibUsbDotNet/SimulatedRack*.cs) for all tests.</summary>
+/// <summary>One discovery of a simulated rack (stubs/LibUsbDotNet/SimulatedRack*.cs) for all tests.</summary>
 public sealed class Motion8RackFixture : IDisposable
 {
-    /// <summary>The program's own connection, if another test made one, is released first: one host at a time.</summary>
-    public Motion8RackFixture() => Obvavia.LinLab3.GlobalDevices.Dispose();
+    private readonly SimulatedRack _Plugged, _Fresh = new(0, new Version(0, 11, 18));
 
-    public Motion8Rack Rack { get; } = Motion8Rack.GetDevices(true).Single();
-    public void Dispose() => Rack.Dispose();
+    /// <summary>
+    /// The program's own connection, if another test made one, is released first: one host at a time. The
+    /// rack is one just switched on (no stored-point history of other tests), as the program meets it at its start.
+    /// </summary>
+    public Motion8RackFixture()
+    {
+        Obvavia.LinLab3.GlobalDevices.Dispose();
+        SimulatedHardware.EnsureStarted();
+        _Plugged = SimulatedHardware.Racks[0];
+        UsbBus.Detach(_Plugged);
+        UsbBus.Attach(_Fresh);
+        Rack = Motion8Rack.GetDevices(true).Single();
+    }
+
+    public Motion8Rack Rack { get; }
+
+    public void Dispose()
+    {
+        Rack.Dispose();
+        UsbBus.Detach(_Fresh);
+        UsbBus.Attach(_Plugged);
+    }
 }
 
 [CollectionDefinition("Motion8 rack", DisableParallelization = true)]
