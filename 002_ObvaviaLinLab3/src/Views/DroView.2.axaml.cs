@@ -26,7 +26,7 @@ public partial class DroView : UserControl
         // it, and the axis readouts bind to its per-axis child view models.
         DataContext = new DroViewModel();
 
-        var gridHeightConverter = new GridHeightConverter();
+        var gridHeightConverter = new GridRowHeightBoolConverter();
         var typeDynamicResourceStringConverter = new TypeDynamicResourceStringConverter();
         // Registered under these keys so they are also available as resources. The bindings here
         // use the instances directly.
@@ -49,7 +49,7 @@ public partial class DroView : UserControl
         foreach (var rowFlag in new[] { "XEnabled", "YEnabled", "ZEnabled", "AEnabled", "CEnabled", "ShowObjectiveZeroAllRow", "FEnabled" })
         {
             var row = new RowDefinition();
-            row.Bind(RowDefinition.HeightProperty, new Binding(rowFlag) { Converter = gridHeightConverter });
+            row.Bind(RowDefinition.HeightProperty, new Binding("DataContext." + rowFlag) { Source = this, Converter = gridHeightConverter });
             main.RowDefinitions.Add(row);
         }
         main.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
@@ -344,14 +344,12 @@ public partial class DroView : UserControl
             }
         });
 
-        // The negative padding lets the icon grow past the button's inner padding, giving a larger
-        // glyph in the same 50x50 button.
         Styles.Add(new Style(x => x.OfType<MaterialIcon>().Class("ButtonIcon"))
         {
             Setters =
             {
                 new Setter(TemplatedControl.ForegroundProperty, Brushes.Black),
-                new Setter(TemplatedControl.PaddingProperty, new Thickness(-10))
+                new Setter(TemplatedControl.PaddingProperty, new Thickness(0))
             }
         });
 

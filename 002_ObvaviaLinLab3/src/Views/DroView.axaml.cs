@@ -7,10 +7,10 @@ namespace Obvavia.LinLab3.Views;
 public partial class DroView : UserControl
 {
     /// <summary>
-    /// Code-behind only loads its markup; behaviour lives in the bound view model.
+    /// Code-behind only builds its layout; behaviour lives in the bound view model.
     /// </summary>
     public DroView()
     {
-        InitializeComponent();
+        InitializeLayout();
     }
 }

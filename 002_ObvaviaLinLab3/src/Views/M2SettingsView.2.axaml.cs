@@ -6,8 +6,6 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 
-using ObvaviaShared.USBAbstraction;
-
 namespace Obvavia.LinLab3.Views
 {
     public partial class M2SettingsView : UserControl
@@ -15,13 +13,13 @@ namespace Obvavia.LinLab3.Views
         /// <summary>
         /// Matches any item type; all three templates build the same control.
         /// </summary>
-        internal static readonly FuncDataTemplate<object> StringTemplate1 =
+        public static readonly FuncDataTemplate<object> StringTemplate1 =
             new FuncDataTemplate<object>((_, _) => CreateStringTextBlock());
 
-        internal static readonly FuncDataTemplate<object> StringTemplate2 =
+        public static readonly FuncDataTemplate<object> StringTemplate2 =
             new FuncDataTemplate<object>((_, _) => CreateStringTextBlock());
 
-        internal static readonly FuncDataTemplate<object> StringTemplate3 =
+        public static readonly FuncDataTemplate<object> StringTemplate3 =
             new FuncDataTemplate<object>((_, _) => CreateStringTextBlock());
 
         /// <summary>
