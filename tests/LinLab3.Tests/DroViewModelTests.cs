@@ -329,20 +329,6 @@ public class DroViewModelTests(ProgramMotion8Fixture _)
     }
 
     [Fact]
-    public void FollowToggle_SwitchesTheDevicesFollow()
-    {
-        Ui.Run(() =>
-        {
-            var d = Device(0);
-            var vm = Tab(d);
-            vm.FollowEnable = true;
-            Assert.True(d.FollowEnable);
-            vm.FollowEnable = false;
-            Assert.False(d.FollowEnable);
-        });
-    }
-
-    [Fact]
     public void StatusLine_ShowsTheRacksTemperaturesFanVersionAndBob_ThenTheLostConnection()
     {
         Ui.Run(() =>

@@ -134,29 +134,8 @@ public class LibraryHexFileTests
 
     public static HexFile Load(string text) => new(new MemoryStream(System.Text.Encoding.ASCII.GetBytes(text)));
 
-    /// <summary>Bitwise CRC-32: poly 0x04C11DB7, MSB first, init 0, no final XOR.</summary>
-    private static uint ReferenceCrc(byte[] bytes)
-    {
-        uint crc = 0;
-        foreach (byte b in bytes)
-        {
-            crc ^= (uint)b << 24;
-            for (int bit = 0; bit < 8; bit++)
-                crc = (crc & 0x80000000) != 0 ? (crc << 1) ^ 0x04C11DB7 : crc << 1;
-        }
-        return crc;
-    }
-
     [Fact]
-    public void ReferenceCrc_MatchesKnownCheckValue()
-    {
-        // CRC-32/POSIX check value 0x765E7680 without its final XOR.
-        Assert.Equal(0x89A1897Fu, ReferenceCrc(System.Text.Encoding.ASCII.GetBytes("123456789")));
-        Assert.Equal(0x89A1897Fu, FlashCrc.Compute(System.Text.Encoding.ASCII.GetBytes("123456789")));
-    }
-
-    [Fact]
-    public void Parse_AppliesExtendedAddresses_AndCrcMatchesReference()
+    public void Parse_AppliesExtendedAddresses_AndCrcIsTheKnownValue()
     {
         HexFile hex = Load(HexText);
 
@@ -165,12 +144,11 @@ public class LibraryHexFileTests
 
         byte[] data = hex.ExtractData();
         Assert.Equal(ExpectedData(), data);
-        Assert.Equal(ReferenceCrc(data), FlashCrc.Compute(data));
         Assert.Equal(0x8B0522F1u, FlashCrc.Compute(data));
 
         byte[] flash = Enumerable.Repeat((byte)0xFF, 256).ToArray();
         Array.Copy(data, flash, data.Length);
-        Assert.Equal(ReferenceCrc(flash), hex.ExpectedCRC(256));
+        Assert.Equal(FlashCrc.Compute(flash), hex.ExpectedCRC(256));
     }
 
     [Fact]

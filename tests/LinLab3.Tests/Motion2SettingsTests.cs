@@ -98,9 +98,10 @@ public class Motion2SettingsTests
         Ui.Run(() =>
         {
             using var page = new Page();
+            page.Vm.ObjectiveDisplacementDistance = 250;              // a finished run would give 0: Z stays
             page.Dialogs = Ui.AnswerDialogs("cancel");
             page.Run(page.Vm.FocusDisplacementCalibrationCommand, 1);
-            Assert.Equal(0, page.Vm.ObjectiveDisplacementDistance);
+            Assert.Equal(250, page.Vm.ObjectiveDisplacementDistance);
         });
     }
 

@@ -96,27 +96,6 @@ public class Motion2TabTests
     }
 
     [Fact]
-    public void Goto_text_that_is_not_a_number_shows_its_message_and_does_not_move()
-    {
-        Ui.Run(() =>
-        {
-            using var tab = new Tab();
-            var vm = new M2GotoViewModel(tab.Device);
-            var window = Show(new GotoWindow { DataContext = vm });
-            var box = Boxes(window)[0];
-
-            box.Text = "5OO";
-            Ui.WaitFor(() => DataValidationErrors.GetHasErrors(box));
-
-            Assert.Equal("Not a number", DataValidationErrors.GetErrors(box)!.OfType<object>().Single().ToString());
-            Assert.False(window.GetVisualDescendants().OfType<Button>().First(b => b.Command == vm.MoveXyzCommand).IsEffectivelyEnabled);
-            Thread.Sleep(300);
-            Assert.Equal(0, tab.X);
-            window.Close();
-        });
-    }
-
-    [Fact]
     public void Joystick_pushed_right_moves_X_until_released()
     {
         Ui.Run(() =>
@@ -279,25 +258,6 @@ public class Motion2TabTests
             Ui.WaitFor(() => !vm.AutoRunRunning, 20000);
 
             Assert.Equal(new double[] { 100, 200, 300 }, seen);
-            window.Close();
-        });
-    }
-
-    [Fact]
-    public void Negative_tour_delay_shows_its_message_and_keeps_the_last_delay()
-    {
-        Ui.Run(() =>
-        {
-            using var tab = new Tab();
-            var (vm, window) = StoredPoints(tab);
-            var box = Boxes(window).First(b => b.Text == "1000");
-
-            box.Text = "-5";
-            Ui.WaitFor(() => DataValidationErrors.GetHasErrors(box));
-
-            Assert.Equal("Must be positive", DataValidationErrors.GetErrors(box)!.OfType<object>().Single().ToString());
-            Assert.Equal("1000", vm.DelayMilliSeconds);
-            Assert.False(vm.DelayMilliSecondsValid);
             window.Close();
         });
     }

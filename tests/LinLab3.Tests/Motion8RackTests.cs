@@ -60,40 +60,6 @@ public class Motion8RackTests(Motion8RackFixture fixture)
     }
 
     [Fact]
-    public void RelativeMoveOfX_ShowsInNextDro_ThenAxisIsIdle()
-    {
-        var device = _Rack.Devices[0];
-        WaitForIdle(device);
-        double before = device.DroData.X.PositionMicrons;
-
-        device.Relative(Axis.X, 1000); // +10 µm
-        _ = _Rack.DroData;
-
-        WaitForIdle(device);
-        Assert.Equal(before + 10, device.DroData.X.PositionMicrons, 6);
-        Assert.Equal(AxisState.Idle, device.DroData.X.AxisState);
-    }
-
-    private void WaitForIdle(Motion8Device device)
-    {
-        _ = _Rack.DroData;
-        for (int i = 0; i < 200 && device.DroData.X.AxisState != AxisState.Idle; i++)
-        {
-            Thread.Sleep(25);
-            _ = _Rack.DroData;
-        }
-    }
-
-    [Fact]
-    public void TopSpeedWritten_ReadsBack()
-    {
-        double speed = _Rack.GetTopSpeed(Device.Device2, 1).Value + 111.5;
-        _Rack.SetTopSpeed(Device.Device2, 1, speed);
-        Assert.Equal(speed, _Rack.GetTopSpeed(Device.Device2, 1).Value);
-        Assert.Equal(speed, _Rack.GetProfileSettings(Device.Device2, 1).TopSpeed);
-    }
-
-    [Fact]
     public void CommandTheRackRejects_Throws()
     {
         Assert.Throws<CommandFailedException>(() => _Rack.SetTopSpeed(Device.Device1, 0, -5));

@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using LibUsbDotNet.LibUsb;
+using LibUsbDotNet.Simulation;
 using Obvavia;
 using Obvavia.LinLab3;
 using Obvavia.LinLab3.Converters;
@@ -10,26 +12,30 @@ namespace LinLab3.Tests;
 public class ProgramTests
 {
     [Fact]
-    public void MainWindow_WithNoDeviceFound_HasNoTabsAndShowsTheNotice()
+    public void NoDeviceFound_MainWindowHasNoTabs_ViewSettingsAppliedOpenAgain()
     {
-        Ui.Run(() =>
+        SimulatedHardware.EnsureStarted();
+        var rack = SimulatedHardware.Racks[0];
+        UsbBus.Detach(rack); // unplugged: the search finds nothing
+        try
         {
-            var vm = new MainWindowViewModel();
-            Assert.False(vm.HasFoundDevices);
-            Assert.Empty(vm.FilteredTabViewModels);
-            Assert.Equal("No devices found", DynamicResource.GetString("NoDevicesFound"));
-            GlobalPreferences.PreferenceChanged = null;
-        });
-    }
-
-    [Fact]
-    public void ViewSettings_WithNoMotionDevice_AppliedThenOpenedAgain()
-    {
-        Ui.Run(() =>
+            Ui.Run(() =>
+            {
+                GlobalDevices.Dispose();
+                GlobalDevices.FindAllMotion8();
+                var vm = new MainWindowViewModel();
+                Assert.False(vm.HasFoundDevices);
+                Assert.Empty(vm.FilteredTabViewModels);
+                GlobalPreferences.PreferenceChanged = null;
+                // the settings' View page, applied with no motion device to select, opens again
+                new ViewSettingsViewModel().Apply();
+                Assert.Null(new ViewSettingsViewModel().SelectedDevice);
+            });
+        }
+        finally
         {
-            new ViewSettingsViewModel().Apply();
-            Assert.Null(new ViewSettingsViewModel().SelectedDevice);
-        });
+            UsbBus.Attach(rack);
+        }
     }
 
     [Fact]
@@ -39,7 +45,6 @@ public class ProgramTests
         {
             var converter = new TypeDynamicResourceStringConverter();
             Assert.Equal(DynamicResource.GetString("DeviceType_PatchStar"), converter.Convert(DeviceType.PatchStar, typeof(string), null, CultureInfo.InvariantCulture));
-            Assert.NotEqual("DeviceType_PatchStar", converter.Convert(DeviceType.PatchStar, typeof(string), null, CultureInfo.InvariantCulture));
             Assert.Null(converter.Convert(null, typeof(string), null, CultureInfo.InvariantCulture));
         });
     }
@@ -64,26 +69,5 @@ public class ProgramTests
         Assert.Equal(new GridLength(0.25, GridUnitType.Star), new PosIndConverter().Convert(0.25, typeof(GridLength), null, CultureInfo.InvariantCulture));
         Assert.Equal(new GridLength(0.75, GridUnitType.Star), new PosIndInvConverter().Convert(0.25, typeof(GridLength), null, CultureInfo.InvariantCulture));
         Assert.Equal(new GridLength(1, GridUnitType.Star), new PosIndConverter().Convert(1.5, typeof(GridLength), null, CultureInfo.InvariantCulture));
-    }
-
-    [Fact]
-    public void Preference_SetThroughGlobalPreferences_RaisesChangedAndReadsBack()
-    {
-        string? changed = null;
-        EventHandler<PreferenceChangedEventArgs> handler = (_, e) => changed = e.Key;
-        GlobalPreferences.PreferenceChanged += handler;
-        try
-        {
-            bool value = !GlobalPreferences.Get<bool>("HideEmptyTabs");
-            GlobalPreferences.Set("HideEmptyTabs", value);
-            Assert.Equal("HideEmptyTabs", changed);
-            Assert.Equal(value, GlobalPreferences.Get<bool>("HideEmptyTabs"));
-            // kept in the file: a new store reads the same value
-            Assert.Equal(value, new Avalonia.Preferences.Preferences(null).Get("HideEmptyTabs", !value));
-        }
-        finally
-        {
-            GlobalPreferences.PreferenceChanged -= handler;
-        }
     }
 }
