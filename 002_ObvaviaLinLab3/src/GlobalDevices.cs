@@ -637,7 +637,8 @@ namespace Obvavia.LinLab3
         /// <summary>
         /// Disposes the devices and empties the lists in place, leaving them non-null. Motion 8
         /// devices are cleared only when the rack list exists, because the devices belong to those
-        /// racks. The update lists are not touched here.
+        /// racks. Racks that need an update are disposed too but stay in their list; the other
+        /// update lists are not touched here.
         /// </summary>
         public static void Dispose()
         {
@@ -654,6 +655,13 @@ namespace Obvavia.LinLab3
                 if (_Motion8Devices != null)
                 {
                     _Motion8Devices.Clear();
+                }
+            }
+            if (_Motion8RackRequiresUpdate != null)
+            {
+                foreach (Motion8Rack rack in _Motion8RackRequiresUpdate)
+                {
+                    rack.Dispose();
                 }
             }
             if (_Motion2Devices != null)
