@@ -128,11 +128,12 @@ namespace Obvavia.LinLab3
             IFollow? device = sender as IFollow;
             // Zeroing happens only when a master is known and AutoZero is on. The follower is
             // zeroed against the master's current follow position.
-            if (device != null && _Master != null && _AutoZero == true)
+            IFollow? master = _Master;
+            if (device != null && master != null && _AutoZero == true)
             {
                 Serilog.Log.Information("FollowController  AutoZero: Device {Device}", device.LoggingDeviceName);
 
-                device.FollowZero(_Master.GetFollowPosition());
+                device.FollowZero(master.GetFollowPosition());
             }
         }
 
@@ -177,6 +178,10 @@ namespace Obvavia.LinLab3
             // Look for a motion 8 stage. Reset them all to not be follow master
             // then find the first one that is a stage and use it as the master
             // Reset all the other devices to not be follow master
+            if (GlobalDevices.Motion2Devices != null)
+                foreach (Motion2Device d in GlobalDevices.Motion2Devices)
+                    d.FollowMaster = false;
+
             if (GlobalDevices.Motion8Devices != null)
             {
                 // Every Motion8 device is cleared first, so at most one keeps FollowMaster set
@@ -185,7 +190,7 @@ namespace Obvavia.LinLab3
                     d.FollowMaster = false;
 
                 // The first stage in list order wins. Motion8 stages take priority over Motion2
-                // stages, because finding one returns before the Motion2 lists are touched.
+                // stages, because finding one returns before the Motion2 lists are searched.
                 foreach (Motion8Device d in GlobalDevices.Motion8Devices)
                 {
                     if (d.DeviceType.IsStage())
@@ -205,7 +210,7 @@ namespace Obvavia.LinLab3
             if (GlobalDevices.Motion2Devices != null)
             {
                 // This clearing is reached only when no Motion8 stage was found. If a Motion8
-                // master exists, Motion2 devices keep their current FollowMaster flag.
+                // master exists, Motion2 devices were already cleared above.
                 foreach (Motion2Device d in GlobalDevices.Motion2Devices)
                     d.FollowMaster = false;
 
@@ -222,6 +227,8 @@ namespace Obvavia.LinLab3
                         }
                 }
             }
+
+            _Master = null;
         }
 
         /// <summary>
@@ -231,12 +238,13 @@ namespace Obvavia.LinLab3
         /// <param name="e">Arguments sent with the event</param>
         private static void Timer_Elapsed(object? sender, ElapsedEventArgs e)
         {
+            IFollow? master = _Master;
             // Only attempt a move if we can get the lock 
-            if (_Lock != null && _Master != null && Monitor.TryEnter(_Lock))
+            if (_Lock != null && master != null && Monitor.TryEnter(_Lock))
                 try
                 {
                     // Get the grid position and compare it to the last position we looked at
-                    Xyz<int> masterPosition = _Master.GetFollowPosition();
+                    Xyz<int> masterPosition = master.GetFollowPosition();
 
                     // If the position has not changed then skip sending a new command
                     if (!masterPosition.Equals(_LastMasterPosition))

@@ -73,6 +73,24 @@ public class FollowTests(ProgramMotion8Fixture _)
     }
 
     [Fact]
+    public void MasterNoLongerAStage_LeavesNoMaster_AStageAgainIsMasterAgain()
+    {
+        Ui.Run(() =>
+        {
+            FollowController.FindMaster();
+            Assert.Same(Master, FollowController.Master);
+            Master.DeviceType = DeviceType.PatchStar;
+            FollowController.FindMaster();    // as on the device's type change
+            Assert.Null(FollowController.Master);
+            Assert.False(Master.FollowMaster);
+
+            Master.DeviceType = DeviceType.MMTP;
+            FollowController.FindMaster();
+            Assert.Same(Master, FollowController.Master);
+        });
+    }
+
+    [Fact]
     public void ThreePointCalibration_StoresTheMatrix_TheNextFollowMoveUses()
     {
         Ui.Run(() =>
