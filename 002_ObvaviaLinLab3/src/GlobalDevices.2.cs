@@ -389,8 +389,8 @@ public static class GlobalDevices
 
     public static void StartUpdate()
     {
-        // This flag is never cleared, so only the first call in the process starts an update and
-        // later calls do nothing.
+        // This flag is cleared only when an update fails, so otherwise only the first call in the
+        // process starts an update and later calls do nothing.
         if (_UpdateStarted == false)
         {
             _UpdateStarted = true;
@@ -415,6 +415,16 @@ public static class GlobalDevices
                 // Motion 8 lists were already refreshed inside Motion8Update when it did work.
                 FindAllLegacy();
                 UpdateComplete?.Invoke(null, EventArgs.Empty);
+            }).ContinueWith(t =>
+            {
+                if (t.Exception != null)
+                {
+                    Log.Error(t.Exception, "Global Devices Update failed");
+                    _UpdateErrors ??= new List<string>();
+                    _UpdateErrors.Add(t.Exception.GetBaseException().Message);
+                    _UpdateStarted = false;
+                    UpdateComplete?.Invoke(null, EventArgs.Empty);
+                }
             });
         }
     }
@@ -927,7 +937,7 @@ public static class GlobalDevices
             Log.Information("Global Devices Searching for M8 bootloaders attempt:{ATTEMPT}", i);
             Thread.Sleep(5000);
             _Bootloaders = EsUsbBootLoader.GetDevices();
-            if (_Bootloaders.Count >= expectedCount)
+            if (_Bootloaders.Count >= expectedCount || i == 4)
             {
                 break;
             }
