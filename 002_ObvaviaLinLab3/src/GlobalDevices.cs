@@ -759,6 +759,15 @@ namespace Obvavia.LinLab3
 
 
                     UpdateComplete?.Invoke(null, EventArgs.Empty);
+                }).ContinueWith(t =>
+                {
+                    if (t.Exception != null)
+                    {
+                        Log.Error(t.Exception, "Global Devices Update failed");
+                        _UpdateErrors ??= new List<string>();
+                        _UpdateErrors.Add(t.Exception.GetBaseException().Message);
+                        UpdateComplete?.Invoke(null, EventArgs.Empty);
+                    }
                 });
             }
         }
@@ -984,6 +993,19 @@ namespace Obvavia.LinLab3
                 catch (System.Exception ex)
                 {
                     Log.Error(ex, "Motion8Update error");
+                    if (_UpdateErrors == null)
+                    {
+                        _UpdateErrors = new List<string>();
+                    }
+                    _UpdateErrors.Add("Motion 8 update failed");
+                    try
+                    {
+                        FindAllMotion8();
+                    }
+                    catch (System.Exception scanEx)
+                    {
+                        Log.Error(scanEx, "Motion8Update rescan error");
+                    }
                 }
                 finally
                 {
@@ -1492,8 +1514,8 @@ namespace Obvavia.LinLab3
 
         /// <summary>
         /// Polls the USB ID count once a second for up to 30 seconds. It then opens bootloader
-        /// handles up to 5 times, 5 seconds apart. Handles from a short attempt are released, but
-        /// that list is still kept after the last try.
+        /// handles up to 5 times, 5 seconds apart. Handles from a short attempt are released,
+        /// except on the last try, whose list is kept open for flashing.
         /// </summary>
         private static bool Motion8FindBootloaders(int expectedCount)
         {
@@ -1519,7 +1541,7 @@ namespace Obvavia.LinLab3
                 Log.Information("Global Devices Searching for M8 bootloaders attempt:{ATTEMPT}", i);
                 Thread.Sleep(5000);
                 _Bootloaders = EsUsbBootLoader.GetDevices();
-                if (_Bootloaders.Count >= expectedCount)
+                if (_Bootloaders.Count >= expectedCount || i == 4)
                 {
                     break;
                 }
