@@ -5,6 +5,7 @@ using Obvavia.Motion8;
 using Obvavia.Motion8.Utils;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -210,27 +211,27 @@ namespace Obvavia.LinLab3.Util
         {
             string name = line[0];
 
-            // double.TryParse uses the current culture, so a comma decimal separator would have
-            // split the row earlier.
-            if (!double.TryParse(line[1], out double axis0))
+            // Numbers are parsed with the invariant culture, which matches the format WriteFile
+            // produces.
+            if (!double.TryParse(line[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double axis0))
             {
                 CannotParseError("floating point number", number, 2);
                 return;
             }
 
-            if (!double.TryParse(line[2], out double axis1))
+            if (!double.TryParse(line[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double axis1))
             {
                 CannotParseError("floating point number", number, 3);
                 return;
             }
 
-            if (!double.TryParse(line[3], out double axis2))
+            if (!double.TryParse(line[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double axis2))
             {
                 CannotParseError("floating point number", number, 4);
                 return;
             }
 
-            if (!double.TryParse(line[4], out double axis3))
+            if (!double.TryParse(line[4], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double axis3))
             {
                 CannotParseError("floating point number", number, 5);
                 return;
@@ -272,7 +273,7 @@ namespace Obvavia.LinLab3.Util
 
                     foreach (StoredPointViewModel point in viewModel.Points)
                     {
-                        await streamWriter.WriteLineAsync($"{point.Name}, {point.Position0}, {point.Position1}, {point.Position2}, {point.Position3}, {point.CategoryID},");
+                        await streamWriter.WriteLineAsync(FormattableString.Invariant($"{point.Name}, {point.Position0}, {point.Position1}, {point.Position2}, {point.Position3}, {point.CategoryID},"));
                     }
                 }
             }
@@ -433,19 +434,19 @@ namespace Obvavia.LinLab3.Util
         {
             string name = line[0];
 
-            if (!double.TryParse(line[1], out double x))
+            if (!double.TryParse(line[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double x))
             {
                 CannotParseError("floating point number", number, 2);
                 return;
             }
 
-            if (!double.TryParse(line[2], out double y))
+            if (!double.TryParse(line[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double y))
             {
                 CannotParseError("floating point number", number, 3);
                 return;
             }
 
-            if (!double.TryParse(line[3], out double z))
+            if (!double.TryParse(line[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double z))
             {
                 CannotParseError("floating point number", number, 4);
                 return;
@@ -483,7 +484,7 @@ namespace Obvavia.LinLab3.Util
 
                     foreach (M2StoredPointViewModel point in viewModel.Points)
                     {
-                        await streamWriter.WriteLineAsync($"{point.Name}, {point.X}, {point.Y}, {point.Z}, {point.CategoryID},");
+                        await streamWriter.WriteLineAsync(FormattableString.Invariant($"{point.Name}, {point.X}, {point.Y}, {point.Z}, {point.CategoryID},"));
                     }
                 }
             }
