@@ -10,6 +10,7 @@ using Obvavia.LinLab3.Util;
 using Obvavia.LinLab3.ViewModels;
 using Obvavia.LinLab3.Views;
 using Obvavia.Motion2;
+using System.Globalization;
 
 namespace LinLab3.Tests;
 
@@ -287,6 +288,31 @@ public class Motion2TabTests
             Assert.Equal(new double[] { 100, 200, 300, 100, 200, 300 }, vm.Points.Select(p => p.X));
             Assert.Equal("middle", vm.Points[4].Name);
             window.Close();
+        });
+    }
+
+    [Fact]
+    public void Export_under_a_decimal_comma_reads_back_the_same_point()
+    {
+        Ui.Run(() =>
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            try
+            {
+                using var tab = new Tab();
+                tab.Device.AddStoredPoint(new Xyz<int>(10050, 20025, 0));
+                var vm = new M2StoredPointsViewModel(tab.Device);
+                Ui.WaitFor(() => vm.Points.Count == 1);
+                var file = PathFile(Path.GetTempFileName());
+
+                M2StoredPointsFile.WriteFile(file, vm);
+                Ui.WaitFor(() => File.ReadAllLines(file.Path.LocalPath).Length == 2);
+                var imported = new M2StoredPointsFile();
+                Assert.True(Task.Run(() => imported.Load(file)).Result);
+                Assert.Equal((100.5, 200.25), (imported.Points[0].Position0, imported.Points[0].Position1));
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
         });
     }
 

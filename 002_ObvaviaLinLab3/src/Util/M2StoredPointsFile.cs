@@ -4,6 +4,7 @@ using Obvavia.Motion2;
 using Obvavia.Motion8.Utils;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading.Tasks;
 
 namespace Obvavia.LinLab3.Util;
@@ -74,7 +75,7 @@ class M2StoredPointsFile
                 {
                     // Names holding a comma would write extra columns and fail the five-column
                     // check on reload.
-                    await sw.WriteLineAsync($"{vm.Name}, {vm.X}, {vm.Y}, {vm.Z}, {vm.CategoryID},");
+                    await sw.WriteLineAsync(FormattableString.Invariant($"{vm.Name}, {vm.X}, {vm.Y}, {vm.Z}, {vm.CategoryID},"));
                 }
             }
         }
@@ -136,22 +137,22 @@ class M2StoredPointsFile
         string name = line[0];
         double x, y, z;
 
-        // Parsing uses the current culture, so a decimal comma locale reads "1.5" differently.
-        if (!double.TryParse(line[1], out x))
+        // Parsing uses the invariant culture, matching how WriteFile formats the numbers.
+        if (!double.TryParse(line[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out x))
         {
             CannotParseError("floating point number", number, 2);
             return;
         }
 
 
-        if (!double.TryParse(line[2], out y))
+        if (!double.TryParse(line[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out y))
         {
             CannotParseError("floating point number", number, 3);
             return;
         }
 
 
-        if (!double.TryParse(line[3], out z))
+        if (!double.TryParse(line[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out z))
         {
             CannotParseError("floating point number", number, 4);
             return;
