@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.ComponentModel;
+using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Platform.Storage;
@@ -283,6 +284,10 @@ public class StoredPointsTests(Motion8RackFixture fixture)
             var good = Load(header + "P1, 1.5, -2, 0, 0, 2,\n\n  P2 ,1,2,3,4,255\n", true);
             Assert.Equal(new[] { "P1", "P2" }, good.Points.Select(p => p.Name));
             Assert.Equal((1.5, -2.0, (byte)2), (good.Points[0].Position0, good.Points[0].Position1, good.Points[0].CategoryID));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");   // a decimal comma
+            try { Assert.Equal(1.5, Load(header + "P1, 1.5, -2, 0, 0, 2,\n", true).Points[0].Position0); }
+            finally { CultureInfo.CurrentCulture = culture; }
 
             Assert.Equal("Invalid header", Load("Label, Axis0 (X), Axis1 (Y), Axis2 (Z), Axis3 (A), Category,\n", false).Errors.Single());
             Assert.Equal("Invalid line: P1, 1, 2, 3, 4", Load(header + "P1, 1, 2, 3, 4,\n", false).Errors.Single());

@@ -4,6 +4,7 @@ using Obvavia.Motion8;
 using Obvavia.Motion8.Utils;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 
@@ -79,7 +80,7 @@ namespace Obvavia.LinLab3.Util
                 foreach (StoredPointViewModel point in viewModel.Points)
                 {
                     await writer.WriteLineAsync(
-                        $"{point.Name}, {point.Position0}, {point.Position1}, {point.Position2}, {point.Position3}, {point.CategoryID},");
+                        FormattableString.Invariant($"{point.Name}, {point.Position0}, {point.Position1}, {point.Position2}, {point.Position3}, {point.CategoryID},"));
                 }
             }
         }
@@ -173,25 +174,25 @@ namespace Obvavia.LinLab3.Util
         {
             string name = line[0];
 
-            if (!double.TryParse(line[1], out double position0))
+            if (!double.TryParse(line[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double position0))
             {
                 CannotParseError("floating point number", number, 2);
                 return;
             }
 
-            if (!double.TryParse(line[2], out double position1))
+            if (!double.TryParse(line[2], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double position1))
             {
                 CannotParseError("floating point number", number, 3);
                 return;
             }
 
-            if (!double.TryParse(line[3], out double position2))
+            if (!double.TryParse(line[3], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double position2))
             {
                 CannotParseError("floating point number", number, 4);
                 return;
             }
 
-            if (!double.TryParse(line[4], out double position3))
+            if (!double.TryParse(line[4], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double position3))
             {
                 CannotParseError("floating point number", number, 5);
                 return;
