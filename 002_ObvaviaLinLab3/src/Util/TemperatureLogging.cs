@@ -100,6 +100,7 @@ namespace Obvavia.LinLab3.Util
 
                                 csvWriter.WriteRecord(log);
                                 csvWriter.NextRecord();
+                                csvWriter.Flush();
                             }
 
                             // 10000 ms means one row about every ten seconds.
