@@ -1,5 +1,6 @@
 using System;
 using System.Reactive;
+using System.Reactive.Concurrency;
 using System.Timers;
 using ReactiveUI;
 using Obvavia.LinLab3.Util;
@@ -88,7 +89,7 @@ namespace Obvavia.LinLab3.ViewModels
             _MinimumTargetDelta = 2000.0;
             _Timer = new Timer();
             _Timer.Interval = 100.0;
-            // Elapsed runs on a thread-pool thread, so the delta properties are raised off the UI
+            // Elapsed runs on a thread-pool thread, so each tick's work is scheduled onto the UI
             // thread.
             _Timer.Elapsed += Timer_Elapsed;
         }
@@ -161,6 +162,11 @@ namespace Obvavia.LinLab3.ViewModels
         /// panel is hidden or no master exists, so a step change or a lost master ends polling.
         /// </summary>
         private void Timer_Elapsed(object? sender, ElapsedEventArgs e)
+        {
+            RxApp.MainThreadScheduler.Schedule(() => PollMaster());
+        }
+
+        private void PollMaster()
         {
             if (!DisplayDelta || FollowController.Master == null)
             {
