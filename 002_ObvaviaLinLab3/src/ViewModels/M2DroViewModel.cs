@@ -1139,6 +1139,7 @@ namespace Obvavia.LinLab3.ViewModels
                     // both are set.
                     _HasObjective = !condenserInfo.XLowerLimit || !condenserInfo.XUpperLimit;
                     this.RaisePropertyChanged(nameof(HasObjective));
+                    this.RaisePropertyChanged(nameof(ShowObjectiveZeroAllRow));
 
                     this.RaisePropertyChanged(nameof(CEnabled));
                 }
