@@ -1375,12 +1375,13 @@ namespace Obvavia.LinLab3.ViewModels
             bool reset = false;
             if (_Device != null && _Settings != null)
             {
-                // The device type is written before the reset check, so the check runs against the
-                // type the device now reports as well as the edited type.
+                // The type the device reported is kept before the new type is written, so the
+                // check runs against the previous type as well as the edited type.
                 if (_Settings.DeviceType != DeviceType)
                 {
+                    var oldType = _Device.DeviceType;
                     _Device.DeviceType = DeviceType;
-                    if (_Device.DeviceType.PPLResetTypes() || DeviceType.PPLResetTypes())
+                    if (oldType.PPLResetTypes() || DeviceType.PPLResetTypes())
                     {
                         reset = true;
                     }
