@@ -163,6 +163,7 @@ namespace Obvavia.LinLab3.ViewModels
                 {
                     if(val < 0)
                     {
+                        MoveDistanceValid = false;
                         // Negative distances are rejected; the resource key points direction to
                         // the sign of the speed instead.
                         throw new DataValidationException(DynamicResource.GetString("MustBePositiveMakeSpeedNegative"));
@@ -423,9 +424,9 @@ namespace Obvavia.LinLab3.ViewModels
 
                     if (remaining.HasValue)
                     {
-                        // The displayed remaining distance is computed as the raw distance minus
-                        // the polled value, converted to microns.
-                        _RemainingDistance = (_RawMoveDistance - remaining.Value).M8RawToMicrons();
+                        // The displayed remaining distance is the polled value, converted to
+                        // microns.
+                        _RemainingDistance = remaining.Value.M8RawToMicrons();
                         this.RaisePropertyChanged(nameof(RemainingDistance));
                         SetProgress(remaining.Value);
                     }
