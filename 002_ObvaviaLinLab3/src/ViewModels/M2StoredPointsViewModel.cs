@@ -37,6 +37,7 @@ public class M2StoredPointsViewModel : ViewModelBase
     /// 0 by the worker loop.
     /// </summary>
     private int? _AutoRunNextIndex;
+    private readonly object _AutoRunLock = new object();
     private int _AutoRunCycles;
     private bool _AutoRunRunning;
     private bool _AutoRunIndefinitely;
@@ -472,11 +473,11 @@ public class M2StoredPointsViewModel : ViewModelBase
         if (_AutoRun.IsBusy)
         {
             _AutoRun.CancelAsync();
+            _AutoRunRunning = false;
         }
         else
         {
             _AutoRun.RunWorkerAsync();
-            // Pausing does not clear this flag here; it is cleared only by StopAutoRun.
             _AutoRunRunning = true;
         }
 
@@ -494,7 +495,11 @@ public class M2StoredPointsViewModel : ViewModelBase
     /// </summary>
     private void StopAutoRun(bool stopRequested)
     {
-        _AutoRunNextIndex = 0;
+        lock (_AutoRunLock)
+        {
+            _AutoRunRunning = false;
+            _AutoRunNextIndex = 0;
+        }
         AutoRunCycles = 0;
         this.RaisePropertyChanged(nameof(CyclesMessage));
 
@@ -577,8 +582,14 @@ public class M2StoredPointsViewModel : ViewModelBase
 
                 // The worker clears a point's highlight flags itself only as it leaves the point,
                 // so cancelling between these steps leaves them to StopAutoRun.
-                _Device.Interface.GotoMemoryPoint((int)_AutoRunNextIndex);
-                Points[(int)_AutoRunNextIndex].IsAutoRunTarget = true;
+                int ix = (int)_AutoRunNextIndex;
+                M2StoredPointViewModel? point = Dispatcher.UIThread.InvokeAsync<M2StoredPointViewModel?>(() => ix < Points.Count ? Points[ix] : null).Result;
+                if (point == null)
+                {
+                    continue;
+                }
+                _Device.Interface.GotoMemoryPoint(ix);
+                point.IsAutoRunTarget = true;
 
                 // Without this short pause, IsMoving can still read false before the move starts
                 // and the wait below would end at once.
@@ -590,14 +601,20 @@ public class M2StoredPointsViewModel : ViewModelBase
                     System.Threading.Thread.Sleep(10);  // Give time to complete move
                 }
 
-                Points[(int)_AutoRunNextIndex].IsAutoRunTarget = false;
-                Points[(int)_AutoRunNextIndex].IsAutoRunWaitingAt = true;
+                point.IsAutoRunTarget = false;
+                point.IsAutoRunWaitingAt = true;
                 // The delay is read on each visit, so changing it mid-tour applies from the next
                 // point on.
                 System.Threading.Thread.Sleep(_DelayMilliSeconds); // Pause while at point
 
-                Points[(int)_AutoRunNextIndex].IsAutoRunWaitingAt = false;
-                _AutoRunNextIndex = _AutoRunNextIndex + 1;
+                point.IsAutoRunWaitingAt = false;
+                lock (_AutoRunLock)
+                {
+                    if (_AutoRunRunning)
+                    {
+                        _AutoRunNextIndex = ix + 1;
+                    }
+                }
             }
         }
     }
