@@ -51,7 +51,7 @@ public class StoredPointViewModel : ViewModelBase
     /// Marks the point as needing saving only on a real change, so re-selecting the same category
     /// causes no write.
     /// </summary>
-    public byte CategoryID { get => _Point.CategoryId; set { if (_Point.CategoryId != value) { _NeedsSaving = true; _Point.CategoryId = value; this.RaisePropertyChanged(nameof(CategoryID)); } } }
+    public byte CategoryID { get => _Point.CategoryId; set { if (_Point.CategoryId != value) { NeedsSaving = true; _Point.CategoryId = value; this.RaisePropertyChanged(nameof(CategoryID)); } } }
     public uint OtherFlags => _Point.OtherFlags;
     /// <summary>
     /// A name change does not set NeedsSaving.
