@@ -419,7 +419,7 @@ public class StoredPointsViewModel : ViewModelBase
     private void PlayPauseAutoRun()
     {
         this.RaisePropertyChanged(nameof(CyclesMessage));
-        if (_AutoRun.IsBusy) _AutoRun.CancelAsync();
+        if (_AutoRun.IsBusy) { _AutoRun.CancelAsync(); _AutoRunRunning = false; }
         else
         {
             _AutoRun.RunWorkerAsync();
@@ -493,8 +493,14 @@ public class StoredPointsViewModel : ViewModelBase
 
                 // Moves by list index, not by point Id, so list order must match the device's
                 // stored order.
+                StoredPointViewModel? target = null;
+                Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    if (_AutoRunNextIndex < Points.Count) target = Points[(int)_AutoRunNextIndex];
+                }).Wait();
+                if (target == null) continue;
                 _Motion8.GotoStoredPoint((ushort)_AutoRunNextIndex);
-                Points[(int)_AutoRunNextIndex].IsAutoRunTarget = true;
+                target.IsAutoRunTarget = true;
 
                 // Gives the move time to show up in IsMoving before polling, so the wait does not
                 // end before motion starts.
@@ -504,11 +510,11 @@ public class StoredPointsViewModel : ViewModelBase
                     Thread.Sleep(10);
                 }
 
-                Points[(int)_AutoRunNextIndex].IsAutoRunTarget = false;
-                Points[(int)_AutoRunNextIndex].IsAutoRunWaitingAt = true;
+                target.IsAutoRunTarget = false;
+                target.IsAutoRunWaitingAt = true;
                 // The delay is read at each point, so an edit takes effect at the next wait.
                 Thread.Sleep(_DelayMilliSeconds);
-                Points[(int)_AutoRunNextIndex].IsAutoRunWaitingAt = false;
+                target.IsAutoRunWaitingAt = false;
 
                 _AutoRunNextIndex++;
             }
