@@ -29,7 +29,7 @@ public class TabViewModel<T> : ViewModelBase, INotifyPropertyChanged
         _Id = Guid.NewGuid();
     }
 
-    public TabViewModel(string header, T viewModel)
+    public TabViewModel(string header, T viewModel) : this()
     {
         _Header = header;
         ViewModel = viewModel;
