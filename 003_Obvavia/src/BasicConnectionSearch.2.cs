@@ -259,6 +259,9 @@ public static partial class BasicConnectionSearch
 			}
 
 			_SearchResult = null;
+			_Motion2Devices = null;
+			_Motion2DevicesPorts = null;
+			_Heater2Devices = null;
 		}
 
 		ConcurrentBag<BasicConnectionSearchResult> result = [];
@@ -282,11 +285,18 @@ public static partial class BasicConnectionSearch
 				// A port that does not answer at its current baud rate is reopened at 9600 and
 				// probed once more; if it still gives nothing it is disposed and left out of the
 				// results.
-				port.Close();
-				port.BaudRate = 9600;
-				port.TryOpen();
+				try
+				{
+					port.Close();
+					port.BaudRate = 9600;
+					port.TryOpen();
 
-				portResult = CheckConnection(port);
+					portResult = CheckConnection(port);
+				}
+				catch (Exception ex)
+				{
+					Serilog.Log.Warning(ex, "Search: {port} could not be probed at 9600", port.ConnectionName);
+				}
 
 				if (portResult.IsEmpty == false)
 				{
@@ -361,7 +371,7 @@ public static partial class BasicConnectionSearch
 						if (int.TryParse(PplVerRegex().Replace(Pid, string.Empty), NumberStyles.Any, CultureInfo.GetCultureInfo("en-US"), out int _))
 						{
 							//Divide the string in 3
-							var pplVersionString = Pid.Split();
+							var pplVersionString = Pid.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
 
 							//MCM versions are only 1 number so verify by count of strings
 							if (pplVersionString.Length == 1)
