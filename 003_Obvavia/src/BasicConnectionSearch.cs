@@ -244,7 +244,7 @@ public static partial class BasicConnectionSearch
 
 				if (r.Type == 51 && r.PplVersion != null)
 				{
-					if (string.Compare($"{r.PplVersion.Major}.{r.PplVersion.Minor}.{r.PplVersion.Build}", version) < 0)
+					if (r.PplVersion < new Version(version))
 					{
 						ports.Add(r.Connection);
 					}
