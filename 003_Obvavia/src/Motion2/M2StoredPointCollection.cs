@@ -53,8 +53,9 @@ namespace Obvavia.Motion2
                     else
                     {
                         // The index wasn't an integer, so most likely our reading of the data got mixed up.
-                        // Don't increment the index so that we try again.
+                        // Abandon this pass; the hash is not stored, so the next poll tries again.
                         Log.Information("(Device {localID}) StoredPointsCollection ProcessInfo point load failed", _Device.ConnectionName);
+                        return;
                     }
                 }
 
