@@ -101,11 +101,11 @@ namespace Obvavia.Motion8.Backup
         {
             SettingDevice settings = new SettingDevice();
 
-            settings.Type = GetDeviceValueOrNull(rack.GetDeviceType, device);
-            settings.SubType = GetDeviceValueOrNull(rack.GetDeviceSubType, device);
-            settings.HasMOC = GetDeviceValueOrNull(rack.GetHasMOC, device);
+            settings.Type = GetDeviceValueOrNullValueType(rack.GetDeviceType, device);
+            settings.SubType = GetDeviceValueOrNullValueType(rack.GetDeviceSubType, device);
+            settings.HasMOC = GetDeviceValueOrNullValueType(rack.GetHasMOC, device);
             settings.Description = GetDeviceValueOrNull(rack.GetDescription, device);
-            settings.AxesUsed = GetDeviceValueOrNull(rack.GetAxesUsed, device);
+            settings.AxesUsed = GetDeviceValueOrNullValueType(rack.GetAxesUsed, device);
 
             settings.Axis = new List<Tuple<Axis, SettingAxis>>();
             // Adds one entry per Axis enum member, whether or not AxesUsed includes that axis.
@@ -154,6 +154,16 @@ namespace Obvavia.Motion8.Backup
             }
             catch { }
             return default;
+        }
+
+        static T? GetDeviceValueOrNullValueType<T>(Func<Device, DeviceValue<T>> getFunction, Device device) where T : struct
+        {
+            try
+            {
+                return getFunction(device).Value;
+            }
+            catch { }
+            return null;
         }
 
         static T GetOrNull<T>(Func<Device, T> getFunction, Device device)
