@@ -1448,7 +1448,7 @@ namespace Obvavia.Motion8
                 _Device.Write(writeInfo);
                 var c = new CancellationTokenSource();
                 await writeInfo.AwaitResponseAsync(100, c.Token);
-                return (writeInfo.ReadInfo.Status == 0) ? true : false;
+                return (writeInfo.ReadInfo?.Status == 0) ? true : false;
             }
             finally
             {
