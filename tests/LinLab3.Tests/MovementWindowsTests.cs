@@ -208,6 +208,7 @@ public class MovementWindowsTests(Motion8RackFixture fixture)
     {
         Assert.Equal(123, 1.239.MicronsToM8Raw());
         Assert.Equal(-123, (-1.239).MicronsToM8Raw());
+        Assert.Equal(29, 0.29.MicronsToM8Raw());
         Assert.Equal(100000, 1000.0.MicronsToM8Raw());
         Assert.Equal(123.45, 12345.M8RawToMicrons());
     }

@@ -87,7 +87,7 @@ namespace Obvavia.Motion8.Utils
         /// </summary>
         public static int MicronsToM8Raw(this double value)
         {
-            return (int)(value * 100);
+            return (int)((decimal)value * 100);
         }
 
         /// <summary>
