@@ -86,6 +86,10 @@ namespace Obvavia.PatchPadEvo
                 if (_Description != value)
                 {
                     _Description = value;
+                    if (value != null)
+                    {
+                        _Interface.SetDescription(value);
+                    }
                     NotifySettingChanged();
                 }
             }
@@ -200,6 +204,8 @@ namespace Obvavia.PatchPadEvo
 
         public void Dispose()
         {
+            _Timer.Stop();
+            _Timer.Dispose();
             _Interface.Dispose();
         }
 
