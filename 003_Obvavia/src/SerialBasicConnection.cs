@@ -211,7 +211,10 @@ namespace Obvavia {
             }
 
             lock (_Lock) {
-                var length = _Port.Read(data, offset, count);
+                var length = 0;
+                while (length < count) {
+                    length += _Port.Read(data, offset + length, count - length);
+                }
                 // A short read is reported as a timeout so callers never get a partly filled
                 // buffer without knowing.
                 if (length != count) {
@@ -230,8 +233,11 @@ namespace Obvavia {
             }
 
             lock (_Lock) {
-                // Unlike the offset overload, a short read here is not checked.
-                _Port.Read(data, 0, data.Length);
+                // Reads until the whole buffer is filled; the port throws a timeout if data stops arriving.
+                var length = 0;
+                while (length < data.Length) {
+                    length += _Port.Read(data, length, data.Length - length);
+                }
             }
         }
 
