@@ -254,7 +254,7 @@ new ChipSeries("samx7", 0x400E0940, 0x400E0944, _Chips_SAMx7),
             _Port.WriteLine($"h{address:X8},#");
 
             byte[] data = ReadHex();
-            return BitConverter.ToUInt16(data, 0);
+            return (ushort)(data[0] << 8 | data[1]);
         }
         /// <summary>
         /// Writes a word to a given address.
@@ -294,7 +294,7 @@ new ChipSeries("samx7", 0x400E0940, 0x400E0944, _Chips_SAMx7),
             int total = (int)size;
             int prog = 0;
 
-            while (size > 20)
+            while (size > 0)
             {
                 uint count = Math.Min(size, MAX_EEFC_LOCKS);
                 if (count == 512)
@@ -335,7 +335,7 @@ new ChipSeries("samx7", 0x400E0940, 0x400E0944, _Chips_SAMx7),
                 if (chunk == 512)
                     chunk = 0x1;
 
-                _Port.WriteLine($"S{address:X8},{chunk:X8}#");
+                _Port.Write($"S{address:X8},{chunk:X8}#");
                 // The raw bytes follow the command line directly, with no hex encoding.
                 _Port.Write(data, (int)offset, (int)chunk);
 
@@ -556,9 +556,13 @@ new ChipSeries("samx7", 0x400E0940, 0x400E0944, _Chips_SAMx7),
             if (lockNumber > _EefcLockCount)
                 return;
 
-            // SLB sets a lock bit and CLB clears one. The argument is the lock region number.
+            // SLB sets a lock bit and CLB clears one. The argument is the first page of the lock
+            // region.
             byte cmd = enable ? EEFC_FCR_FCMD_SLB : EEFC_FCR_FCMD_CLB;
-            EefcSendCommand(cmd, (ushort)lockNumber);
+            uint regionStart = 0;
+            for (uint idx = 0; idx < lockNumber && idx < MAX_EEFC_LOCKS; ++idx)
+                regionStart += _EefcLockSizes[idx];
+            EefcSendCommand(cmd, (ushort)(regionStart / PAGE_SIZE));
         }
 
         /// <summary>
