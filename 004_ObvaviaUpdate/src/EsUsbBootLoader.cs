@@ -521,7 +521,7 @@ namespace Obvavia.Update
             // Sends the command again after each 1-second wait with no reply, until a reply
             // arrives or the token is cancelled. Because of the loop, the TimeoutException below
             // is only reached if the loop ends with no reply.
-            while (writeInfo.ReadInfo == null)
+            while (writeInfo.ReadInfo == null && !_CancellationTokenSource.IsCancellationRequested)
             {
                 writeInfo.ResetSemaphone();
                 _Device.Write(writeInfo);
@@ -596,6 +596,7 @@ namespace Obvavia.Update
         {
             // The device is disposed whether or not disposing is true. The cancellation token
             // source is not disposed.
+            _CancellationTokenSource.Cancel();
             _Device.Dispose();
         }
 
