@@ -149,10 +149,7 @@ namespace Obvavia.Update
                     retList.Add(extAddress);
                 }
 
-                if (line.Raw != null)
-                {
-                    retList.Add(line.GetRaw());
-                }
+                retList.Add(line.GetRaw());
             }
 
             if (retList.Count > 0)
