@@ -146,12 +146,12 @@ namespace Obvavia.Update
                     _Address |= newAddressLow;
                     return true;
 
-                // Adds the segment value shifted left by 1. For example, 0x1000 adds 0x2000.
+                // Adds the segment value shifted left by 4. For example, 0x1000 adds 0x10000.
                 case RecordType.ExtSegAddr:
                     uint newAddressHigh = (uint)other.Code[0] << 8;
                     newAddressHigh |= (uint)other.Code[1];
 
-                    newAddressHigh <<= 1;
+                    newAddressHigh <<= 4;
 
                     _Address += newAddressHigh;
 
