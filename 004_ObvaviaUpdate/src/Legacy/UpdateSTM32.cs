@@ -131,8 +131,8 @@ namespace Obvavia.Update.Legacy
         #region Events Access
         private void FailedEvent(IBasicConnection port)
         {
-            // This dereferences _Error, which can be null on some failure paths.
-            Log.Information("UpdateSTM32 Port: {Port} Failed Error: {Error} Extra: {Extra}", port.ConnectionName, _Error.Code, _Error.Extra);
+            // _Error can be null on some failure paths.
+            Log.Information("UpdateSTM32 Port: {Port} Failed Error: {Error} Extra: {Extra}", port.ConnectionName, _Error?.Code, _Error?.Extra);
             Failed?.Invoke(this, new FailedEventArgs(port.ConnectionName, UpdateDeviceType.ST, _Error));
         }
         #endregion
