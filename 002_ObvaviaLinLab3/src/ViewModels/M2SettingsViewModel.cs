@@ -1404,9 +1404,10 @@ namespace Obvavia.LinLab3.ViewModels
             {
                 if (_Settings.DeviceType != DeviceType)
                 {
+                    var oldType = _Device.DeviceType;
                     _Device.DeviceType = DeviceType;
 
-                    if (_Device.DeviceType.PPLResetTypes() || DeviceType.PPLResetTypes())
+                    if (oldType.PPLResetTypes() || DeviceType.PPLResetTypes())
                     {
                         // Has to be reset on restart
                         m2ResetPPL = true;
