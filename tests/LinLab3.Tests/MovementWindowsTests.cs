@@ -198,7 +198,7 @@ public class MovementWindowsTests(Motion8RackFixture fixture)
 
         var snail = new SnailModeViewModel();
         Assert.Throws<DataValidationException>(() => snail.MoveDistance = "-5");
-        Assert.True(snail.MoveDistanceValid); // refused, but the speed's sign is the way to go back
+        Assert.False(snail.MoveDistanceValid); // refused: the speed's sign is the way to go back
         Assert.Throws<DataValidationException>(() => snail.Velocity = "fast");
         Assert.False(snail.PlayPauseCommand.CanExecute.FirstAsync().Wait());
     }

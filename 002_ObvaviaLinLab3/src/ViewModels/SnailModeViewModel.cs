@@ -215,10 +215,11 @@ namespace Obvavia.LinLab3.ViewModels
                 double tempVal = 0;
                 if (double.TryParse(value, out tempVal))
                 {
-                    // Negative distances are refused without clearing the valid flag; direction
-                    // comes from the sign of the speed instead.
+                    // Negative distances are refused and clear the valid flag; direction comes
+                    // from the sign of the speed instead.
                     if (tempVal < 0)
                     {
+                        MoveDistanceValid = false;
                         throw new DataValidationException(DynamicResource.GetString("MustBePositiveMakeSpeedNegative"));
                     }
 
