@@ -570,7 +570,7 @@ namespace Obvavia.LinLab3.ViewModels
                 if(_Settings.ControlSettings != null)
                 {
                     PplMap = _Settings.ControlSettings.Map;
-                    PpeMap = _Settings.ControlSettings.ReeYeeMap;
+                    PpeMap = _Settings.ControlSettings.PpeMap;
                     ControlReverseX = _Settings.ControlSettings.ReverseX;
                     ControlReverseY = _Settings.ControlSettings.ReverseY;
                     ControlReverseZ = _Settings.ControlSettings.ReverseZ;
@@ -661,7 +661,7 @@ namespace Obvavia.LinLab3.ViewModels
                     if(_Motion8Device.Settings.ControlSettings != null)
                     {
                         if(_Motion8Device.Settings.ControlSettings.Map != PplMap ||
-                           _Motion8Device.Settings.ControlSettings.ReeYeeMap != PpeMap ||
+                           _Motion8Device.Settings.ControlSettings.PpeMap != PpeMap ||
                            _Motion8Device.Settings.ControlSettings.ReverseX != ControlReverseX ||
                            _Motion8Device.Settings.ControlSettings.ReverseY != ControlReverseY ||
                            _Motion8Device.Settings.ControlSettings.ReverseZ != ControlReverseZ ||

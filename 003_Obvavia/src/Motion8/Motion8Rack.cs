@@ -1328,10 +1328,10 @@ namespace Obvavia.Motion8
             return Convert.Control(Write(Commands.Commands.Command.Settings.Control(device)));
         }
 
-        public void SetControlSettings(Device device, PplMap map, PplMap reeYeeMap, bool reverseX, bool reverseY, bool reverseZ, float slowScale, float fastScale, int velBtnSlow, int velBtnFast)
+        public void SetControlSettings(Device device, PplMap map, PplMap ppeMap, bool reverseX, bool reverseY, bool reverseZ, float slowScale, float fastScale, int velBtnSlow, int velBtnFast)
         {
-            Log.Information("(Device {localID}) ControlSettings set to {newValue}", Devices[(byte)device].LocalID, new { map, reeYeeMap, reverseX, reverseY, reverseZ, slowScale, fastScale, velBtnSlow, velBtnFast });
-            WriteSetCommand(Commands.Commands.Command.Settings.Control(device, map, reeYeeMap, reverseX, reverseY, reverseZ, slowScale, fastScale, velBtnSlow, velBtnFast));
+            Log.Information("(Device {localID}) ControlSettings set to {newValue}", Devices[(byte)device].LocalID, new { map, ppeMap, reverseX, reverseY, reverseZ, slowScale, fastScale, velBtnSlow, velBtnFast });
+            WriteSetCommand(Commands.Commands.Command.Settings.Control(device, map, ppeMap, reverseX, reverseY, reverseZ, slowScale, fastScale, velBtnSlow, velBtnFast));
         }
 
         public ObjectiveSettings GetObjectiveSettings(Device device)

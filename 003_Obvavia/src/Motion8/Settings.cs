@@ -30,11 +30,11 @@ namespace Obvavia.Motion8
         /// <summary>
         /// Device cannot be changed after construction; every other field can be changed.
         /// </summary>
-        public ControlSettings(Device device, PplMap map, PplMap reeyeemap, bool reverseX, bool reverseY, bool reverseZ, float slowScale, float fastScale, int velocityButtonSlowSpeed, int velocityButtonFastSpeed)
+        public ControlSettings(Device device, PplMap map, PplMap ppeMap, bool reverseX, bool reverseY, bool reverseZ, float slowScale, float fastScale, int velocityButtonSlowSpeed, int velocityButtonFastSpeed)
         {
             Device = device;
             Map = map;
-            ReeYeeMap = reeyeemap;
+            PpeMap = ppeMap;
             ReverseX = reverseX;
             ReverseY = reverseY;
             ReverseZ = reverseZ;
@@ -48,7 +48,7 @@ namespace Obvavia.Motion8
 
         public PplMap Map { get; set; }
 
-        public PplMap ReeYeeMap { get; set; }
+        public PplMap PpeMap { get; set; }
 
         public bool ReverseX { get; set; }
 
@@ -73,7 +73,7 @@ namespace Obvavia.Motion8
 
             sb.AppendFormat("Device: {0}\n", Device);
             sb.AppendFormat("Map: {0}\n", Map);
-            sb.AppendFormat("ReeYeeMap: {0}\n", ReeYeeMap);
+            sb.AppendFormat("PpeMap: {0}\n", PpeMap);
             sb.AppendFormat("Reverse X: {0}\n", ReverseX);
             sb.AppendFormat("Reverse Y: {0}\n", ReverseY);
             sb.AppendFormat("Reverse Z: {0}\n", ReverseZ);

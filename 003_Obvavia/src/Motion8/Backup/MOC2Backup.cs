@@ -55,7 +55,7 @@ namespace Obvavia.Motion8.Backup
                 {
                     // All control fields go in one call, so this counts as a single write and one
                     // rejected field fails the whole group.
-                    rack.SetControlSettings(device, Control.Map, Control.ReeYeeMap, Control.ReverseX, Control.ReverseY, Control.ReverseZ, Control.SlowScale, Control.FastScale, Control.VelocityButtonSlowSpeed, Control.VelocityButtonFastSpeed);
+                    rack.SetControlSettings(device, Control.Map, Control.PpeMap, Control.ReverseX, Control.ReverseY, Control.ReverseZ, Control.SlowScale, Control.FastScale, Control.VelocityButtonSlowSpeed, Control.VelocityButtonFastSpeed);
                     i++;
                 }
                 catch { }

@@ -882,7 +882,7 @@ namespace Obvavia.Motion8.Commands
         /// </summary>
         /// <param name="device">device to write control settings to.</param>
         /// <param name="map">control profile</param>
-        /// <param name="reeYeeMap">second control profile</param>
+        /// <param name="ppeMap">second control profile</param>
         /// <param name="reverseX">true = reverse x-axis</param>
         /// <param name="reverseY">true = reverse y-axis</param>
         /// <param name="reverseZ">true = reverse z=axis</param>
@@ -891,7 +891,7 @@ namespace Obvavia.Motion8.Commands
         /// <param name="velBtnSlow">low velocity button setting</param>
         /// <param name="velBtnFast">high velocity button setting</param>
         /// <returns>PrivoNex.USB.WriteInfo</returns>
-        public WriteInfo Control(Device device, PplMap map, PplMap reeYeeMap, bool reverseX, bool reverseY, bool reverseZ, float slowScale, float fastScale, int velBtnSlow, int velBtnFast)
+        public WriteInfo Control(Device device, PplMap map, PplMap ppeMap, bool reverseX, bool reverseY, bool reverseZ, float slowScale, float fastScale, int velBtnSlow, int velBtnFast)
         {
             // The field order here is the wire layout: the two maps, the three reverse flags, the two scale
             // factors, then the two button settings. Changing the order or a parameter type shifts
@@ -900,7 +900,7 @@ namespace Obvavia.Motion8.Commands
             info.Add((byte)device);
             // The enum is narrowed to one byte, so PplMap values must fit in 0–255.
             info.Add((byte)map);
-            info.Add((byte)reeYeeMap);
+            info.Add((byte)ppeMap);
             info.Add(reverseX);
             info.Add(reverseY);
             info.Add(reverseZ);
