@@ -5,7 +5,7 @@
 # (unshare -m) where a tmpfs over /sys/class/tty holds only the stand-ins' entries and an overlay
 # over /dev holds the ttyUSB9x links; nothing outside that namespace changes.
 #
-#   stubs/run-with-devices.sh                      # dotnet run --project 002_ObvaviaLinLab3
+#   stubs/run-with-devices.sh                      # dotnet run --project Obvavia.LinLab3
 #   stubs/run-with-devices.sh dotnet test tests/LinLab3.Tests
 #   LINLAB_SIM_SERIAL=m2,h2 LINLAB_SIM_M2_VER=3.70 stubs/run-with-devices.sh ...
 # Environment: see stubs/SerialDevices/README.md.
@@ -23,7 +23,7 @@ if [ "${LINLAB_SIM_INNER:-}" != 1 ]; then
     exit $rc
 fi
 unset LINLAB_SIM_INNER
-[ $# -gt 0 ] || set -- dotnet run --project "$root/002_ObvaviaLinLab3"
+[ $# -gt 0 ] || set -- dotnet run --project "$root/Obvavia.LinLab3"
 
 out=$(dotnet build "$root/stubs/SerialDevices/SerialDevices.csproj" -nologo -v q 2>&1) || { echo "$out" >&2; exit 1; }
 dll=$root/stubs/SerialDevices/bin/Debug/net10.0/SerialDevices.dll

@@ -1,5 +1,5 @@
 // Stand-in for the LibUsbDotNet 3 library (not served by any registry here): only the types and
-// members that 001's EsDevice and 002's Program.cs call. Devices come from UsbBus, where the
+// members that PrivoNex.USB's EsDevice and the program's Program.cs call. Devices come from UsbBus, where the
 // simulated hardware of this folder (SimulatedRack*.cs, a stand-in Motion 8 rack) registers itself
 // when the first UsbContext is created; no real USB device is ever opened.
 using System.Runtime.InteropServices;

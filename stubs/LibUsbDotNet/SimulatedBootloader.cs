@@ -1,6 +1,6 @@
 // STAND-IN FOR THE HARDWARE: the USB bootloader (3592:83F2) of the simulated Motion 8 rack (see
-// SimulatedRack.cs), and the rack's first boot after it. The layouts are the ones 004's
-// EsUsbBootLoader and FlashCrc and 003's DeveloperConvert.BobUpdateInfo use; nothing here
+// SimulatedRack.cs), and the rack's first boot after it. The layouts are the ones Obvavia.Update's
+// EsUsbBootLoader and FlashCrc and Obvavia's DeveloperConvert.BobUpdateInfo use; nothing here
 // describes the real firmware beyond what that code implies.
 //
 // On the "go to bootloader" command (1,7) the rack drops off the bus and comes back as its

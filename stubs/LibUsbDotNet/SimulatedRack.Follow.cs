@@ -1,5 +1,5 @@
 // STAND-IN FOR THE HARDWARE: the follow calibration of the simulated Motion 8 rack (see
-// SimulatedRack.cs). The host's wizard (002 FollowCalibrationViewModel) sets the offset at a common
+// SimulatedRack.cs). The host's wizard (FollowCalibrationViewModel) sets the offset at a common
 // reference point, then sends point 1 after a move along X, point 2 after a move along Y and point 3
 // to finish; each records the master position it carries and the device's own position. On point 3
 // the rack solves the follow matrix (own XY move = ABCD × master XY move) from the reference and

@@ -1,7 +1,7 @@
 // STAND-IN FOR THE HARDWARE: a simulated Motion 8 rack (USB 3592:03F2). No real device is opened;
 // the rack lives in this process and is attached to the stand-in UsbBus the first time a
 // UsbContext is created. Every byte layout below is the one the project's own encoders and
-// decoders use (001 EsDevice, 003 Motion8/Commands); nothing here describes the real firmware
+// decoders use (PrivoNex.USB's EsDevice, Obvavia's Motion8/Commands); nothing here describes the real firmware
 // beyond what that code implies.
 //
 // Environment:

@@ -1,5 +1,5 @@
 // Stand-in for the hardware: a simulated Heater 2 (TYPE 4.01, VER 1.11). Formats follow the parsing
-// in 003 Heater2Interface.cs and H2VolatileInfo.cs. While enabled, the heater and bath
+// in Obvavia's Heater2Interface.cs and H2VolatileInfo.cs. While enabled, the heater and bath
 // temperatures drift toward the target (first order, a few seconds); when disabled, toward 21 C.
 namespace LinLab.SerialDevices;
 

@@ -1,5 +1,5 @@
 // Stand-in for the hardware: the firmware loaders of the simulated serial devices, answering the
-// dialogues of 004's UpdateSTM32 and UpdateAccCan (nothing here describes the real loaders beyond
+// dialogues of Obvavia.Update's UpdateSTM32 and UpdateAccCan (nothing here describes the real loaders beyond
 // what that code implies). The pty carries no baud rate, so BAUD requests are only acknowledged.
 //
 // - STM32 loader (Motion 2, Heater 2: PROG; PatchPad Evo: PROG in its loader, TYPE 52): VER -> 0,

@@ -1,4 +1,4 @@
-// Stand-in for the hardware: the follow part of the simulated Motion 2 (Motion2Sim.cs), as 003
+// Stand-in for the hardware: the follow part of the simulated Motion 2 (Motion2Sim.cs), as Obvavia's
 // Motion2Interface.cs sends it. FOLLOW carries the master's position (one argument Z, two XY,
 // three XYZ) and moves the axes to it through the follow matrix (ABCD, on XY), reverse Z (FQ Z) and
 // the follow offset (FQ O = own - transformed master, set by FCAL 1 at the last master position and

@@ -1,5 +1,5 @@
 // Stand-in for the hardware: a simulated Motion 2 stage controller (TYPE 3.05 = PatchStar, not a
-// condenser). Formats follow the parsing in 003 Motion2Interface.cs, M2VolatileInfo.cs and
+// condenser). Formats follow the parsing in Obvavia's Motion2Interface.cs, M2VolatileInfo.cs and
 // M2StoredPointCollection.cs. Positions are in device units (0.01 um); axes move toward their
 // targets at TOP/TOPZ mm/s (100000 units per mm), with the moving flag set meanwhile.
 using System.Globalization;

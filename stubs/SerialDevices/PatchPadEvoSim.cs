@@ -1,5 +1,5 @@
 // Stand-in for the hardware: a simulated PatchPad Evo (TYPE 51; 52 = loader). Formats follow the
-// parsing in 003 PatchPadEvoInterface.cs and BasicConnectionSearch.CheckPatchPadEvoConnection
+// parsing in Obvavia's PatchPadEvoInterface.cs and BasicConnectionSearch.CheckPatchPadEvoConnection
 // (VER is "x.y.z"). Holds a light and a dark theme (THEME: 8 colours, read back as ARGB hex;
 // THEME1: brightness hex, sound, LED mode, grid lines) and the wheel settings (WHEELS action
 // time); DEFAULT restores the factory set.

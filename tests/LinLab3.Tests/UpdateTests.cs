@@ -1,5 +1,5 @@
 // The firmware update: the update window's view model running GlobalDevices.StartUpdate over the
-// stand-in rack (which goes to its bootloader and back), and the Motion 2 update dialogues of 004
+// stand-in rack (which goes to its bootloader and back), and the Motion 2 update dialogues of Obvavia.Update
 // with the program's own image over the serial stand-in.
 using System.ComponentModel;
 using LibUsbDotNet.LibUsb;

@@ -31,7 +31,7 @@ public enum DeviceType
 	PatchScopePro,
 	PatchScopeProTurret,
 	IVM_3000_XYZ,
-	// Motion8 types named by LinLab 3's device settings page (002 DeviceSettingsViewModel).
+	// Motion8 types named by LinLab 3's device settings page (DeviceSettingsViewModel).
 	Micromanipulator,
 	MicromanipulatorWith4AxisControl,
 	MOCFourAxis,
@@ -52,7 +52,7 @@ public enum DeviceType
 	Octopus,
 	SliceScopeWithMOC,
 	SliceScopePPM,
-	// Types named by LinLab 3's rack channel-map page (002 RackSettingsViewModel).
+	// Types named by LinLab 3's rack channel-map page (RackSettingsViewModel).
 	MC121,
 	MC121A,
 	MC120A,
@@ -73,7 +73,7 @@ public enum DeviceType
 	MC2000B,
 	MC325B,
 	MC200BM,
-	// Motion2 types named by LinLab 3's Motion2 settings page (002 M2SettingsViewModel).
+	// Motion2 types named by LinLab 3's Motion2 settings page (M2SettingsViewModel).
 	Micro,
 	Mini,
 	Midi,
@@ -95,7 +95,7 @@ public enum DeviceType
 	MXYZ,
 	MXY,
 	LAMS,
-	// Types named by LinLab 3's priority and PPL-reset lookups (002 Util/ExtenstionMethods).
+	// Types named by LinLab 3's priority and PPL-reset lookups (Util/ExtenstionMethods).
 	SensapexMM,
 	UslMultiSlide,
 	Obvavia5AChannel,
@@ -117,7 +117,7 @@ public enum DeviceType
 	SensapexuM,
 	SensapexUTE,
 	UslMpc320,
-	// LinLab 3 display fallbacks (002 DroViewModel, M2DroViewModel) and the inverted-microscope check.
+	// LinLab 3 display fallbacks (DroViewModel, M2DroViewModel) and the inverted-microscope check.
 	Unknown,
 	InvertedMicroscope,
 	MMO,

@@ -360,7 +360,7 @@ namespace Obvavia.Heater2
 		/// supported.
 		/// </summary>
 		ObvaviaHigh,
-		// Heater types named by LinLab 3 (002 H2SettingsViewModel); raw types 4.05 to 4.09.
+		// Heater types named by LinLab 3 (H2SettingsViewModel); raw types 4.05 to 4.09.
 		DualCoaxBluTacCoplanar,
 		DualCoaxNonMagnetic,
 		SingleCoaxCrossbar,
