@@ -204,16 +204,10 @@ namespace Obvavia.LinLab3
                 }
             }
 
-            // If we are not able to find a stage device then look for a motion 2 stage. Reset them all to not be follow master
-            // then find the first one that is a stage and use it as the master
-            // Reset all the other devices to not be follow master
+            // If we are not able to find a stage device then look for a motion 2 stage
+            // and use the first one that is a stage as the master (all were reset above)
             if (GlobalDevices.Motion2Devices != null)
             {
-                // This clearing is reached only when no Motion8 stage was found. If a Motion8
-                // master exists, Motion2 devices were already cleared above.
-                foreach (Motion2Device d in GlobalDevices.Motion2Devices)
-                    d.FollowMaster = false;
-
                 foreach (Motion2Device d in GlobalDevices.Motion2Devices)
                 {
                     // Motion2 devices with no device type are skipped and can never become master.

@@ -215,11 +215,6 @@ namespace Obvavia {
                 while (length < count) {
                     length += _Port.Read(data, offset + length, count - length);
                 }
-                // A short read is reported as a timeout so callers never get a partly filled
-                // buffer without knowing.
-                if (length != count) {
-                    throw new TimeoutException();
-                }
             }
         }
 

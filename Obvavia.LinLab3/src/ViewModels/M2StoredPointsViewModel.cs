@@ -508,7 +508,6 @@ public class M2StoredPointsViewModel : ViewModelBase
             _AutoRun.CancelAsync();
         }
 
-        _AutoRunRunning = false;
         if (!stopRequested)
         {
             _Device?.Stop();
