@@ -277,6 +277,11 @@ public class Motion2TabTests
             Ui.WaitFor(() => File.ReadAllLines(file.Path.LocalPath).Length == 4);
             Assert.Equal("middle, 200, 200, 0, 0,", File.ReadAllLines(file.Path.LocalPath)[2]);
 
+            // a file in a folder that is gone: the failure reaches the window's catch
+            var failed = M2StoredPointsFile.WriteFile(PathFile(Path.Combine(Path.GetTempPath(), $"linlab3-gone-{Guid.NewGuid():N}", "points.csv")), vm);
+            Ui.WaitFor(() => failed.IsCompleted);
+            Assert.True(failed.IsFaulted);
+
             var imported = new M2StoredPointsFile();
             Assert.True(Task.Run(() => imported.Load(file)).Result);
             imported.Upload(tab.Device);

@@ -244,6 +244,14 @@ public class StoredPointsTests(Motion8RackFixture fixture)
             Ui.WaitFor(() => File.ReadAllLines(path).Length == 4);
             Assert.Equal("Name, Axis0 (X), Axis1 (Y), Axis2 (Z), Axis3 (A), Category,", File.ReadAllLines(path)[0]);
             Assert.Equal("Pipette, -400, 500, 60, 0, 0,", File.ReadAllLines(path)[2]);
+
+            // a file whose folder is gone by the time of writing: the failure reaches the window's catch
+            string folder = Directory.CreateTempSubdirectory("linlab3-").FullName;
+            var lost = StorageFile(Path.Combine(folder, "points.csv"));
+            Directory.Delete(folder, true);
+            var failed = StoredPointsFile.WriteFile(lost, vm);
+            Ui.WaitFor(() => failed.IsCompleted);
+            Assert.True(failed.IsFaulted);
             Press(window, vm.ClearStoredPointsCommand);
             Ui.WaitFor(() => vm.Points.Count == 0);
 

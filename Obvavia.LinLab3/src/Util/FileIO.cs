@@ -255,11 +255,7 @@ namespace Obvavia.LinLab3.Util
 
         #region Save to file
 
-        /// <summary>
-        /// Because this method is async void, the caller cannot await it, and errors thrown while
-        /// writing are not seen by the caller.
-        /// </summary>
-        internal static async void WriteFile(IStorageFile file, StoredPointsViewModel viewModel)
+        internal static async Task WriteFile(IStorageFile file, StoredPointsViewModel viewModel)
         {
             if (viewModel.Points == null)
                 return;
@@ -471,7 +467,7 @@ namespace Obvavia.LinLab3.Util
 
         #region Save to file
 
-        internal static async void WriteFile(IStorageFile file, M2StoredPointsViewModel viewModel)
+        internal static async Task WriteFile(IStorageFile file, M2StoredPointsViewModel viewModel)
         {
             if (viewModel.Points == null)
                 return;

@@ -58,10 +58,7 @@ class M2StoredPointsFile
         return loadSuccess;
     }
 
-    /// <summary>
-    /// async void, so callers cannot await it and exceptions are not returned to them.
-    /// </summary>
-    internal static async void WriteFile(IStorageFile file, M2StoredPointsViewModel viewModel)
+    internal static async Task WriteFile(IStorageFile file, M2StoredPointsViewModel viewModel)
     {
         if (viewModel.Points is null) { return; }
 

@@ -67,7 +67,7 @@ namespace Obvavia.LinLab3.Util
         /// The header writes each axis inside parentheses, which ReadHeader reads back at index 7.
         /// Each row ends with a comma, which LoadLines strips.
         /// </summary>
-        internal static async void WriteFile(IStorageFile file, StoredPointsViewModel viewModel)
+        internal static async Task WriteFile(IStorageFile file, StoredPointsViewModel viewModel)
         {
             if (viewModel.Points is null) return;
 

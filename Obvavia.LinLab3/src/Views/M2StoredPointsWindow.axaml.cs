@@ -93,7 +93,7 @@ namespace Obvavia.LinLab3.Views
                     // A null file means the user cancelled the save dialog, which is not an error.
                     if (file != null)
                     {
-                        M2StoredPointsFile.WriteFile(file, vm);
+                        await M2StoredPointsFile.WriteFile(file, vm);
                     }
                 }
 

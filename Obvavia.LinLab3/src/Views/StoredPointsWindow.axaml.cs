@@ -94,7 +94,7 @@ namespace Obvavia.LinLab3.Views
                     });
                     if (file != null)
                     {
-                        StoredPointsFile.WriteFile(file, vm);
+                        await StoredPointsFile.WriteFile(file, vm);
                     }
                 }
             }
