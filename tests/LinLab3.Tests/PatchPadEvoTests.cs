@@ -52,6 +52,7 @@ public class PatchPadEvoTests
             Assert.Equal(PatchPadEvoWheelAction.Action_Disable, ((dynamic)boxes[0].SelectedItem!).Value);
 
             page.Defaults();
+            Assert.Equal("0 0", sim.Get("WHEELS"));                                 // wheel defaults saved too
             Assert.Equal(255u, page.Light_Brightness);
             Assert.Equal(PatchPadEvoLEDMode.PPE_LEDs_pulsed_Dull, ((dynamic)boxes[1].SelectedItem!).Value);
             page.Apply();                                                           // OK after Defaults

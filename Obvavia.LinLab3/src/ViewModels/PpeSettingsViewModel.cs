@@ -357,6 +357,8 @@ namespace Obvavia.LinLab3.ViewModels
             // Index 0 is Action_None in _WheelActionList. This call also sets _WheelAction from
             // that entry, so it must agree with the value assigned above.
             SetWheelActionSelectedIndex(0);
+            _Settings.WheelSettings.wheelAction = WheelAction;
+            _Settings.WheelSettings._disable_after_time = (ushort)WheelDisableTime;
 
             // Theme settings
             Dark_Brightness = 0;
