@@ -102,6 +102,12 @@ public class SettingsWindowTests(ProgramMotion8Fixture _) : IDisposable
 
             page.DeviceType = DeviceType.Micromanipulator; // device 1 also has an A it does not use
             Assert.True(page.HasMessage);
+
+            // auto configuration gives the same three-axis type the same layout on either device
+            settings.Motion8RackViewModels[0].ViewModel.Auto = true;
+            Page(settings, 1).DeviceType = DeviceType.Micromanipulator;
+            Assert.False(page.HasMessage);
+            Assert.False(Page(settings, 1).HasMessage);
         });
     }
 

@@ -515,10 +515,9 @@ namespace Obvavia.LinLab3.ViewModels
                     case DeviceType.MC120A:
                     case DeviceType.ROE222:
                     case DeviceType.LMT200A:
-                    // Unlike the Device0 default, the Device1 default maps Axis3 on HR4 rather
-                    // than leaving it unmapped.
+                    // As with the Device0 default, HR4 is left unmapped.
                     default:
-                        newConfig[4] = new ChannelMap(BobChannel.Channel5, Motion8.Device.Device2, Motion8.Axis.A);
+                        newConfig[4] = new ChannelMap(BobChannel.Channel5, Motion8.Device.Device2, Motion8.Axis.None);
                         newConfig[5] = new ChannelMap(BobChannel.Channel6, Motion8.Device.Device2, Motion8.Axis.Z);
                         newConfig[6] = new ChannelMap(BobChannel.Channel7, Motion8.Device.Device2, Motion8.Axis.Y);
                         newConfig[7] = new ChannelMap(BobChannel.Channel8, Motion8.Device.Device2, Motion8.Axis.X);
