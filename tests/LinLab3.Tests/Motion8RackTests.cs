@@ -60,6 +60,23 @@ public class Motion8RackTests(Motion8RackFixture fixture)
     }
 
     [Fact]
+    public void NewReadout_DevicePositionIsAlreadyTheReadoutsWhenItsEventIsRaised()
+    {
+        var device = _Rack.Devices[0];
+        List<(int Position, int Readout)> seen = [];
+        EventHandler<DeviceDroDataEventArgs> record = (_, e) => { lock (seen) seen.Add((device.Position.X, e.Values.X.Position)); };
+        _ = _Rack.DroData;
+        int start = device.Position.X;
+        device.NewDroData += record; // raised by the rack's own readout loop
+        device.Relative(Axis.X, 5000);
+        for (int i = 0; i < 100 && (seen.Count == 0 || seen[^1].Readout != start + 5000); i++)
+            Thread.Sleep(50);
+        device.NewDroData -= record;
+        Assert.Equal(start + 5000, seen[^1].Readout);
+        Assert.All(seen, s => Assert.Equal(s.Readout, s.Position));
+    }
+
+    [Fact]
     public void CommandTheRackRejects_Throws()
     {
         Assert.Throws<CommandFailedException>(() => _Rack.SetTopSpeed(Device.Device1, 0, -5));

@@ -550,11 +550,8 @@ namespace Obvavia.Motion8
                 fPos = f.Position;
             }
             _DroData = new AxesValues<DroData>(x, y, z, a, c, o, f);
-            NewDroData?.Invoke(this, new DeviceDroDataEventArgs(_DroData));
-
-            // NewDroData is raised before _Position is replaced, so a handler that reads Position
-            // during that event still sees the previous readout.
             _Position = new AxesValues<int>(xPos, yPos, zPos, aPos, cPos, oPos, fPos);
+            NewDroData?.Invoke(this, new DeviceDroDataEventArgs(_DroData));
 
             // PropertyChanged is raised only when HasNoAxes flips, not on every readout.
             if (hadNoAxes != HasNoAxes)
