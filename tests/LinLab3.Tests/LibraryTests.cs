@@ -290,3 +290,35 @@ public class LibraryUpdateStm32Tests
         Assert.DoesNotContain("ERASE", fake.Sent);
     }
 }
+
+/// <summary>Closing a serial device (as GlobalDevices does when the program ends or a device goes).</summary>
+public class LibrarySerialDeviceDisposeTests
+{
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static WeakReference OpenThenDispose(Func<IDisposable> open)
+    {
+        var device = open();
+        Thread.Sleep(200); // polling
+        device.Dispose();
+        return new WeakReference(device);
+    }
+
+    [Fact]
+    public void Disposed_Motion2_and_Heater2_stop_polling_and_are_released()
+    {
+        using var m2 = LinLab.SerialDevices.SimDevice.Start("m2");
+        using var h2 = LinLab.SerialDevices.SimDevice.Start("h2");
+        var devices = new[]
+        {
+            OpenThenDispose(() => new Motion2Device(new DeviceConnection(new SerialBasicConnection(m2.PortName)))),
+            OpenThenDispose(() => new Obvavia.Heater2.Heater2Device(new DeviceConnection(new SerialBasicConnection(h2.PortName)))),
+        };
+        for (int i = 0; i < 20 && devices.Any(d => d.IsAlive); i++)
+        {
+            Thread.Sleep(100);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+        Assert.All(devices, d => Assert.False(d.IsAlive));
+    }
+}

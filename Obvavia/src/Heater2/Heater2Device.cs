@@ -222,6 +222,8 @@ namespace Obvavia.Heater2
 		/// </summary>
 		public void Dispose()
 		{
+			_Timer.Stop();
+			_Timer.Dispose();
 			_Interface.Dispose();
 		}
 

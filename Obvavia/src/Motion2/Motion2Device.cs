@@ -795,6 +795,8 @@ namespace Obvavia.Motion2
         public void Dispose()
         {
             // Release the serial port etc...
+            _Timer.Stop();
+            _Timer.Dispose();
             _Interface.Dispose();
         }
 
