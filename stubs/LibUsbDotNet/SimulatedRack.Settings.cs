@@ -355,10 +355,8 @@ namespace LibUsbDotNet.Simulation
                     var p = points[from];
                     points.RemoveAt(from);
                     points.Insert(to, p);
-                    // MoveFrom keeps the point, Delete takes it out, MoveTo puts it back: replayed in
-                    // that order by StoredPointCollection.SyncWithHistory the list comes out right.
+                    // MoveFrom takes the point out, MoveTo puts it back in
                     Record(dev, 4, from);
-                    Record(dev, 3, from);
                     Record(dev, 5, to);
                     break;
                 }

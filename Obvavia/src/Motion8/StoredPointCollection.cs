@@ -218,6 +218,7 @@ namespace Obvavia.Motion8
                             break;
                         case StoredPointHistoryType.MoveFrom:
                             movedPoint = _Points[(int)entry.Index];
+                            _Points.RemoveAt((int)entry.Index);
                             break;
                         case StoredPointHistoryType.MoveTo:
                             // A MoveTo with no earlier MoveFrom in this pass inserts nothing.
