@@ -150,7 +150,7 @@ class Program
     {
         var mainWindowViewModel = new MainWindowViewModel();
 
-        var mainWindow = new MainWindow();
+        var mainWindow = GlobalWindows.MainWindow;
         mainWindow.Closing += MainWindow_Closing;
         mainWindow.DataContext = mainWindowViewModel;
         mainWindow.Show();
