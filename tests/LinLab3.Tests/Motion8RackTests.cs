@@ -72,8 +72,11 @@ public class Motion8RackTests(Motion8RackFixture fixture)
         for (int i = 0; i < 100 && (seen.Count == 0 || seen[^1].Readout != start + 5000); i++)
             Thread.Sleep(50);
         device.NewDroData -= record;
-        Assert.Equal(start + 5000, seen[^1].Readout);
-        Assert.All(seen, s => Assert.Equal(s.Readout, s.Position));
+        lock (seen) // a readout already under way may still be adding
+        {
+            Assert.Equal(start + 5000, seen[^1].Readout);
+            Assert.All(seen, s => Assert.Equal(s.Readout, s.Position));
+        }
     }
 
     [Fact]
