@@ -84,6 +84,7 @@ public class Motion2SettingsTests
             page.Vm.FocusDisplacementCalibrationCommand.Execute().Subscribe();
             Ui.WaitFor(() => dialogs.Count == 2);                     // the second step is open
             page.Sim.Handle("PZ\t20000");                              // front one at 200 um
+            Ui.WaitFor(() => page.Device.VolatileInfo!.Z == 20000);
 
             Ui.AnswerDialogs("finish");
             Ui.WaitFor(() => page.Vm.ObjectiveDisplacementDistance == 1000);
